@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+
+namespace dradaria.agent.probe
+{
+    // result type for probes
+    public class NAProbeResults<TKey, TValue> : Dictionary<TKey, TValue>
+    {
+        public new string this[TKey index]
+        {
+            get
+            {
+                object value = base[index];
+                if (null == value)
+                {
+                    return string.Empty;
+                }
+                else
+                {
+                    return (string)value;
+                }
+            }
+
+            set
+            {
+            }
+        }
+    }
+}

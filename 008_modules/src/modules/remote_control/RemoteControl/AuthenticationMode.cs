@@ -1,0 +1,8 @@
+namespace RemoteControl
+{
+    public enum AuthenticationMode
+    {
+        Key,
+        Password
+    }
+}

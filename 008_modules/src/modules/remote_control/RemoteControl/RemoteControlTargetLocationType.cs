@@ -1,0 +1,8 @@
+namespace RemoteControl
+{
+    public enum RemoteControlTargetLocationType
+    {
+        Local = 0,
+        Remote
+    }
+}

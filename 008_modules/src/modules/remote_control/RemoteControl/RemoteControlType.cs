@@ -1,0 +1,10 @@
+namespace RemoteControl
+{
+    public enum RemoteControlType
+    {
+        RSM = 0,
+        RemoteDesktop,
+        VNC,
+        Other
+    }
+}

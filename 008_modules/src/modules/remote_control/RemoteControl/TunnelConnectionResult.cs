@@ -1,0 +1,10 @@
+namespace RemoteControl
+{
+    public enum TunnelConnectionResult
+    {
+        Success,
+        UnknownFailure,
+        AuthenticationFailure,
+        PortForwardingError
+    }
+}

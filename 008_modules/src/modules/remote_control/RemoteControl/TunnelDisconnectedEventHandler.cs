@@ -1,0 +1,4 @@
+namespace RemoteControl
+{
+    public delegate void TunnelDisconnectedEventHandler(ISSHTunnel tunnel);
+}

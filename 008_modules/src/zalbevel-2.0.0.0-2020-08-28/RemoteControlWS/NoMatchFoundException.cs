@@ -1,0 +1,6 @@
+using System;
+namespace RemoteControl {
+    class NoMatchFoundException : Exception {
+        public NoMatchFoundException() : base() { }
+    }
+}

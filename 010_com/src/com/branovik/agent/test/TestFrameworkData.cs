@@ -1,0 +1,5 @@
+namespace dradaria.agent.test
+{
+public class TestFrameworkData {
+    }
+}
