@@ -18,7 +18,7 @@ using dradaria.agent.framework.util;
 using dradaria.agent.framework.VMWare;
 using dradaria.agent.framework.Interface;
 using dradaria.agent.framework.Communication.APC;
-using Collector = dradaria.agent.framework.VMWare.Collector;
+using Collector = dradaria.agent.controller.Collector;
 using DiscoveryCommon;
 using dradaria.agent.topologydelivery;
 using DiscoveryConfigReaderJob.Contracts;

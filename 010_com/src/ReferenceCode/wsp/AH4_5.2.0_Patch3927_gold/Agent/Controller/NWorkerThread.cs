@@ -9,7 +9,7 @@ using dradaria.agent.framework.rpc;
 using dradaria.agent.factory;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.StateEvaluation;
-using Collector;
+using Item = dradaria.agent.controller.Collector.Item;
 using System.Diagnostics;
 using dradaria.agent.Selfhealing;
 

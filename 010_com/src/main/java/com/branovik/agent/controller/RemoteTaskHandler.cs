@@ -1,5 +1,4 @@
 using log4net.Layout;
-using dradaria.agent.exceptions;
 using dradaria.agent.framework;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.factory;
@@ -7,16 +6,13 @@ using System.Collections;
 using dradaria.agent.framework.util;
 using System;
 using System.Text;
-using dradaria.agent.framework.customCheckTask;
 using QTaskScheduler;
 using Quartz;
 using System.Collections.Generic;
 using System.Threading;
 using dradaria.agent.framework.xmpp;
+using dradaria.agent.framework.serverproxy;
 using System.Net.Sockets;
-using dradaria.remotecontrol.util;
-using dradaria.agent.framework.applog;
-using RemoteControl;
 
 namespace dradaria.agent.controller
 {

@@ -1,0 +1,1 @@
+namespace Quartz { public class JobExecutionContext {} public class SchedulerException : System.Exception {} }
