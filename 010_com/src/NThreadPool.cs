@@ -44,7 +44,7 @@ namespace dradaria.agent.controller
 
 			NWorkerThread thread = null;
 			
-			if ( StatusMachine.Instance.Status == AgentStatus.STOP ) 
+			if ( StatusMachine.Instance.Status == AgentStatus.Stop ) 
 			{
 				if(Logger.IsInfoEnabled) { Logger.Info("Agent/Probe status is set to STOP, can not get a worker thread.");}
 
@@ -130,7 +130,7 @@ namespace dradaria.agent.controller
 		{
 	 
 			
-				if(StatusMachine.Instance.Status == AgentStatus.STOP) 
+				if(StatusMachine.Instance.Status == AgentStatus.Stop) 
 				{
 					try 
 					{

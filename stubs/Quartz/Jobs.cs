@@ -22,65 +22,45 @@ namespace Quartz
 
     public class JobDetail
     {
-        private string name;
-        private string group = SchedulerConstants.DefaultGroup;
+        private string name, group = SchedulerConstants.DefaultGroup;
         private Type jobType;
         private JobDataMap jobDataMap;
 
         public JobDetail() { }
-
-        public JobDetail(string name, string group, Type jobType)
-        {
-            Name = name;
-            Group = group;
-            JobType = jobType;
-        }
+        public JobDetail(string name, string group, Type jobType) { Name = name; Group = group; JobType = jobType; }
 
         public string Name
         {
             get { return name; }
-            set
-            {
-                if (string.IsNullOrEmpty(value)) throw new ArgumentException("Job name cannot be empty.");
-                name = value;
-            }
+            set { if (string.IsNullOrEmpty(value)) throw new ArgumentException("Job name cannot be empty."); name = value; }
         }
-
         public string Group
         {
             get { return group; }
             set { group = string.IsNullOrEmpty(value) ? SchedulerConstants.DefaultGroup : value; }
         }
-
         public Type JobType
         {
             get { return jobType; }
             set
             {
-                if (value == null) throw new ArgumentException("Job class cannot be null.");
-                if (!typeof(IJob).IsAssignableFrom(value)) throw new ArgumentException("Job class must implement the Job interface.");
+                if (value == null || !typeof(IJob).IsAssignableFrom(value)) throw new ArgumentException("Job class must implement the IJob interface.");
                 jobType = value;
             }
         }
-
         public JobDataMap JobDataMap
         {
             get { return jobDataMap ?? (jobDataMap = new JobDataMap()); }
             set { jobDataMap = value; }
         }
-
         public string FullName { get { return group + "." + name; } }
-
-        public override string ToString() { return "JobDetail '" + FullName + "'"; }
     }
 
     public class JobExecutionContext
     {
         public JobExecutionContext(IScheduler scheduler, Trigger trigger, JobDetail jobDetail)
         {
-            Scheduler = scheduler;
-            Trigger = trigger;
-            JobDetail = jobDetail;
+            Scheduler = scheduler; Trigger = trigger; JobDetail = jobDetail;
         }
 
         public IScheduler Scheduler { get; private set; }

@@ -15,11 +15,7 @@ namespace Quartz
 
         protected Trigger() { StartTimeUtc = DateTime.UtcNow; }
 
-        protected Trigger(string name, string group) : this()
-        {
-            Name = name;
-            Group = group;
-        }
+        protected Trigger(string name, string group) : this() { Name = name; Group = group; }
 
         public string Name { get; set; }
         public string Group
@@ -66,8 +62,6 @@ namespace Quartz
         {
             return value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
         }
-
-        public override string ToString() { return "Trigger '" + FullName + "'"; }
     }
 
     public class SimpleTrigger : Trigger
@@ -80,10 +74,8 @@ namespace Quartz
         public SimpleTrigger(string name, string group, DateTime startTimeUtc, DateTime? endTimeUtc, int repeatCount, TimeSpan repeatInterval)
             : base(name, group)
         {
-            StartTimeUtc = startTimeUtc;
-            EndTimeUtc = endTimeUtc;
-            RepeatCount = repeatCount;
-            RepeatInterval = repeatInterval;
+            StartTimeUtc = startTimeUtc; EndTimeUtc = endTimeUtc;
+            RepeatCount = repeatCount; RepeatInterval = repeatInterval;
         }
 
         /// <summary>Fires after the first one; RepeatIndefinitely (-1) = forever.</summary>

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Xml;
-using dradaria.agent.framework.logging;
 using dradaria.agent.framework.util;
 
 namespace dradaria.agent.controller

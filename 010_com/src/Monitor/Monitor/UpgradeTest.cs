@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 
-using dradaria.agent.framework.SimulatorFramework;
 using dradaria.agent.framework;
 using dradaria.agent.factory;
 using dradaria.agent.framework.util;

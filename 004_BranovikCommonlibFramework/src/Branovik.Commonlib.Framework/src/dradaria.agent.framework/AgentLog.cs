@@ -28,6 +28,7 @@ namespace dradaria.agent.framework
         void Fatal(object message, Exception e);
         void Trace(object message);
         void TraceFormat(string format, params object[] args);
+        void GlobalTrace(object message);
         void GlobalTraceFormat(string format, params object[] args);
         void RemoteControlGlobalTraceFormat(string format, params object[] args);
     }
@@ -70,6 +71,8 @@ namespace dradaria.agent.framework
         public void TraceFormat(string format, params object[] args) { log.DebugFormat(format, args); }
 
         /// <summary>Global trace lines go to the "GlobalTrace" logger as well as this one.</summary>
+        public void GlobalTrace(object message) { GlobalTraceFormat("{0}", message); }
+
         public void GlobalTraceFormat(string format, params object[] args)
         {
             log.InfoFormat(format, args);

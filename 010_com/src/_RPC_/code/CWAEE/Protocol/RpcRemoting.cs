@@ -582,7 +582,7 @@ namespace dradaria.agent.controller
             String pendingJobsInQScheduler = "";
             try
             {
-                if (SharedObjects.instance.taskHandler != null)
+                if (SharedObjects.instance.remoteTaskHandler != null)
                 {
                     var nextExecutionTimeTable = SharedObjects.instance.remoteTaskHandler.GetNextExecutionTime();
 

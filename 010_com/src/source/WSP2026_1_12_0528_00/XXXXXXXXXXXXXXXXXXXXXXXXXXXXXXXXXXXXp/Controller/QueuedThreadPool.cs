@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.lib;
 using dradaria.agent.framework;
 
 namespace dradaria.agent.controller
@@ -434,7 +433,7 @@ namespace dradaria.agent.controller
                     {
                         if (m_FailedThreadRequestsByTaskID.ContainsKey(worker.mRequest.TaskID.ToString()))
                         {
-                            m_FailedThreadRequestsByTaskID.Remove(m_FailedThreadRequestsByTaskID);
+                            m_FailedThreadRequestsByTaskID.Remove(worker.mRequest.TaskID.ToString());
                         }
                     }
                 }

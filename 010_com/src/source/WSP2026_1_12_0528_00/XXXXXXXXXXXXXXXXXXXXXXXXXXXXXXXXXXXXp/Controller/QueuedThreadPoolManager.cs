@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using dradaria.agent.framework;
-using dradaria.agent.framework.lib;
-using dradaria.agent.framework.lib.util;
 
 namespace dradaria.agent.controller
 {

@@ -183,9 +183,9 @@ namespace dradaria.agent.controller
 			WaitHandle[] waitHandles = new WaitHandle[] {mEvent};
 			while( true )
 			{
-                if (dradaria.agent.framework.rpc.StatusMachine.Instance.Status == AgentStatus.STOPPING || TimeToDie)
+                if (dradaria.agent.framework.rpc.StatusMachine.Instance.Status == AgentStatus.Stop || TimeToDie)
 				{
-                    if (dradaria.agent.framework.rpc.StatusMachine.Instance.Status == AgentStatus.STOPPING)
+                    if (dradaria.agent.framework.rpc.StatusMachine.Instance.Status == AgentStatus.Stop)
 					{
 						if (Logger.IsDebugEnabled) Logger.Debug("ExecuteList: Agent Stopping...");
 					}
@@ -261,9 +261,9 @@ namespace dradaria.agent.controller
 			WaitHandle[] waitHandles = new WaitHandle[] {mEvent};
 			while( true )
 			{
-                if (dradaria.agent.framework.rpc.StatusMachine.Instance.Status == AgentStatus.STOPPING || TimeToDie)
+                if (dradaria.agent.framework.rpc.StatusMachine.Instance.Status == AgentStatus.Stop || TimeToDie)
 				{
-                    if (dradaria.agent.framework.rpc.StatusMachine.Instance.Status == AgentStatus.STOPPING)
+                    if (dradaria.agent.framework.rpc.StatusMachine.Instance.Status == AgentStatus.Stop)
 					{
 						if (Logger.IsDebugEnabled) Logger.Debug("Execute: Agent Stopping...");
 					}

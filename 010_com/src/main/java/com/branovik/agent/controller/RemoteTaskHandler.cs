@@ -221,7 +221,7 @@ namespace dradaria.agent.controller
         {
             // Get new tasks
             if(logger.IsInfoEnabled)logger.InfoFormat("NewSessionIdReceived: StatusMachine.Instance.Status={0}, ProxyType={1}", StatusMachine.Instance.Status.ToString(), ProxyType.ToString());
-            if (StatusMachine.Instance.Status == AgentStatus.NORMAL || StatusMachine.Instance.Status == AgentStatus.Tunnel_Disconnected)
+            if (StatusMachine.Instance.Status == AgentStatus.Normal || StatusMachine.Instance.Status == AgentStatus.Tunnel_Disconnected)
             {
                 if (ProxyType == ServerProxyType.NCP_SERVER)
                 {
@@ -358,13 +358,13 @@ namespace dradaria.agent.controller
             ServerProxy dte = ServerProxy.Instance;
             // Get remote exe tasks from server.
 
-            if ((StatusMachine.Instance.Status == AgentStatus.NORMAL) || (StatusMachine.Instance.Status == AgentStatus.STOP_WAITING))
+            if ((StatusMachine.Instance.Status == AgentStatus.Normal) || (StatusMachine.Instance.Status == AgentStatus.STOP_WAITING))
             {
                 if (logger.IsInfoEnabled) logger.Info("UpdateRemoteExecutionTasks START");
                 taskListResult = dte.getRemoteExecutionTaskList(mIsStartUp, isXmpp); // by default getting all tasks on the first run - not xmpp
                 if (logger.IsInfoEnabled) logger.Info("UpdateRemoteExecutionTasks AgentStatus:NORMAL");
 
-                if ((StatusMachine.Instance.Status == AgentStatus.NORMAL) || (StatusMachine.Instance.Status == AgentStatus.STOP_WAITING))
+                if ((StatusMachine.Instance.Status == AgentStatus.Normal) || (StatusMachine.Instance.Status == AgentStatus.STOP_WAITING))
                 {
                     alreadyProcessedFirstCheckConfig = true;
                 }

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using dradaria.agent.framework;
+using QTaskScheduler;
+using log4net;
+using Quartz;
+using Quartz.Impl;
+
+namespace QTaskScheduler
+{
+    /// <summary>The agent's one Quartz scheduler. Jobs are named by task id, grouped by kind of task; each task's triggers form a trigger group named by its task id.</summary>
+    public class QuartzExtended
+    {
+        private static readonly AgentLog logger = new AgentLog(LogManager.GetLogger(typeof(QuartzExtended)));
+        public static readonly QuartzExtended Instance = new QuartzExtended();
+
+        private readonly IScheduler scheduler = new StdSchedulerFactory().GetScheduler();
+        private System.Threading.Timer startTimer;
+
+        private QuartzExtended() { }
+
+        public IScheduler Scheduler { get { return scheduler; } }
+
+        /// <summary>Registers the listener that receives every firing and starts the scheduler after the delay.</summary>
+        public void StartSchedular(QJobListener listener, TimeSpan startDelay)
+        {
+            scheduler.AddGlobalJobListener(listener);
+            startTimer = new System.Threading.Timer(state =>
+            {
+                scheduler.Start();
+                if (logger.IsInfoEnabled) logger.Info("Quartz scheduler started");
+            }, null, startDelay, System.Threading.Timeout.InfiniteTimeSpan);
+        }
+
+        public void StopSchedular(bool waitForJobsToComplete)
+        {
+            if (startTimer != null) startTimer.Dispose();
+            scheduler.Shutdown(waitForJobsToComplete);
+            if (logger.IsInfoEnabled) logger.Info("Quartz scheduler stopped");
+        }
+
+        /// <summary>Next local fire time of each job of the group, by job name (task id).</summary>
+        public Dictionary<string, DateTime> GetAllJobsNextScanTime(string group)
+        {
+            Dictionary<string, DateTime> result = new Dictionary<string, DateTime>();
+            foreach (string jobName in scheduler.GetJobNames(group))
+            {
+                DateTime? next = null;
+                foreach (Trigger trigger in scheduler.GetTriggersOfJob(jobName, group))
+                {
+                    DateTime? fire = trigger.GetNextFireTimeUtc();
+                    if (fire.HasValue && (!next.HasValue || fire.Value < next.Value)) next = fire;
+                }
+                if (next.HasValue) result[jobName] = next.Value.ToLocalTime();
+            }
+            return result;
+        }
+    }
+
+    /// <summary>Hands each firing of a task's trigger to the subscriber.</summary>
+    public class QJobListener : IJobListener
+    {
+        private static readonly AgentLog logger = new AgentLog(LogManager.GetLogger(typeof(QJobListener)));
+
+        public delegate void NewTriggerReceivedEventHandler(JobExecutionContext context);
+
+        public event NewTriggerReceivedEventHandler NewTriggerReceived;
+
+        public string Name { get { return "QJobListener"; } }
+
+        public void JobToBeExecuted(JobExecutionContext context)
+        {
+            NewTriggerReceived?.Invoke(context);
+        }
+
+        public void JobExecutionVetoed(JobExecutionContext context) { }
+
+        public void JobWasExecuted(JobExecutionContext context, JobExecutionException jobException)
+        {
+            if (jobException != null && logger.IsErrorEnabled)
+                logger.ErrorFormat("Job {0} failed: {1}", context.JobDetail.FullName, jobException.Message);
+        }
+    }
+
+    /// <summary>The job that a task's trigger fires; its work is done by the listener's subscriber.</summary>
+    public class QJob : IJob
+    {
+        private static readonly AgentLog logger = new AgentLog(LogManager.GetLogger(typeof(QJob)));
+
+        public void Execute(JobExecutionContext context)
+        {
+            if (logger.IsDebugEnabled) logger.DebugFormat("Trigger {0} fired for task {1}", context.Trigger.Name, context.JobDetail.Name);
+        }
+    }
+}
+
+namespace dradaria.agent.framework
+{
+    /// <summary>Puts a task's schedule into the Quartz scheduler and takes it out again.</summary>
+    public static class QSchedulerUtil
+    {
+        private static readonly AgentLog logger = new AgentLog(LogManager.GetLogger(typeof(QSchedulerUtil)));
+
+        /// <summary>
+        /// Schedules the request from its schedule, else from its next scan time and interval.
+        /// A schedule that would never fire (expired) raises SchedulerException when throwIfNotScheduled is set, else it is logged.
+        /// </summary>
+        public static void AddTask2QSchedule(DTORequest request, string group, bool throwIfNotScheduled)
+        {
+            string taskId = request.TaskID.ToString();
+            JobDetail job = new JobDetail(taskId, group, typeof(QJob));
+            job.JobDataMap["request"] = request;
+
+            Trigger trigger;
+            if (request.Schedules != null && request.Schedules.Length > 0)
+            {
+                DTO_Request_Schedule s = request.Schedules[0];
+                trigger = new SimpleTrigger(taskId, taskId, s.StartTimeUtc, s.EndTimeUtc, s.RepeatCount, s.RepeatInterval);
+            }
+            else
+            {
+                int interval = request.ActualScanInterval;
+                trigger = new SimpleTrigger(taskId, taskId, request.NextUTCScanTime, null,
+                    interval > 0 ? SimpleTrigger.RepeatIndefinitely : 0, TimeSpan.FromSeconds(Math.Max(interval, 1)));
+            }
+
+            try
+            {
+                QuartzExtended.Instance.Scheduler.ScheduleJob(job, trigger);
+                if (logger.IsInfoEnabled) logger.InfoFormat("Task {0} added to the {1} schedule", taskId, group);
+            }
+            catch (SchedulerException e)
+            {
+                if (throwIfNotScheduled) throw;
+                if (logger.IsWarnEnabled) logger.WarnFormat("Task {0} was not scheduled: {1}", taskId, e.Message);
+            }
+        }
+
+        public static void RemoveTaskFromQSchedule(DTORequest request, string group)
+        {
+            QuartzExtended.Instance.Scheduler.DeleteJob(request.TaskID.ToString(), group);
+        }
+    }
+}

@@ -1,1 +1,0 @@
-namespace Quartz { public class JobExecutionContext {} public class SchedulerException : System.Exception {} }
