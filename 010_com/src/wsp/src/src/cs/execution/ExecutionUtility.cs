@@ -47,7 +47,7 @@ namespace dradaria.agent.execution
             try
             {
                 if ((remediationParameters.DtoRequest != null) &&
-                    (remediationParameters.DtoRequest.SelfHealingCredentialsSelection == DTORequest.SelfHealingCredentialsType.Default))
+                    (remediationParameters.DtoRequest.SelfHealingCredentialsSelection == DTORequest.SelfHealingCredentialsType.LocalSystemCredentials))
                 {
                     if (Logger.IsInfoEnabled)
                     {
@@ -56,7 +56,7 @@ namespace dradaria.agent.execution
                     SelectDefaultCredentials(Logger, ref m_UserName, ref m_Password);
                 }
                 else if ((remediationParameters.DtoRequest != null) &&
-                    (remediationParameters.DtoRequest.SelfHealingCredentialsSelection == DTORequest.SelfHealingCredentialsType.Device))
+                    (remediationParameters.DtoRequest.SelfHealingCredentialsSelection == DTORequest.SelfHealingCredentialsType.DeviceCredentials))
                 {
                     if (!string.IsNullOrEmpty(remediationParameters.DtoRequest.SHCustomUserName)
                         && !string.IsNullOrEmpty(remediationParameters.DtoRequest.SHCustomPassword))
@@ -78,7 +78,7 @@ namespace dradaria.agent.execution
                     }
                 }
                 else if ((remediationParameters.DtoRequest != null) &&
-                   (remediationParameters.DtoRequest.SelfHealingCredentialsSelection == DTORequest.SelfHealingCredentialsType.Custom))
+                   (remediationParameters.DtoRequest.SelfHealingCredentialsSelection == DTORequest.SelfHealingCredentialsType.CustomCredentials))
                 {
                     if (!string.IsNullOrEmpty(remediationParameters.DtoRequest.SHCustomUserName)
                         && !string.IsNullOrEmpty(remediationParameters.DtoRequest.SHCustomPassword))

@@ -335,7 +335,7 @@ namespace dradaria.agent.Selfhealing
                     RemediationParameters remediationParameters = new RemediationParameters();
                     remediationParameters.ActivityResult = ActivityResult; // out
                     remediationParameters.DtoRequest = m_dtoRequest;
-                    remediationParameters.ExecutionTypeSelection = RemediationParameters.ExecutionType.AUTO;
+                    remediationParameters.ExecutionTypeSelection = RemediationParameters.ExecutionType.SelfHealingExecution;
                     remediationParameters.ResultsOutputFileUncompressedLimitSize = m_dtoRequest.SHResultsOutputFileUncompressedLimitSize;
                     remediationParameters.ResultsOutputLimitSize = m_dtoRequest.SHResultsOutputLimitSize;
                     remediationParameters.ExecutionTimeOutInMinutes = m_dtoRequest.SHExecutionTimeOutInHours * 60;
