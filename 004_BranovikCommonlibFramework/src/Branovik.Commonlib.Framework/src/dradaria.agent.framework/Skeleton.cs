@@ -1,6 +1,6 @@
 // TEMPORARY skeleton owned by the lead.
 namespace dradaria.agent.framework {
- public interface IApplianceConfig {}
+
 
 
 

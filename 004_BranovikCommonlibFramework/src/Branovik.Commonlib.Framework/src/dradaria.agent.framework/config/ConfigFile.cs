@@ -96,7 +96,6 @@ namespace dradaria.agent.framework
         public int RemoteTaskHandlerStartDelayMinutes { get; set; }
         public string TraceComponent { get; set; } = "";
         public long GenericFilesTimestamp { get; set; }
-        public bool UseGVExec { get; set; }
         public string CollectorType { get; set; } = "off";
         public int CollectorInterval { get; set; } = 30;
         public int CollectorMaxItems { get; set; } = 10;

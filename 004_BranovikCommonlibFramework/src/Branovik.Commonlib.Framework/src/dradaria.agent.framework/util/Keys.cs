@@ -5,7 +5,6 @@ namespace dradaria.agent.framework.util
     {
         public const string TASK_ID = "TaskID";
         public const string SERVICE_ID = "ServiceID";
-        public const string TARGET_URI = "TargetURI";
         public const string INTERVAL = "Interval";
         public const string PORT = "Port";
         public const string TIMEOUT_VAL = "TimeOut";
