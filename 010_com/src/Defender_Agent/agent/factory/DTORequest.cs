@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using log4net;
 using System.Text;
+using QTaskScheduler;
 
 namespace dradaria.agent.factory
 {
@@ -440,9 +441,9 @@ namespace dradaria.agent.factory
                     {
                         assetJobId = (int)htable[Keys.ASSET_DISCO_JOBID];
                     }
-                    if (htable.Contains(Keys.SCHEDULER_RECURRING))
+                    if (htable.Contains(Keys.ASSET_DISCO_RECURRING))
                     {
-                        recurring = (bool)htable[Keys.SCHEDULER_RECURRING];
+                        recurring = (bool)htable[Keys.ASSET_DISCO_RECURRING];
                     }
 
                     // recurring asset jobid should be greater than 0, task id is greater than 0 and no suffix
