@@ -545,7 +545,15 @@ namespace dradaria.agent.framework
                 {
                     return DateTime.MaxValue;
                 }
-                return NextCronTime(new CronSchedule(Schedules[0].ScheduleValue), fromUtc);
+                try
+                {
+                    return NextCronTime(new CronSchedule(Schedules[0].ScheduleValue), fromUtc);
+                }
+                catch (FormatException)
+                {
+                    // a Quartz expression beyond plain cron (L, W, #, names): only Quartz knows the next time
+                    return DateTime.MaxValue;
+                }
             }
             if (runOnceAtUtc.HasValue)
             {
