@@ -114,19 +114,17 @@ namespace dradaria.agent.framework
             Trigger trigger;
             if (request.Schedules != null && request.Schedules.Length > 0)
             {
-                DTO_Request_Schedule s = request.Schedules[0];
-                trigger = new SimpleTrigger(taskId, taskId, s.StartTimeUtc, s.EndTimeUtc, s.RepeatCount, s.RepeatInterval);
+                trigger = new ScheduleTrigger(taskId, taskId, request.Schedules[0]);
             }
             else
             {
-                int interval = request.ActualScanInterval;
-                trigger = new SimpleTrigger(taskId, taskId, request.NextUTCScanTime, null,
-                    interval > 0 ? SimpleTrigger.RepeatIndefinitely : 0, TimeSpan.FromSeconds(Math.Max(interval, 1)));
+                trigger = new SimpleTrigger(taskId, taskId, request.NextUTCScanTime, null, 0, TimeSpan.Zero);
             }
 
             try
             {
                 QuartzExtended.Instance.Scheduler.ScheduleJob(job, trigger);
+                request.IsQSchedulerBased = true;
                 if (logger.IsInfoEnabled) logger.InfoFormat("Task {0} added to the {1} schedule", taskId, group);
             }
             catch (SchedulerException e)
@@ -139,6 +137,49 @@ namespace dradaria.agent.framework
         public static void RemoveTaskFromQSchedule(DTORequest request, string group)
         {
             QuartzExtended.Instance.Scheduler.DeleteJob(request.TaskID.ToString(), group);
+            request.IsQSchedulerBased = false;
+        }
+    }
+
+    /// <summary>Fires by a task's schedule: a cron string (local time), an interval in minutes, a date for run-once-later, or once now; not after its expiry.</summary>
+    public class ScheduleTrigger : Trigger
+    {
+        private readonly DTO_Request_Schedule schedule;
+
+        public ScheduleTrigger(string name, string group, DTO_Request_Schedule schedule)
+        {
+            Name = name;
+            Group = group;
+            this.schedule = schedule;
+            StartTimeUtc = DateTime.UtcNow;
+            if (schedule.ScheduleExpiry.HasValue) EndTimeUtc = schedule.ScheduleExpiry.Value.ToUniversalTime();
+        }
+
+        public override DateTime? GetFireTimeAfter(DateTime? afterTimeUtc)
+        {
+            DateTime after = afterTimeUtc ?? DateTime.UtcNow;
+            string type = schedule.ScheduleType;
+            DateTime? fire;
+            if (util.Keys.SCHEDULER_QUARTZ_BASED.Equals(type) || util.Keys.SCHEDULER_CRON_BASED.Equals(type) || util.Keys.SCHEDULER_RECURRING.Equals(type))
+            {
+                DateTime? local = new CronSchedule(schedule.ScheduleValue).NextAfter(after.ToLocalTime());
+                fire = local.HasValue ? local.Value.ToUniversalTime() : (DateTime?)null;
+            }
+            else if (util.Keys.SCHEDULER_RUN_ONCE_LATER.Equals(type))
+            {
+                DateTime at = DateTime.Parse(schedule.ScheduleValue).ToUniversalTime();
+                fire = at > after ? at : (DateTime?)null;
+            }
+            else if (util.Keys.SCHEDULER_INTERVAL_BASED.Equals(type))
+            {
+                TimeSpan step = TimeSpan.FromMinutes(double.Parse(schedule.ScheduleValue, System.Globalization.CultureInfo.InvariantCulture));
+                fire = after < StartTimeUtc ? StartTimeUtc : StartTimeUtc.AddTicks(((after - StartTimeUtc).Ticks / step.Ticks + 1) * step.Ticks);
+            }
+            else
+            {
+                fire = after < StartTimeUtc ? StartTimeUtc : (DateTime?)null;
+            }
+            return fire.HasValue && EndTimeUtc.HasValue && fire.Value > EndTimeUtc.Value ? null : fire;
         }
     }
 }

@@ -3,8 +3,6 @@ namespace dradaria.agent.framework.util
     /// <summary>Names of the entries in a task's parameter table, scheduler kinds and Quartz job groups.</summary>
     public static partial class Keys
     {
-        public const string TASK_ID = "TaskID";
-        public const string SERVICE_ID = "ServiceID";
         public const string INTERVAL = "Interval";
         public const string PORT = "Port";
         public const string TIMEOUT_VAL = "TimeOut";
@@ -14,18 +12,8 @@ namespace dradaria.agent.framework.util
         public const string SEND_CMD_STRING = "SendCmdString";
         public const string VALIDATING_STRING = "ValidatingString";
         public const string GenericTCP_Prefix = "GenericTCP_";
-        public const string ActionType = "ActionType";
-        public const string TASK_EXPIRY = "TaskExpiry";
 
-        public const string SCHEDULER_TYPE = "SchedulerType";
-        public const string SCHEDULER_INTERVAL_BASED = "IntervalBased";
-        public const string SCHEDULER_QUARTZ_BASED = "QuartzBased";
-        public const string SCHEDULER_RUN_ONCE = "RunOnce";
-        public const string SCHEDULER_RUN_ONCE_LATER = "RunOnceLater";
-        public const string SCHEDULER_RECURRING = "Recurring";
-        public const string SCHEDULER_CRON_BASED = "CronBased";
 
-        public const string Q_SERVICE_TASK = "ServiceTask";
         public const string Q_REMOTEEXECUTION_TASK = "RemoteExecutionTask";
 
         public const string SNMP_VERSION = "SNMPVersion";
