@@ -1,4 +1,5 @@
 using System;
+using System.Xml.Serialization;
 
 namespace dradaria.agent.framework.serverproxy
 {
@@ -39,6 +40,9 @@ namespace dradaria.agent.framework.serverproxy
 
     /// <summary>The result of an activity (script, service restart ...) on one device.</summary>
     [Serializable]
+    [XmlInclude(typeof(T_ActivityResult2))]
+    [XmlInclude(typeof(T_ActivityResult3))]
+    [XmlInclude(typeof(T_ActivityResult4))]
     public class T_ActivityResult
     {
         public string DeviceURI { get; set; }
@@ -61,5 +65,36 @@ namespace dradaria.agent.framework.serverproxy
         public string Status { get; set; }
         public string StatusMessage { get; set; }
         public T_ActivityResult[] DeviceResults { get; set; }
+    }
+
+    // Later revisions of T_ActivityResult, as the remote execution module spells them (sent with xsi:type).
+    // Their lower-case members are the base members under the older names.
+
+    [Serializable]
+    public class T_ActivityResult2 : T_ActivityResult
+    {
+    }
+
+    [Serializable]
+    public class T_ActivityResult3 : T_ActivityResult2
+    {
+        [XmlIgnore]
+        public DateTime start_time { get { return Start_time.GetValueOrDefault(); } set { Start_time = value; } }
+
+        [XmlIgnore]
+        public DateTime finish_time { get { return Finish_time.GetValueOrDefault(); } set { Finish_time = value; } }
+
+        [XmlIgnore]
+        public int return_code { get { return Return_code.GetValueOrDefault(); } set { Return_code = value; } }
+    }
+
+    [Serializable]
+    public class T_ActivityResult4 : T_ActivityResult3
+    {
+        [XmlIgnore]
+        public string limited_output { get { return Limited_output; } set { Limited_output = value; } }
+
+        [XmlIgnore]
+        public byte[] output_capture_file { get { return Output_capture_file; } set { Output_capture_file = value; } }
     }
 }
