@@ -11,11 +11,14 @@ namespace dradaria.agent.framework
     {
         /// <summary>A monitoring scan: its data carries task and scan detail states.</summary>
         public const int TYPE_SCAN_TASK = 1;
+        /// <summary>A remote execution task: its results go to the server as remote execution task results.</summary>
+        public const int TYPE_REMOTE_EXECUTION_TASK = 2;
 
         private readonly int taskType;
         private readonly int id;
         private readonly DateTime createdUtc;
         private T_DataWithState[] dataWithState;
+        private T_RemoteExecutionTaskResult[] remoteExecutionTaskResults;
 
         /// <summary>The result of a monitoring scan of task 'taskId'.</summary>
         public DTOResponse(T_DataWithState[] data, int taskId)
@@ -26,12 +29,22 @@ namespace dradaria.agent.framework
             createdUtc = DateTime.UtcNow;
         }
 
+        /// <summary>The results of a remote execution task 'taskId'.</summary>
+        public DTOResponse(T_RemoteExecutionTaskResult[] results, int taskId)
+        {
+            taskType = TYPE_REMOTE_EXECUTION_TASK;
+            id = taskId;
+            remoteExecutionTaskResults = results;
+            createdUtc = DateTime.UtcNow;
+        }
+
         /// <summary>A copy that shares the data objects (set new ones with setTdataWithState).</summary>
         public DTOResponse(DTOResponse other)
         {
             taskType = other.taskType;
             id = other.id;
             dataWithState = other.dataWithState;
+            remoteExecutionTaskResults = other.remoteExecutionTaskResults;
             createdUtc = other.createdUtc;
         }
 
@@ -49,6 +62,11 @@ namespace dradaria.agent.framework
         public T_DataWithState[] GetDataWithState()
         {
             return dataWithState;
+        }
+
+        public T_RemoteExecutionTaskResult[] GetRemoteExecutionTaskResults()
+        {
+            return remoteExecutionTaskResults;
         }
 
         public void setTdataWithState(T_DataWithState[] data)

@@ -24,8 +24,10 @@ namespace dradaria.agent.framework
             ValueString
         }
 
-        public int Monitoringtypeon { get; set; }
-        public int Processforstate { get; set; }
+        /// <summary>Whether the scan detail is evaluated at all.</summary>
+        public bool Monitoringtypeon { get; set; }
+        /// <summary>Whether the scan detail's state counts for the task's state.</summary>
+        public bool Processforstate { get; set; }
         public string ScanDetail_Name { get; set; }
         public int CookID { get; set; }
         public ThresholdType ThresholdTypeSelection { get; set; }

@@ -109,10 +109,6 @@ namespace dradaria.agent.framework
 
     public partial class ServerConfig : ConfigFile<ServerConfig>
     {
-        public string ServerIP { get; set; } = "127.0.0.1";
-        public int Port { get; set; } = 10080;
-        public string Protocol { get; set; } = "http";
-        public string BackupServerIP { get; set; } = "";
     }
 
     public partial class CredentialsConfig : ConfigFile<CredentialsConfig>

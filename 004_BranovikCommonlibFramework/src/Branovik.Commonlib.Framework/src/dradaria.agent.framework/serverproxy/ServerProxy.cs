@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using dradaria.agent.framework.rpc;
 
 namespace dradaria.agent.framework.serverproxy
 {

@@ -107,7 +107,7 @@ namespace dradaria.agent.execution
                         break;
                 }
                 m_dtoRequest.Submit = true;
-                m_dtoRequest.setScanInterval(m_dtoRequest.ActualScanInterval, DTORequest.ScanIntervalType.ContinueDefaultInterval);
+                m_dtoRequest.setScanInterval(m_dtoRequest.ActualScanInterval, DTORequest.ScanIntervalType.ACTUAL);
                 if (Logger.IsInfoEnabled)
                 {
                     Logger.Info("*********************************************************************");
