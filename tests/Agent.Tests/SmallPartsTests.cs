@@ -55,14 +55,13 @@ namespace Agent.Tests
             stats.CodeDroppedFiles.Add(new CodeDropFileStats { Location = dropped, Checksum = CodeDropStats.GetSHA1(dropped), Copied = true });
             stats.Status = CodeDropStats.CodeDropStatus.agentstopped;
             Assert.Equal(stats.CodeDropFileName, File.ReadAllText(stats.UploadTriggerFileName));
-            stats.Status = CodeDropStats.CodeDropStatus.done;
             stats.Save();
             File.Delete(stats.UploadTriggerFileName);
 
             CodeDropStats read = new CodeDropStats().ReadXML(stats.CodeDropFileName);
 
             Assert.False(File.Exists(read.UploadTriggerFileName));
-            Assert.Equal(CodeDropStats.CodeDropStatus.done, read.Status);
+            Assert.Equal(CodeDropStats.CodeDropStatus.agentstopped, read.Status);
             Assert.Equal("drop-7", read.CodeDropID);
             Assert.True(read.CodeDroppedFiles[0].Verify());
             File.AppendAllText(dropped, " changed");
