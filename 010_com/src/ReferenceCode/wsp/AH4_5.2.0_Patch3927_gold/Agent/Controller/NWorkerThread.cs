@@ -608,6 +608,9 @@ namespace dradaria.agent.controller
             if (Logger.IsDebugEnabled) Logger.DebugFormat("TaskID: {0}: threadId :{1} CalculateThreshold() ", mRequest.TaskID.ToString(), getId());
             ThresholdEngine thresholdEngine = new ThresholdEngine();
             thresholdEngine.ProcessCooked(mRequest, dtoResponse);
+            T_DataWithState[] data = dtoResponse.GetDataWithState();
+            if (mRequest.SelfhealStatus != null && data != null && data.Length > 0 && data[0] != null && data[0].SelfHealing == null)
+                data[0].SelfHealing = mRequest.SelfhealStatus;     // the last self-healing action's status goes with the next submitted result
 
         }
 
