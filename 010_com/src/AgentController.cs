@@ -8,6 +8,7 @@ using System.Threading;
 using dradaria.agent.framework;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.util;
+using dradaria.agent.framework.xmpp;
 using log4net;
 
 namespace dradaria.agent.controller
@@ -69,6 +70,7 @@ namespace dradaria.agent.controller
                 workScheduler.Start();
                 logger.InfoFormat("Work scheduler started, every {0} s", ApplianceConfig.Instance.WorkScheduler);
                 CheckConfigAdapter.Instance.CheckConfig(null);
+                HttpBindClient.Instance.Start();
                 remoteTaskHandler.Start();
                 logger.Info("RemoteTaskHandler started");
             }
@@ -161,6 +163,7 @@ namespace dradaria.agent.controller
             logger.Info("Service stopping");
             StatusMachine.Instance.Status = AgentStatus.Stop;
             if (workScheduler != null) workScheduler.Stop();
+            HttpBindClient.Instance.Stop();
             taskHandler.Stop();
             remoteTaskHandler.Stop();
             scanPool.Close();

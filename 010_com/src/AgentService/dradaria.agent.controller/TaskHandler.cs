@@ -1179,6 +1179,10 @@ namespace dradaria.agent.controller
 
                 LogModuleList(modules);
                 ServiceToDllMap.Instance.UpdateModuleMap(modules);
+                if (mStarted && mScanmoduleUpdate && modules != null)
+                {
+                    new ModuleUpgrade().UpdateModuleUpgradeTask(modules, mTaskTable, Utility.GetCacheFolder(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\modules\\"));
+                }
             }
 
             // Always refresh the task list to ensure
@@ -1653,9 +1657,9 @@ namespace dradaria.agent.controller
             // finds the ID of a DTORequest.
             lock (mTaskTable)
             {
-                if (mTaskTable.ContainsKey(taskID.ToString()))
+                if (mTaskTable.ContainsKey(DtoRequestExtensionMethods.GetCompositeKey(taskID.ToString(), TaskTypes.Monitoring)))
                 {
-                    return (DTORequest)mTaskTable[taskID.ToString()];
+                    return (DTORequest)mTaskTable[DtoRequestExtensionMethods.GetCompositeKey(taskID.ToString(), TaskTypes.Monitoring)];
                 }
                 else
                 {
@@ -1788,7 +1792,9 @@ namespace dradaria.agent.controller
                                     // delete from task table and remove from quartz
                                     if (mTaskTable.ContainsKey(DtoRequestExtensionMethods.GetCompositeKey(taskId, TaskTypes.Monitoring)))
                                     {
+                                        DTORequest taskRequest = (DTORequest)mTaskTable[DtoRequestExtensionMethods.GetCompositeKey(taskId, TaskTypes.Monitoring)];
                                         mTaskTable.Remove(DtoRequestExtensionMethods.GetCompositeKey(taskId, TaskTypes.Monitoring));
+                                        TaskCleanUp(taskRequest);
                                         if (logger.IsInfoEnabled)
                                         {
                                             logger.InfoFormat("UpdateTaskList: Remove taskID:{0} from queu. Marked as deleted.", taskId);

@@ -24,7 +24,7 @@ namespace dradaria.agent.framework.xmpp
     }
 
     /// <summary>The agent's XMPP (HTTP binding) connection to the server; it passes what the server pushes to XMPPEvents.</summary>
-    public class HttpBindClient
+    public partial class HttpBindClient
     {
         private static readonly AgentLog logger = new AgentLog(LogManager.GetLogger(typeof(HttpBindClient)));
         public static readonly HttpBindClient Instance = new HttpBindClient();

@@ -79,7 +79,7 @@ namespace dradaria.agent.controller
                 if (SharedObjects.instance.taskHandler != null)
                 {
                     Hashtable docsTable = SharedObjects.instance.taskHandler.GetScanTaskTable();
-                    return GetTasks(ref docsTable, TaskId);
+                    return GetTasks(ref docsTable, string.IsNullOrWhiteSpace(TaskId) || TaskId.Trim() == "*" ? TaskId : DtoRequestExtensionMethods.GetCompositeKey(TaskId.Trim(), TaskTypes.Monitoring));
                 }
             }
             catch { }

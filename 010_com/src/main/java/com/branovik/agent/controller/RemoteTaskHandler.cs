@@ -457,7 +457,7 @@ namespace dradaria.agent.controller
                                     if (isTaskEnabled == false) //task is disabled
                                     {
                                         //don't remove the task from the task table, as we may need it's details if a remote job is being executed at this time. Removing it will cause an error to be thrown when the job finishes executions and tries to send logs back, since it won't find the task in the table anymore.
-                                        request.setFlaggedAsSuspended(true);
+                                        dtoReq.setFlaggedAsSuspended(true);
                                     }
                                     else
                                     {
