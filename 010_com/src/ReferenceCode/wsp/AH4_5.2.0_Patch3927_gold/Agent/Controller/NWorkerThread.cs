@@ -281,7 +281,7 @@ namespace dradaria.agent.controller
 				}
 				WaitHandle.WaitAll(waitHandles);
 
-                if (mRequest == null)
+                if (mRequest == null || TimeToDie)
                 {
                     if (Logger.IsDebugEnabled) Logger.DebugFormat("mrequest null on wakeup - exiting thread");
                     return;
