@@ -26,6 +26,7 @@ namespace Agent.Tests
     {
         public const int ScanTask = 501;
         public const int RemovedTask = 502;
+        public const int VMwareTask = 503;
         public const int TopologyJob = 601;
         public const string ModuleClass = "dradaria.agent.test.modules.TestScan";
 
@@ -42,6 +43,7 @@ namespace Agent.Tests
             File.Copy(moduleDll, Path.Combine(DataFolder, "files", "modules", "TestScanModule.dll"));
             File.Copy(moduleDll, Path.Combine(DataFolder, "files", "modules", "Good.dll"));
             File.Copy(moduleDll, Path.Combine(DataFolder, "files", "modules", "Bad.dll"));
+            File.Copy(moduleDll, Path.Combine(DataFolder, "files", "modules", "VMwareServiceModule.dll"));
             File.Delete(Path.Combine(ModulesFolder, "TestScanModule.dll"));
 
             WriteCheckConfig(1);
@@ -49,8 +51,12 @@ namespace Agent.Tests
             Write("Config/Topology.xml", new[] { new T_Config { Key1 = "Topology", ComplexValues = new[] { new T_Config { Key1 = TopologyJob.ToString(), ComplexValues = new[] {
                 Value("DLLName", "TestScanModule.dll"), Value("ClassName", ModuleClass), Value("ServiceID", "9001"),
                 Value("SchedulerType", Keys.SCHEDULER_INTERVAL_BASED), Value("Interval", "1"), Value("Value", "7") } } } } });
-            Write("Modules.xml", new[] { Module(9001, "TestScanModule.dll", ""), Module(9002, "Good.dll", ""), Module(9003, "Bad.dll", "00-11-22") });
-            Write("ScanTasks.xml", new[] { Task(ScanTask, "65"), Task(RemovedTask, "10") });
+            Write("Modules.xml", new[] { Module(9001, "TestScanModule.dll", ""), Module(9002, "Good.dll", ""), Module(9003, "Bad.dll", "00-11-22"),
+                Module(9004, "VMwareServiceModule.dll", "") });
+            T_TaskConfig vmwareTask = Task(VMwareTask, "90");
+            vmwareTask.ServiceID = 9004;
+            vmwareTask.Parameter = vmwareTask.Parameter.Concat(new[] { new T_ConfigValue { PKey = Keys.VMware_URI, PValue = "127.0.0.1" } }).ToArray();
+            Write("ScanTasks.xml", new[] { Task(ScanTask, "65"), Task(RemovedTask, "10"), vmwareTask });
             Write("StatePriorities.xml", new[] { Priority(3, 1), Priority(4, 3), Priority(5, 5) });
             Write("ManagementTasks.xml", new[] { new T_ManagementTask { TaskID = 701, TaskType = "AVDefenderQuickScan",
                 Properties = new[] { new T_ConfigValue { PKey = "Status", PValue = "Pending" } } } });
@@ -66,6 +72,9 @@ namespace Agent.Tests
             ApplianceConfig.Instance.RemotingPort = RemotingPort;
             ApplianceConfig.Instance.WorkScheduler = 1;
             ApplianceConfig.Instance.IsXMPPAllowed = true;
+            ApplianceConfig.Instance.VMwareThreadPool_Enabled = true;
+            ApplianceConfig.Instance.CollectorType = "snmp_vmware";
+            ApplianceConfig.Instance.CollectorInterval = 1;
             controller.Start(new string[0]);
         }
 
@@ -89,6 +98,14 @@ namespace Agent.Tests
             using (FileStream stream = File.Create(path))
             {
                 new XmlSerializer(typeof(T[])).Serialize(stream, items);
+            }
+        }
+
+        public T[] Read<T>(string file)
+        {
+            using (FileStream stream = File.OpenRead(Path.Combine(DataFolder, file)))
+            {
+                return (T[])new XmlSerializer(typeof(T[])).Deserialize(stream);
             }
         }
 
@@ -200,13 +217,23 @@ namespace Agent.Tests
             IRemotingObject monitor = fixture.Monitor;
             ServerCycleFixture.WaitFor(() => monitor.GetScanTasks(ServerCycleFixture.RemovedTask.ToString()).Length > 0, "the task to be taken in");
 
-            fixture.Write("ScanTasks.xml", new[] { ServerCycleFixture.Task(ServerCycleFixture.ScanTask, "65") });
+            fixture.Write("ScanTasks.xml", new[] { ServerCycleFixture.Task(ServerCycleFixture.ScanTask, "65") }.Concat(fixture.Read<T_TaskConfig>("ScanTasks.xml")
+                .Where(t => t.TaskID == ServerCycleFixture.VMwareTask)).ToArray());
             fixture.WriteCheckConfig(2);
 
             ServerCycleFixture.WaitFor(() => monitor.GetScanTasks(ServerCycleFixture.RemovedTask.ToString()).Length == 0, "the task to be removed");
             NBaseModule module = InstanceFactory.GetInstanceOfClass("TestScanModule.dll", ServerCycleFixture.ModuleClass);
             Assert.Contains(ServerCycleFixture.RemovedTask, (int[])module.GetType().GetProperty("CleanedUp").GetValue(module, null));
             Assert.Contains("http-bind: CheckConfig.xml changed", fixture.Log);
+        }
+
+        /// <summary>A VMware module's task goes through the collector and the VMware thread pools (collector "snmp_vmware"), its host is sent as an exclusion.</summary>
+        [Fact]
+        public void VMwareTaskRunsThroughTheCollectorAndTheVMwarePools()
+        {
+            string result = "<TaskID>" + ServerCycleFixture.VMwareTask + "</TaskID><ScanTime>[^<]*</ScanTime><TaskState>5</TaskState>";
+            ServerCycleFixture.WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(fixture.Log, result), "the VMware task's result");
+            Assert.Contains("AddExclusion: <applianceID xmlns=\"http://dradaria.agent/wsp/\">1001</applianceID><ipAddress xmlns=\"http://dradaria.agent/wsp/\">127.0.0.1</ipAddress>", fixture.Log);
         }
 
         /// <summary>A new session id from the server makes the task handler check the config again.</summary>
