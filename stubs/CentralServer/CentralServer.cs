@@ -362,7 +362,8 @@ namespace dradaria.agent.stubs
         #region XMPP over HTTP binding
 
         /// <summary>
-        /// One poll of the agent's XMPP HTTP binding: held up to the 'wait' seconds the agent asked for, it answers
+        /// One poll of the agent's XMPP HTTP binding: the request opening a session is answered at once with the session id;
+        /// a later poll, held up to the 'wait' seconds the agent asked for, answers
         /// a message "&lt;messageid&gt;1&lt;/messageid&gt;" (check your config) when CheckConfig.xml has changed since the
         /// last notice, "&lt;messageid&gt;2&lt;/messageid&gt;" (remote execution tasks waiting) when RemoteExecutionTasks.xml
         /// has, else an empty body.
@@ -377,14 +378,15 @@ namespace dradaria.agent.stubs
                 wait = 30;
             }
             string sid = poll.DocumentElement.GetAttribute("sid");
-            if (sid.Length == 0)
+            bool opening = sid.Length == 0;
+            if (opening)
             {
                 sid = Guid.NewGuid().ToString("N");
                 Log("http-bind: session {0} opened", sid);
             }
 
             string message = null;
-            DateTime until = DateTime.UtcNow.AddSeconds(wait);
+            DateTime until = opening ? DateTime.UtcNow : DateTime.UtcNow.AddSeconds(wait);
             while (message == null && DateTime.UtcNow < until && listener.IsListening)
             {
                 lock (sync)

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Threading;
 using System.Xml;
+using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 
 namespace dradaria.agent.framework.xmpp
@@ -10,7 +11,8 @@ namespace dradaria.agent.framework.xmpp
     /// The HTTP binding (BOSH) transport: while ApplianceConfig.IsXMPPAllowed, a background thread keeps one long poll
     /// open on the server's "/http-bind" (held by the server up to 'wait' seconds); each &lt;message&gt; the server
     /// answers with is passed, as the text of its &lt;body&gt;, to XMPPEvents.XmppUpdate
-    /// (e.g. "&lt;messageid&gt;1&lt;/messageid&gt;": check the config).
+    /// (e.g. "&lt;messageid&gt;1&lt;/messageid&gt;": check the config). Each new session the server opens (at the start, and
+    /// again once the server is reached after a failure) is a new session id: the task handlers then fetch their config and tasks.
     /// </summary>
     public partial class HttpBindClient
     {
@@ -71,11 +73,16 @@ namespace dradaria.agent.framework.xmpp
 
                     XmlDocument body = new XmlDocument();
                     body.LoadXml(response);
-                    if (sid == null && logger.IsInfoEnabled)
-                    {
-                        logger.InfoFormat("XMPP HTTP binding session {0} opened", body.DocumentElement.GetAttribute("sid"));
-                    }
+                    bool newSession = sid == null;
                     sid = body.DocumentElement.GetAttribute("sid");
+                    if (newSession)
+                    {
+                        if (logger.IsInfoEnabled)
+                        {
+                            logger.InfoFormat("XMPP HTTP binding session {0} opened", sid);
+                        }
+                        StatusMachine.Instance.RaiseNewSessionIdReceived(ServerProxyType.NCP_SERVER);
+                    }
                     foreach (XmlElement message in body.GetElementsByTagName("message"))
                     {
                         XmlNode text = message["body"];
