@@ -223,7 +223,8 @@ namespace Agent.Tests
 
             ServerCycleFixture.WaitFor(() => monitor.GetScanTasks(ServerCycleFixture.RemovedTask.ToString()).Length == 0, "the task to be removed");
             NBaseModule module = InstanceFactory.GetInstanceOfClass("TestScanModule.dll", ServerCycleFixture.ModuleClass);
-            Assert.Contains(ServerCycleFixture.RemovedTask, (int[])module.GetType().GetProperty("CleanedUp").GetValue(module, null));
+            ServerCycleFixture.WaitFor(() => ((int[])module.GetType().GetProperty("CleanedUp").GetValue(module, null)).Contains(ServerCycleFixture.RemovedTask),
+                "the module's CleanUp of the task");
             Assert.Contains("http-bind: CheckConfig.xml changed", fixture.Log);
         }
 
