@@ -27,6 +27,7 @@ namespace Agent.Tests
         public const int ScanTask = 501;
         public const int RemovedTask = 502;
         public const int VMwareTask = 503;
+        public const int SelfHealTask = 504;
         public const int TopologyJob = 601;
         public const string ModuleClass = "dradaria.agent.test.modules.TestScan";
 
@@ -56,7 +57,11 @@ namespace Agent.Tests
             T_TaskConfig vmwareTask = Task(VMwareTask, "90");
             vmwareTask.ServiceID = 9004;
             vmwareTask.Parameter = vmwareTask.Parameter.Concat(new[] { new T_ConfigValue { PKey = Keys.VMware_URI, PValue = "127.0.0.1" } }).ToArray();
-            Write("ScanTasks.xml", new[] { Task(ScanTask, "65"), Task(RemovedTask, "10"), vmwareTask });
+            T_TaskConfig selfHealTask = Task(SelfHealTask, "95");
+            selfHealTask.SelfHealing = new[] { Pair("ExecuteSelfHeal", "true"), Pair("SelfHealingType", "restartservice"),
+                Pair("SelectedService", "WspTestNoSuchService"), Pair("SelectedStatuses", "5"), Pair("MaxNumberOfRetriesPerInterval", "1"),
+                Pair("RetryMonitoringCountAfterSelfHeal", "1"), Pair("RetryMonitoringIntervalAfterSelfHeal", "1") };
+            Write("ScanTasks.xml", new[] { Task(ScanTask, "65"), Task(RemovedTask, "10"), vmwareTask, selfHealTask });
             Write("StatePriorities.xml", new[] { Priority(3, 1), Priority(4, 3), Priority(5, 5) });
             Write("ManagementTasks.xml", new[] { new T_ManagementTask { TaskID = 701, TaskType = "AVDefenderQuickScan",
                 Properties = new[] { new T_ConfigValue { PKey = "Status", PValue = "Pending" } } } });
@@ -128,6 +133,11 @@ namespace Agent.Tests
         private static T_Config Value(string key, string value)
         {
             return new T_Config { Key1 = key, Values = new[] { value } };
+        }
+
+        private static T_KeyValuePair Pair(string key, string value)
+        {
+            return new T_KeyValuePair { Key = key, Value = value };
         }
 
         private static T_CheckConfig Check(string type, string signature)
@@ -218,7 +228,7 @@ namespace Agent.Tests
             ServerCycleFixture.WaitFor(() => monitor.GetScanTasks(ServerCycleFixture.RemovedTask.ToString()).Length > 0, "the task to be taken in");
 
             fixture.Write("ScanTasks.xml", new[] { ServerCycleFixture.Task(ServerCycleFixture.ScanTask, "65") }.Concat(fixture.Read<T_TaskConfig>("ScanTasks.xml")
-                .Where(t => t.TaskID == ServerCycleFixture.VMwareTask)).ToArray());
+                .Where(t => t.TaskID == ServerCycleFixture.VMwareTask || t.TaskID == ServerCycleFixture.SelfHealTask)).ToArray());
             fixture.WriteCheckConfig(2);
 
             ServerCycleFixture.WaitFor(() => monitor.GetScanTasks(ServerCycleFixture.RemovedTask.ToString()).Length == 0, "the task to be removed");
@@ -235,6 +245,15 @@ namespace Agent.Tests
             string result = "<TaskID>" + ServerCycleFixture.VMwareTask + "</TaskID><ScanTime>[^<]*</ScanTime><TaskState>5</TaskState>";
             ServerCycleFixture.WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(fixture.Log, result), "the VMware task's result");
             Assert.Contains("AddExclusion: <applianceID xmlns=\"http://dradaria.agent/wsp/\">1001</applianceID><ipAddress xmlns=\"http://dradaria.agent/wsp/\">127.0.0.1</ipAddress>", fixture.Log);
+        }
+
+        /// <summary>A task whose state is one of its self-healing states starts its self-healing action; the result sent carries its self-healing status.</summary>
+        [Fact]
+        public void SelfHealingStatusGoesWithTheResultOfATaskInATargetState()
+        {
+            string result = "<TaskID>" + ServerCycleFixture.SelfHealTask + "</TaskID><ScanTime>[^<]*</ScanTime><TaskState>5</TaskState>.*?" +
+                "<SelfHealing><SelfHealStatus>InProgress</SelfHealStatus><SelfHealType>restartservice</SelfHealType><SelfHealTypeDetail>WspTestNoSuchService</SelfHealTypeDetail>";
+            ServerCycleFixture.WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(fixture.Log, result), "the self-healing task's result");
         }
 
         /// <summary>A new session id from the server makes the task handler check the config again.</summary>
