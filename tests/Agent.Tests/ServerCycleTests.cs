@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections;
 using System.IO;
 using System.Linq;
@@ -254,6 +255,42 @@ namespace Agent.Tests
             string result = "<TaskID>" + ServerCycleFixture.SelfHealTask + "</TaskID><ScanTime>[^<]*</ScanTime><TaskState>5</TaskState>.*?" +
                 "<SelfHealing><SelfHealStatus>InProgress</SelfHealStatus><SelfHealType>restartservice</SelfHealType><SelfHealTypeDetail>WspTestNoSuchService</SelfHealTypeDetail>";
             ServerCycleFixture.WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(fixture.Log, result), "the self-healing task's result");
+        }
+
+        /// <summary>CheckConfig raises a config type only when its signature differs from the one seen last.</summary>
+        [Fact]
+        public void CheckConfigReportsOnlyTheConfigTypesWhoseSignatureChanged()
+        {
+            List<CheckConfigAdapter.ConfigType[]> raised = new List<CheckConfigAdapter.ConfigType[]>();
+            CheckConfigAdapter.NewCheckConfigDataReceivedEventHandler handler = (types, isXmpp) => { lock (raised) raised.Add(types); };
+            CheckConfigAdapter.Instance.NewCheckConfigDataReceived += handler;
+            try
+            {
+                CheckConfigNow();
+                lock (raised) raised.Clear();
+                T_CheckConfig[] signatures = fixture.Read<T_CheckConfig>("CheckConfig.xml");
+                signatures.Single(c => c.Configtype == "ManagementTask").Signature = "7";
+                fixture.Write("CheckConfig.xml", signatures);
+                CheckConfigNow();
+                ServerCycleFixture.WaitFor(() => { lock (raised) return raised.Any(types => types.Contains(CheckConfigAdapter.ConfigType.ManagementTask)); },
+                    "the changed ManagementTask signature");
+                Assert.Equal(new[] { CheckConfigAdapter.ConfigType.ManagementTask }, raised.Single(types => types.Contains(CheckConfigAdapter.ConfigType.ManagementTask)));
+
+                lock (raised) raised.Clear();
+                CheckConfigNow();
+                lock (raised) Assert.Empty(raised);
+            }
+            finally
+            {
+                CheckConfigAdapter.Instance.NewCheckConfigDataReceived -= handler;
+            }
+        }
+
+        private static void CheckConfigNow()
+        {
+            Notification done = new Notification();
+            CheckConfigAdapter.Instance.CheckConfig(done);
+            Assert.True(done.Wait(60000), "CheckConfig did not end");
         }
 
         /// <summary>A new session id from the server makes the task handler check the config again.</summary>

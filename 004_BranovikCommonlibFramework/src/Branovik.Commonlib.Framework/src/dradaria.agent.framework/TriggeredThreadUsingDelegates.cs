@@ -22,7 +22,7 @@ namespace dradaria.agent.framework
         private class WorkItem
         {
             public object Arg;
-            public Notification Notification;
+            public List<Notification> Notifications = new List<Notification>();
         }
 
         private readonly string name;
@@ -34,7 +34,7 @@ namespace dradaria.agent.framework
 
         public IAgentLog Logger { get; set; }
 
-        /// <summary>Most items that may wait; older ones are dropped beyond it. 0 means no limit.</summary>
+        /// <summary>Most items that may wait; older ones are dropped beyond it (their waiters are told when the newer item is done). 0 means no limit.</summary>
         public int MaxQueueSize { get; set; }
 
         public TriggeredThreadUsingDelegates(string name)
@@ -72,16 +72,17 @@ namespace dradaria.agent.framework
         {
             lock (queue)
             {
+                WorkItem item = new WorkItem { Arg = arg };
+                if (notification != null) item.Notifications.Add(notification);
                 if (MaxQueueSize > 0)
                 {
                     while (queue.Count >= MaxQueueSize)
                     {
-                        WorkItem dropped = queue.Dequeue();
-                        dropped.Notification?.Notify();
+                        item.Notifications.AddRange(queue.Dequeue().Notifications);
                         if (Logger != null && Logger.IsDebugEnabled) Logger.DebugFormat("{0}: queue full, dropped an older item", name);
                     }
                 }
-                queue.Enqueue(new WorkItem { Arg = arg, Notification = notification });
+                queue.Enqueue(item);
                 Monitor.Pulse(queue);
             }
         }
@@ -107,7 +108,7 @@ namespace dradaria.agent.framework
                 }
                 finally
                 {
-                    item.Notification?.Notify();
+                    foreach (Notification notification in item.Notifications) notification.Notify();
                 }
             }
         }
