@@ -295,7 +295,7 @@ namespace dradaria.agent.module.asset {
                 // loop until all jobs are gone
                 while (true) {
                     Thread.Sleep(10000);   // check the scan results every ten seconds
-                    if (StatusMachine.Instance.Status == AgentStatus.STOP) break;
+                    if (StatusMachine.Instance.Status == AgentStatus.Stop) break;
                     bool lockCountData = false;
                     try {
                         Monitor.Enter(m_scanJobs.SyncRoot, ref lockCountData);
@@ -316,7 +316,7 @@ namespace dradaria.agent.module.asset {
                 m_errMessage = ex.Message;
             }
 
-            if (StatusMachine.Instance.Status == AgentStatus.STOP) {
+            if (StatusMachine.Instance.Status == AgentStatus.Stop) {
                 if (Logger.IsInfoEnabled) Logger.Info("***User stopped service***");
                 return;
             }
@@ -387,7 +387,7 @@ namespace dradaria.agent.module.asset {
                         
             Monitor.Enter(m_scanJobs.SyncRoot);
             try {
-                if (StatusMachine.Instance.Status != AgentStatus.STOP) {
+                if (StatusMachine.Instance.Status != AgentStatus.Stop) {
                     try {
                         if (Logger.IsDebugEnabled) Logger.DebugFormat("ScanCompleted: for device({0}) status({1}) ScheduleType ({2})", asce.Ipaddress.ToString(), asce.Status,nasender.Scheduletype);
                         if (asce.Status.Equals("timeout")) {

@@ -5,12 +5,10 @@ using System.Management;
 using System.Net;
 using System.Net.Sockets;
 
-using NaCimDataClient;
 using dradaria.agent.framework;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.module.asset;
-using dradaria.agent.module.asset.util;
 using dradaria.agent.probe;
 
 namespace dradaria.agent.module.asset {
@@ -21,7 +19,7 @@ namespace dradaria.agent.module.asset {
                 if (logger.IsDebugEnabled) {
                     logger.DebugFormat("{0} PrepareData: PopulateAMTNetworkref started", m_ScanIP);
                 }
-				if (m_Amt == NAScanEngineStatus.NotStarted) {
+				if (m_Amt == NAScanEngineStatus.Untried) {
 					TryAMTScan();
 				}
 
@@ -96,7 +94,7 @@ namespace dradaria.agent.module.asset {
                     logger.DebugFormat("{0} PrepareData: PopulateSNMPNetwork started", m_ScanIP);
                 }
 
-                if (m_Snmp == NAScanEngineStatus.NotStarted) {
+                if (m_Snmp == NAScanEngineStatus.Untried) {
                     TrySNMP();
                 }
 
@@ -195,7 +193,7 @@ namespace dradaria.agent.module.asset {
                     logger.DebugFormat("{0} PrepareData: PopulateNetbiosNetwork started", m_ScanIP);
                 }
 
-                if (m_NetBIOS == NAScanEngineStatus.NotStarted) {
+                if (m_NetBIOS == NAScanEngineStatus.Untried) {
 					TryNetBios();
 				}
 
@@ -285,23 +283,23 @@ namespace dradaria.agent.module.asset {
 					logger.DebugFormat("{0} PrepareData: PopulatePingNetwork started", m_ScanIP);
 				}
 
-				if (m_Ping == NAScanEngineStatus.NotStarted) {
+				if (m_Ping == NAScanEngineStatus.Untried) {
 					TryPing();
 				}
 
 				if (NAScanEngineStatus.Succeeded == m_Ping
                     && pingResults != null
-                    && pingResults.ContainsKey(NAPingProbe.PING_QUERIES.ICMP)) {
+                    && pingResults.ContainsKey(NAPingProbe.PING_QUERIES.ARPTABLE)) {
 
-					List<Dictionary<NAPingProbe.PING_ATTRIBUTES, string>> icmpResults = pingResults[NAPingProbe.PING_QUERIES.ICMP];
+					List<Dictionary<NAPingProbe.PING_ATTRIBUTES, string>> icmpResults = pingResults[NAPingProbe.PING_QUERIES.ARPTABLE];
 					if (icmpResults != null) {
 						string ipAddr = null;
 						string macAddr = null;
 						int adapterIndex = 0;
 
 						foreach (Dictionary<NAPingProbe.PING_ATTRIBUTES, string> icmp in icmpResults) {
-							ipAddr = icmp[NAPingProbe.PING_ATTRIBUTES.IPAddr];
-							macAddr = icmp[NAPingProbe.PING_ATTRIBUTES.MACAddr];
+							ipAddr = icmp[NAPingProbe.PING_ATTRIBUTES.IPADDRESS];
+							macAddr = icmp[NAPingProbe.PING_ATTRIBUTES.MACADDRESS];
 
 							Dictionary<string, string> hAdapter = new Dictionary<string, string>();
 							CimHelper.AddDataValue(hAdapter, "AdapterID", adapterIndex.ToString());
@@ -444,7 +442,7 @@ namespace dradaria.agent.module.asset {
                     logger.DebugFormat("{0} Prepare Data: PopulateAMTProcessor", m_ScanIP);
                 }
 
-                if (m_Amt == NAScanEngineStatus.NotStarted) {
+                if (m_Amt == NAScanEngineStatus.Untried) {
 					TryAMTScan();
 				}
 
@@ -503,7 +501,7 @@ namespace dradaria.agent.module.asset {
                     logger.DebugFormat("{0} Prepare Data: PopulateSNMPProcessor", m_ScanIP);
                 }
 
-                if (m_Snmp == NAScanEngineStatus.NotStarted) {
+                if (m_Snmp == NAScanEngineStatus.Untried) {
 					TrySNMP();
 				}
 

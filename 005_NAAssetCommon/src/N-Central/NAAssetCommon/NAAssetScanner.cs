@@ -112,9 +112,9 @@ namespace dradaria.agent.module.asset
                     {   if(logger.IsDebugEnabled) { logger.DebugFormat("                    A [{0}]", 
                                                                          request.SessionHandle.AuthPassword.Length ); }
                     }
-                    if (request.SessionHandle.EncryptionPassword.Length > 0)
+                    if (request.SessionHandle.PrivacyPassword.Length > 0)
                     {   if(logger.IsDebugEnabled) { logger.DebugFormat("                    E [{0}]", 
-                                                                         request.SessionHandle.EncryptionPassword.Length ); }
+                                                                         request.SessionHandle.PrivacyPassword.Length ); }
                     }
 
                 }

@@ -7,8 +7,6 @@ using System.Net;
 using System.Text;
 
 using dradaria.agent.framework;
-using dradaria.agent.module.discovery;
-using dradaria.agent.module.snmp;
 using dradaria.agent.module.snmp.v3support;
 
 namespace dradaria.agent.probe
@@ -112,7 +110,7 @@ namespace dradaria.agent.probe
         }
 
 
-        public NASnmpProbe(IPAddress ipaddr, AssetDiscovery.SnmpProperties properties, ArrayList miboids)
+        public NASnmpProbe(IPAddress ipaddr, framework.AssetDiscovery.SnmpProperties properties, ArrayList miboids)
         {
             SnmpConfigV3Support cfg = new SnmpConfigV3Support();
             try

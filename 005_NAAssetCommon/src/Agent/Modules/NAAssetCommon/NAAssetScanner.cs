@@ -3,16 +3,13 @@ using System.Net;
 using System.DirectoryServices;
 using System.Collections.Generic;
 using System.Collections;
-using com.solarwinds.snmp;
 using dradaria.agent.framework;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework.Scheduling;
 using dradaria.agent.framework.Threading;
 using dradaria.agent.probe;
 using dradaria.agent.framework.util;
 using SolarWinds.Net.SNMP;
-using NAAssetProbes;
 using System.Threading;
 
 namespace dradaria.agent.module.asset
@@ -240,7 +237,7 @@ namespace dradaria.agent.module.asset
         private bool parseLocSuccessed = false;
         public NASWorkItemInfo m_workItemInfo;
 
-        NAAssetScannerCompleteHandler completedHandler;
+        NAAssetScannerCompleteHandler completedHandler { get { return OnNAAssetScannerComplete; } }
 
         #region ADSI Stuff
         private static Hashtable GetADSIResult()

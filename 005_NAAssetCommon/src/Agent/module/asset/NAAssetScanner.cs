@@ -10,7 +10,6 @@ using System.Xml.XPath;
 using dradaria.agent.probe;
 using dradaria.agent.framework;
 using dradaria.agent.framework.AssetDiscovery;
-using dradaria.agent.framework.serverproxy.XmlTypes;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 
@@ -420,16 +419,16 @@ namespace dradaria.agent.module.asset
                     logger.DebugFormat("{0} PrepareData: PopulateSNMPOS ", m_ScanIP);
                 }
 
-                if (NAScanEngineStatus.NotAttempted == m_Snmp)
+                if (NAScanEngineStatus.Untried == m_Snmp)
                 {
                     TrySNMP();
                 }
 
                 if (NAScanEngineStatus.Succeeded == m_Snmp)
                 {
-                    if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.SQ_MIB_2_AGENT))
+                    if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.OS))
                     {
-                        ArrayList alSnmpResults = snmpResults[NASnmpProbe.SNMPQueries.SQ_MIB_2_AGENT];
+                        ArrayList alSnmpResults = snmpResults[NASnmpProbe.SNMPQueries.OS];
 
                         foreach (Dictionary<string, string> osDic in alSnmpResults)
                         {

@@ -79,7 +79,7 @@ namespace dradaria.agent.module.asset
                 {
                     logger.DebugFormat("{0} Prepare Data: PopulateAMTMAD", m_ScanIP);
                 }
-                if (NAScanEngineStatus.NotStarted == m_Amt)
+                if (NAScanEngineStatus.Untried == m_Amt)
                 {
                     TryAMTScan();
                 }
@@ -149,15 +149,15 @@ namespace dradaria.agent.module.asset
                 {
                     logger.DebugFormat("{0} Prepare Data: PopulateSNMPMAD", m_ScanIP);
                 }
-                if (NAScanEngineStatus.NotStarted == m_Snmp)
+                if (NAScanEngineStatus.Untried == m_Snmp)
                 {
                     TrySNMP();
                 }
 
-                if (NAScanEngineStatus.Succeeded == m_Snmp && snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.DISK))
+                if (NAScanEngineStatus.Succeeded == m_Snmp && snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.MAD))
                 {
                     List<Dictionary<string, string>> listMads = new List<Dictionary<string, string>>();
-                    foreach (Dictionary<string, string> nProbeResults in snmpResults[NASnmpProbe.SNMPQueries.DISK])
+                    foreach (Dictionary<string, string> nProbeResults in snmpResults[NASnmpProbe.SNMPQueries.MAD])
                     {
                         try
                         {
@@ -310,15 +310,15 @@ namespace dradaria.agent.module.asset
                 {
                     logger.DebugFormat("{0} Prepare Data: PopulateSNMPLD", m_ScanIP);
                 }
-                if (NAScanEngineStatus.NotStarted == m_Snmp)
+                if (NAScanEngineStatus.Untried == m_Snmp)
                 {
                     TrySNMP();
                 }
 
-                if (NAScanEngineStatus.Succeeded == m_Snmp && snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.STORAGE))
+                if (NAScanEngineStatus.Succeeded == m_Snmp && snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.LD))
                 {
                     List<Dictionary<string, string>> listLds = new List<Dictionary<string, string>>();
-                    foreach (Dictionary<string, string> nProbeResults in snmpResults[NASnmpProbe.SNMPQueries.STORAGE])
+                    foreach (Dictionary<string, string> nProbeResults in snmpResults[NASnmpProbe.SNMPQueries.LD])
                     {
                         try
                         {
@@ -334,9 +334,9 @@ namespace dradaria.agent.module.asset
                             CimHelper.AddDataValue(CimItem, "StorageSNMPIndex", nProbeResults["Index"]);
                             // uniqueID
                             String uniqueid = "";
-                            if(snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.DISK))
+                            if(snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.MAD))
                             {
-                                uniqueid = MapLogicalDrives(nProbeResults["DriveType"], snmpResults[NASnmpProbe.SNMPQueries.STORAGE], snmpResults[NASnmpProbe.SNMPQueries.DISK], logger);
+                                uniqueid = MapLogicalDrives(nProbeResults["DriveType"], snmpResults[NASnmpProbe.SNMPQueries.LD], snmpResults[NASnmpProbe.SNMPQueries.MAD], logger);
                             }
                             if (!String.IsNullOrEmpty(uniqueid))
                             {
@@ -623,7 +623,7 @@ namespace dradaria.agent.module.asset
                 {
                     logger.DebugFormat("{0} Prepare Data: PopulateSNMPService", m_ScanIP);
                 }
-                if (NAScanEngineStatus.NotStarted == m_Snmp)
+                if (NAScanEngineStatus.Untried == m_Snmp)
                 {
                     TrySNMP();
                 }

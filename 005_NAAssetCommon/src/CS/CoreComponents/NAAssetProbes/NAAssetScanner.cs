@@ -1,17 +1,11 @@
 namespace dradaria.agent.module.asset
 {
-    using dradaria.agent.application;
     using dradaria.agent.framework;
     using dradaria.agent.framework.AssetDiscovery;
-    using dradaria.agent.framework.compatibility;
     using dradaria.agent.framework.rpc;
-    using dradaria.agent.framework.rpc.error;
-    using dradaria.agent.framework.rpc.inmethod;
     using dradaria.agent.framework.serverproxy;
     using dradaria.agent.framework.util;
-    using dradaria.agent.framework.util.aggregator.impl;
     using dradaria.agent.framework.wmi.common;
-    using dradaria.agent.module.scripting.management;
     using dradaria.agent.ncentralassettag;
     using dradaria.agent.probe;
     using log4net;
@@ -486,7 +480,7 @@ namespace dradaria.agent.module.asset
 
                     logger.DebugFormat(@"TargetPath is using agent [{0}] ", networkPath);
 
-                    dradaria.agent.framework.util.WNetConnection wnetCon_Temporary = new dradaria.agent.framework.util.WNetConnection(m_wmiUserName, m_wmiPassword, targetPath);
+                    dradaria.agent.framework.WNetConnection wnetCon_Temporary = new dradaria.agent.framework.WNetConnection(m_wmiUserName, m_wmiPassword, networkPath);
 
                     try
                     {
@@ -510,7 +504,7 @@ namespace dradaria.agent.module.asset
                             wnetCon_Temporary = null;
                         }
 
-                        String fileCopied = @targetPath + adminTempFolder + "\\" + adminTempFile;
+                        String fileCopied = networkPath + adminTempFolder + "\\" + adminTempFile;
                         String tempOutputPath = Utility.GetTempFolder();
                         String tagFilePath_Temporary = System.IO.Path.Combine(tempOutputPath, m_ipaddr.ToString() + ".xml");
 
@@ -579,10 +573,10 @@ namespace dradaria.agent.module.asset
                 bSucceed = false;
             }
             // Let's raise the event.
-            if (null != c)
+            if (null != OnNAAssetScannerComplete)
             {
                 NAAssetScannerCompleteEventArgs args = new NAAssetScannerCompleteEventArgs(m_ipaddr, bSucceed ? "ok" : "nok");
-                c(this, args);
+                OnNAAssetScannerComplete(this, args);
             }
             if (null != m_Timer)
             {
@@ -758,7 +752,7 @@ namespace dradaria.agent.module.asset
                 m_Timer.Change(m_MaxLiveTime, 0);
             }
 
-            if (StatusMachine.Instance.Status == AgentStatus.Uninstalling)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop)
             {
                 StopScanner();
                 return false;
@@ -857,7 +851,7 @@ namespace dradaria.agent.module.asset
 
         private void TryAMTScan()
         {
-            if (StatusMachine.Instance.Status == AgentStatus.Uninstalling)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop)
             {
                 StopScanner();
             }
@@ -902,7 +896,7 @@ namespace dradaria.agent.module.asset
 
         private void TryNetBios()
         {
-            if (StatusMachine.Instance.Status == AgentStatus.Uninstalling)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop)
             {
                 StopScanner();
             }
@@ -910,7 +904,7 @@ namespace dradaria.agent.module.asset
             m_history += "Net_scan ";
 
             nbtProbe = new NANetBIOSProbe();
-            if (nbtProbe.AssetScan(m_ipaddr, ref nbtResults))
+            if (nbtProbe.AssetScan(m_ipaddr, out nbtResults))
             {
                 m_NetBIOS = NAScanEngineStatus.Succeeded;
 
@@ -944,7 +938,7 @@ namespace dradaria.agent.module.asset
                 return;
             }
 
-            if (StatusMachine.Instance.Status == AgentStatus.Uninstalling)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop)
             {
                 StopScanner();
             }
@@ -980,7 +974,7 @@ namespace dradaria.agent.module.asset
 
         private void TrySNMPIntMib()
         {
-            if (StatusMachine.Instance.Status == AgentStatus.Uninstalling)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop)
             {
                 StopScanner();
             }
@@ -1015,7 +1009,7 @@ namespace dradaria.agent.module.asset
 
         private void TryPing()
         {
-            if (StatusMachine.Instance.Status == AgentStatus.Uninstalling)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop)
             {
                 StopScanner();
             }
@@ -1024,7 +1018,7 @@ namespace dradaria.agent.module.asset
 
             pingProbe = new NAPingProbe();
 
-            if (pingProbe.AssetScan(m_ipaddr, ref pingResults))
+            if (pingProbe.AssetScan(m_ipaddr, out pingResults))
             {
                 m_Ping = NAScanEngineStatus.Succeeded;
 

@@ -10,12 +10,11 @@ using dradaria.agent.framework;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.localAssetScanner;
 using dradaria.agent.probe;
-using NcentralAssetTag;
+using dradaria.agent.ncentralassettag;
 using SolarWinds.Net.SNMP;
 using SolarWinds.SNMPComponent;
-using Assettag = NcentralAssetTag.NcentralAssetTag;
+using Assettag = dradaria.agent.ncentralassettag.NcentralAssetTag;
 
 namespace dradaria.agent.module.asset
 {
@@ -42,7 +41,7 @@ namespace dradaria.agent.module.asset
 
         private bool TryBackups()
         {
-            if (StatusMachine.Instance.Status == AgentStatus.ShuttingDown)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop)
                 StopScanner();
             m_history += "backups_scan ";
             int XAPORT = 4411;
@@ -132,7 +131,7 @@ namespace dradaria.agent.module.asset
 
         private void tryVMWare()
         {
-            if (StatusMachine.Instance.Status == AgentStatus.ShuttingDown)
+            if (StatusMachine.Instance.Status == AgentStatus.Stop)
                 StopScanner();
             try
             {

@@ -8,23 +8,17 @@ using System.Net.Sockets;
 using System.Threading;
 
 using dradaria.agent.framework;
-using dradaria.agent.framework.mutex;
-using dradaria.agent.framework.probescheduler;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.snmptrap;
-using dradaria.agent.framework.config;
 using dradaria.agent.probe;
 
-using com.branovik.mod.ncentralassettag;
+using dradaria.agent.ncentralassettag;
 
 using SolarWinds.Net.SNMP;
-using NAAssetProbes;
 
 using SnmpComp;
 
-using Policy = dradaria.agent.framework.serverproxy.Policy;
 
 
 namespace dradaria.agent.module.asset
@@ -95,7 +89,7 @@ namespace dradaria.agent.module.asset
             {
                 if (logger.IsDebugEnabled) { logger.DebugFormat("{0} Prepare Data: Populate CiscoUCM", m_ScanIP); }
                 m_history += "data_cucm ";
-                if (NAScanEngineStatus.None == m_Snmp) TrySNMPIntMib();
+                if (NAScanEngineStatus.Untried == m_Snmp) TrySNMPIntMib();
                 if (NAScanEngineStatus.Succeeded == m_Snmp)
                 {
                     if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.CUCM))
@@ -138,13 +132,13 @@ namespace dradaria.agent.module.asset
             {
                 if (logger.IsDebugEnabled) { logger.DebugFormat("{0} Prepare Data: Populate PhyEntity", m_ScanIP); }
                 m_history += "data_phyentity ";
-                if (NAScanEngineStatus.None == m_Snmp) TrySNMPIntMib();
+                if (NAScanEngineStatus.Untried == m_Snmp) TrySNMPIntMib();
                 if (NAScanEngineStatus.Succeeded == m_Snmp)
                 {
-                    if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.PhyEntity))
+                    if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.PHYENTITY))
                     {
                         List<Dictionary<string, string>> alPhyEntitys = new List<Dictionary<string, string>>();
-                        foreach (Dictionary<string, string> phyEntityinfo in snmpResults[NASnmpProbe.SNMPQueries.PhyEntity])
+                        foreach (Dictionary<string, string> phyEntityinfo in snmpResults[NASnmpProbe.SNMPQueries.PHYENTITY])
                         {
                             try
                             {
@@ -187,7 +181,7 @@ namespace dradaria.agent.module.asset
             {
                 if (logger.IsDebugEnabled) { logger.DebugFormat("{0} Prepare Data: snmpDiscoverySuccess", m_ScanIP); }
                 m_history += "data_SNMPSUCCESS ";
-                if (NAScanEngineStatus.None == m_Snmp) TrySNMPIntMib();
+                if (NAScanEngineStatus.Untried == m_Snmp) TrySNMPIntMib();
                 if (NAScanEngineStatus.Succeeded == m_Snmp)
                 {
                     if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.SNMPSUCCESS))

@@ -7,10 +7,8 @@ using dradaria.agent.probe;
 using dradaria.agent.framework;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework.CredentialsManagement;
 
 
-using NSSH = dradaria.agent.Sharp.SSH.Chilkat;
 
 namespace dradaria.agent.module.asset
 {
@@ -71,15 +69,15 @@ namespace dradaria.agent.module.asset
             try
             {
                 if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: PopulateSNMPComputer started", m_ScanIP);
-                if (NAScanEngineStatus.None == m_Snmp)
+                if (NAScanEngineStatus.Untried == m_Snmp)
                     TrySNMP();
                 if (NAScanEngineStatus.Succeeded == m_Snmp)
                 {
-                    if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.COMPUTER))
+                    if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.RAM))
                     {
-                        foreach (Dictionary<string, string> c in snmpResults[NASnmpProbe.SNMPQueries.COMPUTER])
+                        foreach (Dictionary<string, string> c in snmpResults[NASnmpProbe.SNMPQueries.RAM])
                         {
-                            long snmpTotalMemory = long.Parse(c["Unit"]) * long.Parse(c["Size"]);
+                            long snmpTotalMemory = long.Parse(c["Unit"]) * long.Parse(c["VirtualDiskSize"]);
                             CimHelper.AddDataValue(theComputerData, "TotalPhysicalMemory", snmpTotalMemory.ToString());
                         }
                     }
@@ -98,7 +96,7 @@ namespace dradaria.agent.module.asset
             try
             {
                 if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: PopulateNetBiosComputer started", m_ScanIP);
-                if (NAScanEngineStatus.None == m_NetBIOS)
+                if (NAScanEngineStatus.Untried == m_NetBIOS)
                     TryNetBios();
                 if (NAScanEngineStatus.Succeeded == m_NetBIOS
                     && nbtResults.ContainsKey(NANetBIOSProbe.NBT_ATTRIBUTES.nm_computer)
@@ -127,7 +125,7 @@ namespace dradaria.agent.module.asset
             try
             {
                 if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: PopulateAMTComputer started", m_ScanIP);
-                if (NAScanEngineStatus.None == m_Amt)
+                if (NAScanEngineStatus.Untried == m_Amt)
                 {
                     TryAMTScan();
                 }
@@ -195,7 +193,7 @@ namespace dradaria.agent.module.asset
             try
             {
                 if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: PopulateAMTComputerInfo started", m_ScanIP);
-                if (NAScanEngineStatus.None == m_Amt)
+                if (NAScanEngineStatus.Untried == m_Amt)
                     TryAMTScan();
                 if (NAScanEngineStatus.Succeeded == m_Amt)
                 {

@@ -113,21 +113,21 @@ namespace dradaria.agent.module.asset
                 {
                     logger.DebugFormat("{0} Prepare Data: PopulateSNMPApplication", this.m_ScanIP);
                 }
-                if (NAScanEngineStatus.notConfigured == this.m_Snmp)
+                if (NAScanEngineStatus.Untried == this.m_Snmp)
                 {
                     TrySNMP();
                 }
                 if (NAScanEngineStatus.Succeeded == this.m_Snmp)
                 {
-                    if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.PrinterInstalledApplication))
+                    if (snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.APP))
                     {
                         if (logger.IsDebugEnabled)
                         {
-                            logger.DebugFormat("{0} PrepareData, PopulateSNMPApplication, count is {1}", this.m_ScanIP, this.snmpResults[NASnmpProbe.SNMPQueries.PrinterInstalledApplication].Count);
+                            logger.DebugFormat("{0} PrepareData, PopulateSNMPApplication, count is {1}", this.m_ScanIP, this.snmpResults[NASnmpProbe.SNMPQueries.APP].Count);
                         }
                         List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
                         List<string> processedPublisher = new List<string>();
-                        foreach (Dictionary<string, string> results in this.snmpResults[NASnmpProbe.SNMPQueries.PrinterInstalledApplication])
+                        foreach (Dictionary<string, string> results in this.snmpResults[NASnmpProbe.SNMPQueries.APP])
                         {
                             try
                             {
@@ -477,7 +477,7 @@ namespace dradaria.agent.module.asset
                 if (logger.IsDebugEnabled) {
                     logger.DebugFormat("{0} Prepare Data: PopulateAMTMADAddition", this.m_ScanIP);
                 }
-                if (NAAssetScanner.NAScanEngineStatus.notConfigured == this.m_Amt) {
+                if (NAAssetScanner.NAScanEngineStatus.Untried == this.m_Amt) {
                     TryAMTScan();
                 }
                 if ((NAAssetScanner.NAScanEngineStatus.Succeeded == this.m_Amt) && this.amtResults.ContainsKey(NAIntelAMTProbe.AMT_QUERIES.MEDIA)) {
