@@ -55,7 +55,11 @@ namespace Org.Snmp.Snmp_pp
         public SnmpException(SnmpError error, int index, string message)
             : base(message + " (" + error + ", index " + index + ")")
         {
+            Error = error;
         }
+
+        /// <summary>The error-status of the response, or Timeout.</summary>
+        public SnmpError Error { get; }
     }
 
     public class Oid

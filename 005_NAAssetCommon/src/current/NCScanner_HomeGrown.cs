@@ -198,11 +198,11 @@ namespace dradaria.agent.module.asset {
 				}
 
 				if (NAScanEngineStatus.Succeeded == m_NetBIOS
-                    && nbtResults.ContainsKey(NANetBIOSProbe.NBT_ATTRIBUTES.MACAddress)
-                    && !string.IsNullOrEmpty(nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.MACAddress])) {
+                    && nbtResults.ContainsKey(NANetBIOSProbe.NBT_ATTRIBUTES.MAC)
+                    && !string.IsNullOrEmpty(nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.MAC])) {
 					char[] splitWith = new char[] { '|', ' ' };
 					int adapterIndex = 0;
-					string[] allMacs = nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.MACAddress].Split(splitWith, StringSplitOptions.RemoveEmptyEntries);
+					string[] allMacs = nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.MAC].Split(splitWith, StringSplitOptions.RemoveEmptyEntries);
 
 					bool doCheck = false;
 					string realMAC = "";
@@ -381,8 +381,8 @@ namespace dradaria.agent.module.asset {
                 }
 
                 if (NAScanEngineStatus.Succeeded == m_Wmi
-					&& wmiResults.ContainsKey(NAWmiProbe.WMI_QUERIES.Processor)) {
-					ArrayList alCpus = wmiResults[NAWmiProbe.WMI_QUERIES.Processor];
+					&& wmiResults.ContainsKey(NAWmiProbe.WMI_QUERIES.WQL_Win32_Processor)) {
+					ArrayList alCpus = wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_Processor];
 					if (alCpus != null) {
 						if (logger.IsDebugEnabled) {
 							logger.DebugFormat("{0} PrepareData: WMI_QUERIES.WQL_Win32_Processor({1})", m_ScanIP, alCpus.Count);

@@ -7,7 +7,7 @@ namespace dradaria.agent.framework
 {
     /// <summary>The result of one task run, queued by the data sender for the server.</summary>
     [Serializable]
-    public class DTOResponse
+    public partial class DTOResponse
     {
         /// <summary>A monitoring scan: its data carries task and scan detail states.</summary>
         public const int TYPE_SCAN_TASK = 1;

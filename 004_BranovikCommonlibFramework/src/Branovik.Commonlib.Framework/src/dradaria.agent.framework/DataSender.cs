@@ -185,7 +185,12 @@ namespace dradaria.agent.framework
             if (response != null)
             {
                 T_RemoteExecutionTaskResult[] results = response.GetRemoteExecutionTaskResults();
-                if (results != null && results.Length > 0)
+                if (response.getTaskType() == DTOResponse.TYPE_ASSET_DISCO_TASK)
+                {
+                    ServerProxy.Instance.SubmitAssetData(response.getId(), response.IsAssetJobComplete(), response.GetAssetErrorMessage(),
+                        response.GetAssetScheduleType(), response.GetAssetData() ?? new T_AssetData[0]);
+                }
+                else if (results != null && results.Length > 0)
                 {
                     AddInvalidTasks(ServerProxy.Instance.SubmitRemoteExecutionTaskResults(results));
                 }

@@ -766,7 +766,7 @@ namespace dradaria.agent.module.asset
             {
                 m_history += "wmi_scan ";
 
-                WMIConnection connection = new WMIConnection();
+                WMIConnection connection = new WMIConnection(m_ipaddr.ToString(), @"root\cimv2", m_wmiUserName, m_wmiPassword);
 
                 if (NADnsProbe.IsLocal(m_ipaddr))
                 {
@@ -775,9 +775,6 @@ namespace dradaria.agent.module.asset
                 else
                 {
                     wmiProbe = new NAWmiProbe(true);
-                    connection.UserName = m_wmiUserName;
-                    connection.Password = m_wmiPassword;
-                    connection.HostName = m_ipaddr.ToString();
                 }
 
                 if (wmiProbe.Scan(connection, m_ipaddr, ref wmiResults))

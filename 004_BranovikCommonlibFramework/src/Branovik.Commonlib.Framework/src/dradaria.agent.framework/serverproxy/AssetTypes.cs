@@ -38,5 +38,16 @@ namespace dradaria.agent.framework.serverproxy
     {
         public T_CimData[] CimDataArray { get; set; }
         public string ErrorMessage { get; set; }
+
+        /// <summary>Whether the collected tables hold one named tableName.</summary>
+        public bool HasTable(string tableName)
+        {
+            if (CimDataArray == null) return false;
+            foreach (T_CimData table in CimDataArray)
+            {
+                if (table.cimTableName == tableName) return true;
+            }
+            return false;
+        }
     }
 }

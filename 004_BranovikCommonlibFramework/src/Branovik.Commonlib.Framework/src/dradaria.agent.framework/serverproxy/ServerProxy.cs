@@ -11,7 +11,7 @@ namespace dradaria.agent.framework.serverproxy
     /// that answered is tried first. The request methods log a failure and return null (or a result marked as
     /// an error); the methods that only send something throw.
     /// </summary>
-    public class ServerProxy
+    public partial class ServerProxy
     {
         public const string Namespace = ServerServiceClient.Namespace;
 

@@ -11,7 +11,7 @@ namespace dradaria.agent.framework.serverproxy
     /// Every request carries the caller's appliance id first.
     /// </summary>
     [WebServiceBinding(Name = "ServerServiceSoap", Namespace = Namespace)]
-    public class ServerServiceClient : SoapHttpClientProtocol
+    public partial class ServerServiceClient : SoapHttpClientProtocol
     {
         public const string Namespace = "http://dradaria.agent/wsp/";
 

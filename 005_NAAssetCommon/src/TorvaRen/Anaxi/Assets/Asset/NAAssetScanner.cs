@@ -99,15 +99,15 @@ namespace dradaria.agent.module.asset
                 if (NAScanEngineStatus.Untried == m_NetBIOS)
                     TryNetBios();
                 if (NAScanEngineStatus.Succeeded == m_NetBIOS
-                    && nbtResults.ContainsKey(NANetBIOSProbe.NBT_ATTRIBUTES.nm_computer)
-                    && !string.IsNullOrEmpty(nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.nm_computer]))
+                    && nbtResults.ContainsKey(NANetBIOSProbe.NBT_ATTRIBUTES.COMPUTERNAME)
+                    && !string.IsNullOrEmpty(nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.COMPUTERNAME]))
                 {
-                    if (0 != string.Compare("localhost", nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.nm_computer].ToLower()))
+                    if (0 != string.Compare("localhost", nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.COMPUTERNAME].ToLower()))
                     {
-                        CimHelper.AddDataValue(theComputerData, "NetbiosName", nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.nm_computer]);
-                        m_host = nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.nm_computer];
-                        if (nbtResults.ContainsKey(NANetBIOSProbe.NBT_ATTRIBUTES.nm_domain) && !string.IsNullOrEmpty(nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.nm_domain]))
-                            CimHelper.AddDataValue(theComputerData, "Domain", nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.nm_domain]);
+                        CimHelper.AddDataValue(theComputerData, "NetbiosName", nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.COMPUTERNAME]);
+                        m_host = nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.COMPUTERNAME];
+                        if (nbtResults.ContainsKey(NANetBIOSProbe.NBT_ATTRIBUTES.DOMAIN) && !string.IsNullOrEmpty(nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.DOMAIN]))
+                            CimHelper.AddDataValue(theComputerData, "Domain", nbtResults[NANetBIOSProbe.NBT_ATTRIBUTES.DOMAIN]);
                         return true;
                     }
                     return false;
