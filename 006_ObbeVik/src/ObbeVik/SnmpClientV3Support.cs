@@ -13,7 +13,7 @@ namespace dradaria.agent.module.snmp.v3support
         public string ReadCommunityString = "public";
         public string WriteCommunityString = "public";
         public string SnmpVersion = "1";
-        public int DefaultTimeout = 3000;
+        public int DefaultTimeout = 1000;
         public int DefaultTries = 1;
         public string TargetUri;
     }
