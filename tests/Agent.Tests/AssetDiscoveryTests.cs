@@ -70,7 +70,7 @@ namespace Agent.Tests
             {
                 T_MMS_AssetJob job = new T_MMS_AssetJob
                 {
-                    AssetJobID = 4711, JobName = "Loopback", IPRange = "127.0.0.1", Netmask = "",
+                    AssetJobID = 4711, JobName = "Loopback", IPRange = "127.0.0.1-127.0.0.2", Netmask = "",
                     Recurring = false, ScanTime = "",
                     Ports = new[] { new T_DiscoverService { ServiceName = "test-open", Port = openPort }, new T_DiscoverService { ServiceName = "test-closed", Port = closedPort } },
                     MIBOIDs = new[] { new T_MIBOID { MIBOID = "1.3.6.1.2.1.1.6", Index = "0" } },
@@ -85,19 +85,35 @@ namespace Agent.Tests
                 Assert.True(clock.Elapsed < TimeSpan.FromMinutes(1), "the job waited " + clock.Elapsed);
 
                 string[] lines = report.GetEvents().Select(e => e.RenderedMessage).ToArray();
-                Assert.Contains("*** Asset Discovery report for device 127.0.0.1 ***", lines);
-                Assert.Contains(lines, l => l.Contains(".Port = " + openPort));
-                Assert.DoesNotContain(lines, l => l.Contains(".Port = " + closedPort));
-                Assert.Contains(lines, l => l.Contains(".ServiceName = ping"));
-                Assert.Contains(lines, l => l.StartsWith("  OperatingSystem[0].ReportedOS = Linux"));
-                Assert.Contains(lines, l => l.Contains("MIBOID[0].Value = Test rack"));
-                Assert.Contains(lines, l => l.Contains("snmpdiscoveryresult[0].community = public"));
+                Assert.Contains("Run: jobid(4711) name(Loopback) complete", lines);
+
+                string[] local = ReportOf(lines, "127.0.0.1");
+                Assert.Contains(local, l => l.Contains(".Port = " + openPort));
+                Assert.DoesNotContain(local, l => l.Contains(".Port = " + closedPort));
+                Assert.Contains(local, l => l.Contains(".ServiceName = ping"));
+                Assert.Contains(local, l => l.StartsWith("  OperatingSystem[0].ReportedOS = Linux"));
+                Assert.Contains(local, l => l.StartsWith("  MIBOID[0].Value = Test rack"));
+                Assert.Contains(local, l => l.StartsWith("  Application[0].DisplayName = "));
+                Assert.Contains(local, l => l.Contains("snmpdiscoveryresult[0].community = public"));
+
+                // no SNMP agent on 127.0.0.2: found by ping
+                string[] other = ReportOf(lines, "127.0.0.2");
+                Assert.Contains(other, l => l.Contains(".ServiceName = ping"));
+                Assert.DoesNotContain(other, l => l.Contains("snmpdiscoveryresult"));
             }
             finally
             {
                 mgrLogger.RemoveAppender(report);
                 open.Stop();
             }
+        }
+
+        /// <summary>The report lines NAAssetMgr logs for one device.</summary>
+        private static string[] ReportOf(string[] lines, string ip)
+        {
+            int start = Array.IndexOf(lines, "*** Asset Discovery report for device " + ip + " ***");
+            Assert.True(start >= 0, "no report for " + ip);
+            return lines.Skip(start + 1).TakeWhile(l => !l.StartsWith("The current count of IP")).ToArray();
         }
 
         [Fact]

@@ -1224,6 +1224,7 @@ namespace dradaria.agent.probe
                     {
                         Dictionary<string, string> app = new Dictionary<string, string>();
                         app.Add("AppName", value);
+                        app.Add("Publisher", string.Empty);
                         alAppInfo.Add(app);
                         retval = true;
                     }
