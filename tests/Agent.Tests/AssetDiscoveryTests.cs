@@ -186,7 +186,7 @@ namespace Agent.Tests
         public void ScannerTriesTheProbesInOrderUntilOneFindsTheDevice()
         {
             Hashtable prop = new Hashtable { { "SNMPEnabled", "true" }, { "SNMPDiscoveryConfig", new List<SnmpDiscoveryConfig>() } };
-            NAAssetScanner scanner = new NAAssetScanner(NoAgent, new T_DiscoverService[0], new ArrayList(), prop, "test");
+            NAAssetScanner scanner = new NAAssetScanner(NoAgent, new T_DiscoverService[0], new ArrayList(), prop, "test", false);
             MethodInfo scanDevice = typeof(NAAssetScanner).GetMethod("ScanDevice", BindingFlags.Instance | BindingFlags.NonPublic);
 
             Assert.True((bool)scanDevice.Invoke(scanner, null));
