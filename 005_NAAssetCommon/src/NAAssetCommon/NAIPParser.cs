@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 
@@ -17,6 +18,7 @@ namespace dradaria.agent.module.asset
         public bool Parse(string iprange, string netmask, out ArrayList ips)
         {
             ips = new ArrayList();
+            HashSet<uint> seen = new HashSet<uint>();
             if (string.IsNullOrEmpty(iprange))
             {
                 return false;
@@ -62,10 +64,9 @@ namespace dradaria.agent.module.asset
                 }
                 for (ulong address = first; address <= last; address++)
                 {
-                    IPAddress ip = ToAddress((uint)address);
-                    if (!ips.Contains(ip))
+                    if (seen.Add((uint)address))
                     {
-                        ips.Add(ip);
+                        ips.Add(ToAddress((uint)address));
                     }
                 }
             }
