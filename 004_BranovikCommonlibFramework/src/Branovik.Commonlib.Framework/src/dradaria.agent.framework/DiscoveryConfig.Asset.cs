@@ -12,7 +12,7 @@ namespace dradaria.agent.framework
         /// <summary>Milliseconds to wait for a ping reply.</summary>
         public int PingTimeOut { get; set; } = 4000;
         /// <summary>Milliseconds to wait for a NetBIOS name query reply.</summary>
-        public int NetBiosTimeOut { get; set; } = 3000;
+        public int NetBiosTimeOut { get; set; } = 1000;
         /// <summary>Skip SNMP on devices found to be VMware ESX hosts.</summary>
         public bool DisableSNMPForVMware { get; set; }
     }
