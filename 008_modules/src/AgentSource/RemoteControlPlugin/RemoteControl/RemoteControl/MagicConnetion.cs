@@ -6,6 +6,7 @@ using log4net;
 
 namespace RemoteControl
 {
+#if OBSOLETE_PROTOTYPES // obsolete (error) prototypes; the second R_PortForwarding clashes with R_PortForwarding.cs
     /// <summary>
     /// This is for testing reflection in a seperate app domain framework.
     /// It should not be used
@@ -228,6 +229,7 @@ namespace RemoteControl
         }
     }
 
+#endif
     [Serializable()]
     public class SSHTunnelInfo
     {

@@ -11,7 +11,6 @@ using System.IO;
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 using Microsoft.Win32;
-using dradaria.coreengine.cache;
 
 
 namespace RemoteControl

@@ -1,0 +1,19 @@
+using System.IO;
+
+namespace dradaria.agent.framework.util
+{
+    public static partial class Utility
+    {
+        /// <summary>The folder for downloaded installers and tools (the cache folder).</summary>
+        public static string GetTempFolder()
+        {
+            return GetCacheFolder();
+        }
+
+        /// <summary>The local software repository (the "repository" folder of the install), created when missing.</summary>
+        public static string GetRepositoryFolder()
+        {
+            return InstallFolder("repository");
+        }
+    }
+}
