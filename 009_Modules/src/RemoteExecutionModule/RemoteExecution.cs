@@ -9,7 +9,6 @@ using dradaria.agent.framework.util;
 using System.IO;
 using dradaria.agent.framework.wmi.common;
 using WMIHelper = dradaria.agent.framework.wmi.common.WMIHelper;
-using dradaria.agent.framework.wmi.scriptable;
 using dradaria.agent.module.RemoteExecutionModule.LocalRC;
 
 namespace dradaria.agent.module.RemoteExecutionModule
@@ -469,7 +468,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 if (!isLocalMachine)
                 {
                     WMIHelper.OSArchitecture osa = WMIHelper.GetOSArchitecture(hostname, username, password);
-                    is64BitOS = osa == WMIHelper.OSArchitecture.WindowsNT64bits ? true : false;
+                    is64BitOS = osa == WMIHelper.OSArchitecture.X64 ? true : false;
                 }
                 else
                 {

@@ -14,7 +14,6 @@ using System.Reflection;
 using System.Net;
 using System.Security;
 using dradaria.agent.framework;
-using dradaria.agent.framework.module;
 using dradaria.agent.framework.exception;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;

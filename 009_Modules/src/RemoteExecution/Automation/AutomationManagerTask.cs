@@ -10,9 +10,7 @@ using dradaria.agent.framework;
 using System.ServiceProcess;
 using AutomationManager;
 using dradaria.agent.module.IntegratedBackupMaintenance.Engine;
-using dradaria.agent.cpp.Service;
 using dradaria.agent;
-using dradaria.agent.Reboot;
 
 namespace dradaria.agent.module.RemoteExecutionModule.Automation
 {

@@ -8,7 +8,6 @@ using System.Threading;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.exception;
-using dradaria.agent.windows;
 using dradaria.agent.module.RemoteExecutionModule;
 
 namespace dradaria.agent.module.RemoteExecutionModule {

@@ -1,11 +1,7 @@
 using System;
 using System.Collections;
 
-using dradaria.agent.framework.module;
-using dradaria.agent.module.RemoteExecutionModule.Result;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.module.RemoteExecutionModule.TaskProxy;
-using dradaria.agent.module.RemoteExecutionModule.Service;
 using dradaria.agent.framework.exception;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework;

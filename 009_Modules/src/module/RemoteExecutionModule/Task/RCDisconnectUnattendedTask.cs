@@ -6,11 +6,7 @@ using Microsoft.Win32;
 using System.Diagnostics;
 
 using NLocalMsg =dradaria.agent.framework.util.NLocalMsg; 
-using dradaria.agent.framework.module;
-using dradaria.agent.module.RemoteExecutionModule.Result;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.module.RemoteExecutionModule.TaskProxy;
-using dradaria.agent.module.RemoteExecutionModule.Service;
 using dradaria.agent.framework.exception;
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;

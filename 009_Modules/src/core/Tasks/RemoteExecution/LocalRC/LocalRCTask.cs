@@ -5,8 +5,6 @@ using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.windows;
-using IntegratedBackup;
 using RemoteControl;
 using log4net.Appender;
 
