@@ -225,7 +225,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 }
                 string ipaddress;
                 bool isSingleTargetIP = LocalRCTask.ExtractSingleTargetIP(dTo.getTaskParameter(), out ipaddress);
-                bool isLocalAgent = ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.AGENT;
+                bool isLocalAgent = ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT;
 
                 if (Logger.IsDebugEnabled) Logger.DebugFormat("GetActionName: strRCType = {0}", strRCType);
                 if (Logger.IsDebugEnabled) Logger.DebugFormat("GetActionName: strControlType = {0}", strRCTask);
@@ -323,7 +323,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             else if (string.Compare(strRemoteExecutionType, "PowerControl") == 0 || string.Compare(strRemoteExecutionType, "BulkPowerControl") == 0)
             {
                 ArrayList files = (ArrayList)ht[Keys.Files];
-                if (null != files && files.Count == 1 && ((ExeFile)files[0]).FileType == "IntelScript")
+                if (null != files && files.Count == 1 && ((ExeFile)files[0]).Type == "IntelScript")
                 {
                     actionName = "ScriptableAMTPowerControlFactory";
                 }

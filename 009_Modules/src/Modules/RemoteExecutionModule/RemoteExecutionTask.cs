@@ -345,7 +345,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             //
             // Check if the incoming request is of LocalSystem type
             //
-            if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent &&  m_useLocalSystemCredentials == true)
+            if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT &&  m_useLocalSystemCredentials == true)
             {
                 foreach (RemoteExecutionTarget target in m_Target2List)
                 {
@@ -555,10 +555,10 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     FileType fileType = SetFileType();
 
                     Logger.Debug("string.IsNullOrEmpty(target.TaskAccount.UserName=" + string.IsNullOrEmpty(target.TaskAccount.UserName));
-                    Logger.Debug("string.IsNullOrEmpty(ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent=" + (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent));
+                    Logger.Debug("string.IsNullOrEmpty(ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT=" + (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT));
                     Logger.Debug("string.IsNullOrEmpty(target.ProbeConfiguredCredentials=" + target.ProbeConfiguredCredentials);
 
-                    if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
+                    if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT)
                     {
                         bool isSystemAccount = string.IsNullOrEmpty(target.TaskAccount.UserName);
 
@@ -654,7 +654,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                         {
                         }//endof catch
 
-                        if ((timeoutWatcher.ElapsedMilliseconds >= m_timeout * 1000) || StatusMachine.Instance.Status == AgentStatus.ActivityStopped)
+                        if ((timeoutWatcher.ElapsedMilliseconds >= m_timeout * 1000) || StatusMachine.Instance.Status == AgentStatus.Stop)
                         {
                             break;
                         }
@@ -696,7 +696,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
 
 
-                if (StatusMachine.Instance.Status != AgentStatus.ActivityStopped &&
+                if (StatusMachine.Instance.Status != AgentStatus.Stop &&
                     doneReadingRegistry == 0)
                 {
                     //
@@ -838,7 +838,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             
             try
             {
-                if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
+                if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT)
                     if (m_agentOnExecuteDownTime)
                     {
                         DownTimeHandler.Instance.AddTaskToList(IN_taskID.ToString());
@@ -867,7 +867,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             
             try
             {
-                if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
+                if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT)
                 {
                     if (m_agentOnExecuteDownTime)
                     {
@@ -930,7 +930,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
                     bool hasExecutionScheduled = WinScheduleTaskUtil.Instance.ShouldBeExecutedByWindowsScheduler(fileAndPath, Logger);
 
-                    bool excuteWithTaskScheduler = hasExecutionScheduled && ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent;
+                    bool excuteWithTaskScheduler = hasExecutionScheduled && ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT;
                     bool errorCreatingTask = false;
 
                     if (excuteWithTaskScheduler)
@@ -1431,7 +1431,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 //
                 // Do not call Launch methods on the PROBE for "AdvancedSoftwareDistribution" tasks which are of EXE type
                 //
-                bool isPartOfAgent = ApplianceConfig.AgentDeployType.agent != ApplianceConfig.Instance.DeployType;
+                bool isPartOfAgent = ApplianceConfig.AgentDeployType.WINAGENT != ApplianceConfig.Instance.DeployType;
                 if (isPartOfAgent && !String.IsNullOrEmpty(m_command) &&
                    m_command.IndexOf(EXT_EXE, StringComparison.CurrentCultureIgnoreCase) != -1)
                 {
@@ -1662,7 +1662,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 //
                 // Do not call Launch methods on the PROBE for "AdvancedSoftwareDistribution" tasks which are of EXE type
                 //
-                bool isPartOfAgent = ApplianceConfig.AgentDeployType.agent != ApplianceConfig.Instance.DeployType;
+                bool isPartOfAgent = ApplianceConfig.AgentDeployType.WINAGENT != ApplianceConfig.Instance.DeployType;
                 if (isPartOfAgent && !String.IsNullOrEmpty(m_command) &&
                    m_command.IndexOf(EXT_EXE, StringComparison.CurrentCultureIgnoreCase) != -1)
                 {
@@ -2099,7 +2099,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 remoteExecutionTaskInfoLanchError.ResultsOutputLimitSize = this.m_resultsOutputLimitSize;
                 remoteExecutionTaskInfoLanchError.ResultsOutputFileUncompressedLimitSize = this.m_resultsOutputFileUncompressedLimitSize;
 
-				if(StatusMachine.Instance.Status == AgentStatus.ActivityStopped)
+				if(StatusMachine.Instance.Status == AgentStatus.Stop)
                 {
 					break;
                 }
@@ -2327,7 +2327,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 		{
 			base.DoAfterLaunch();
 
-            if ( (ApplianceConfig.AgentDeployType.agent == ApplianceConfig.Instance.DeployType) && 
+            if ( (ApplianceConfig.AgentDeployType.WINAGENT == ApplianceConfig.Instance.DeployType) && 
                 (   m_scheduleType == Keys.SCHEDULER_RUN_ONCE
                  || m_scheduleType == Keys.SCHEDULER_RUN_ONCE_LATER) || m_useNetworkShare == true)
             {
@@ -2964,7 +2964,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
                 // Impersonation options for Agent Deployed Devices
                 if (dradaria.agent.framework.ApplianceConfig.Instance.DeployType == 
-                        dradaria.agent.framework.ApplianceConfig.AgentDeployType.agent)
+                        dradaria.agent.framework.ApplianceConfig.AgentDeployType.WINAGENT)
                 {
                     psi.Domain = m_domain;
                     psi.UserName = m_userName;
@@ -3648,7 +3648,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     if (useScheduleTask
                         && rc != 0
                         && rc != TIMEOUT_ERROR_CODE
-                        && ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
+                        && ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT)
                     {
                         if (Logger.IsInfoEnabled)
                         {
@@ -4196,8 +4196,8 @@ namespace dradaria.agent.module.RemoteExecutionModule
                             return;
                         }
 
-                        if (StatusMachine.Instance.Status != AgentStatus.ActivityStopped &&
-                            StatusMachine.Instance.Status == AgentStatus.Running)
+                        if (StatusMachine.Instance.Status != AgentStatus.Stop &&
+                            StatusMachine.Instance.Status == AgentStatus.Normal)
                         {
                             ManagementTaskMaintenanceConfig.Instance.DeleteRecord(m_taskID, Logger);
 
@@ -4330,7 +4330,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 bool timeout = false;
 
 
-                while (!processExitEventHandlerCalled && StatusMachine.Instance.Status != AgentStatus.ActivityStopped) //Poll Process wait for it to be complete
+                while (!processExitEventHandlerCalled && StatusMachine.Instance.Status != AgentStatus.Stop) //Poll Process wait for it to be complete
                 {
                     Logger.DebugFormat("Evaluating process status.");
 

@@ -169,7 +169,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
                 {
                     if (m_Target2List.Count == 1)
                     {
-                        if (StatusMachine.Instance.Status == AgentStatus.Stopping)
+                        if (StatusMachine.Instance.Status == AgentStatus.Stop)
                         {
                             if (this.automationMngLogger.IsErrorEnabled)
                             {
@@ -451,7 +451,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
                 remoteExecutionTaskInfo.setUserName(m_taskDomainAndUserName);
                 remoteExecutionTaskInfo.setTaskId(m_taskID);
 
-                while (StatusMachine.Instance.Status != AgentStatus.Stopping)
+                while (StatusMachine.Instance.Status != AgentStatus.Stop)
                 {
                     currentTimeOutInMillisecond = currentTimeOutInMillisecond + 5000;
 
@@ -639,7 +639,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
             {
                 // Bug76224 - MonitorAutomationTaskExecution -> exits -> Agent Registers due MsgRemoteManagementRequest -> Agent is Stopping -> Task Never removed
                 // This prevents the Task from being removed incase it was set to "Stopping" by the Agent.
-                if (StatusMachine.Instance.Status != AgentStatus.Stopping)
+                if (StatusMachine.Instance.Status != AgentStatus.Stop)
                 {
                     ManagementTaskMaintenanceConfig.Instance.DeleteAutomationManagerTaskRecord(m_taskID, this.automationMngLogger);
                 }

@@ -14,7 +14,7 @@ namespace dradaria.agent.framework
     /// Remediate act on between scans.
     /// </summary>
     [Serializable]
-    public class DTORequest : IComparable<DTORequest>
+    public partial class DTORequest : IComparable<DTORequest>
     {
         /// <summary>What the current scan interval stands for: the task's own, or a self-healing override.</summary>
         public enum ScanIntervalType

@@ -1,7 +1,7 @@
 namespace dradaria.agent.framework
 {
     /// <summary>Base of every module class the controller loads by name and runs tasks on.</summary>
-    public abstract class NBaseModule
+    public abstract partial class NBaseModule
     {
         /// <summary>Runs one task and returns its result (null when there is nothing to send).</summary>
         public abstract DTOResponse Execute(DTORequest request);

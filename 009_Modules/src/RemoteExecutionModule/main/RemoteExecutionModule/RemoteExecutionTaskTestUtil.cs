@@ -36,7 +36,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                         {
                             currentFile = (ExeFile)exeFileList[j];
                             parameterString_1 = parameterString_1 + "Digest=" + currentFile.Digest + "|";
-                            parameterString_1 = parameterString_1 + "FileType=" + currentFile.FileType + "|";
+                            parameterString_1 = parameterString_1 + "FileType=" + currentFile.Type + "|";
                             parameterString_1 = parameterString_1 + "Length=" + currentFile.Length + "|";
 
                             if (j == exeFileList.Count - 1)

@@ -1087,9 +1087,9 @@ namespace dradaria.agent.module.RemoteExecutionModule
                             writer.WriteLine("  - Checksum: \"{0}\"", exeFile.Digest);
                         }
 
-                        if (!string.IsNullOrEmpty(exeFile.FileType))
+                        if (!string.IsNullOrEmpty(exeFile.Type))
                         {
-                            writer.WriteLine("  - FileType: \"{0}\"", exeFile.FileType);
+                            writer.WriteLine("  - FileType: \"{0}\"", exeFile.Type);
                         }
                     }
                 }
@@ -1132,7 +1132,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             if (target.TaskAccount == null)
             {
                 target.providedCredsFailed = true;
-                if (ApplianceConfig.Instance.DeployType != ApplianceConfig.AgentDeployType.EmbeddedAgent && target.ProbeConfiguredCredentials != null)
+                if (ApplianceConfig.Instance.DeployType != ApplianceConfig.AgentDeployType.EMBEDDED_ACCESS_ME && target.ProbeConfiguredCredentials != null)
                 {
 
                     if (Logger.IsErrorEnabled)

@@ -300,7 +300,7 @@ namespace dradaria.agent.module.RemoteExecutionModule {
                 if (Logger.IsInfoEnabled)
                     Logger.InfoFormat("******Running FileTransferTask({0} for IP:{1}", m_taskID, m_currentTargetIP);
 
-                if (StatusMachine.Instance.Status == AgentStatus.Terminating)
+                if (StatusMachine.Instance.Status == AgentStatus.Stop)
                     break;
 
                 m_currentTargetIP = target.URI;
@@ -317,7 +317,7 @@ namespace dradaria.agent.module.RemoteExecutionModule {
                     Thread.Sleep(sleepInterval);
                     now = DateTime.Now;
 
-                    if ((now.CompareTo(BreakTime) >= 0) || StatusMachine.Instance.Status == AgentStatus.Terminating)
+                    if ((now.CompareTo(BreakTime) >= 0) || StatusMachine.Instance.Status == AgentStatus.Stop)
                         break;
                 }
 
@@ -342,7 +342,7 @@ namespace dradaria.agent.module.RemoteExecutionModule {
 
         protected override void DoAfterLaunch() {
             base.DoAfterLaunch();
-            if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.NormalAgent) {
+            if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT) {
                 if (m_scheduleType == Keys.SCHEDULER_RUN_ONCE || m_scheduleType == Keys.SCHEDULER_RUN_ONCE_LATER) {
                     CleanUpDownloadedFiles(files);
                 }
@@ -554,7 +554,7 @@ namespace dradaria.agent.module.RemoteExecutionModule {
         }
         public void CheckAgentStatusTimerCallback(object sender, System.Timers.ElapsedEventArgs e) {
             checkAgentStatusTimer.Enabled = false;
-            if (StatusMachine.Instance.Status == AgentStatus.Terminating && fileTransferThread!=null) {
+            if (StatusMachine.Instance.Status == AgentStatus.Stop && fileTransferThread!=null) {
                 {
                     fileTransferThread.Abort();
                     fileTransferThread = null;

@@ -10,7 +10,7 @@ namespace dradaria.agent.framework
     /// Runs the current thread as another Windows account (LogonUser + WindowsIdentity.Impersonate)
     /// until UndoImpersonation or Dispose.
     /// </summary>
-    public class Impersonator : IDisposable
+    public partial class Impersonator : IDisposable
     {
         private static readonly IAgentLog Logger = new AgentLog(LogManager.GetLogger(typeof(Impersonator)));
 

@@ -5,7 +5,7 @@ using System.IO.Compression;
 namespace dradaria.agent.framework
 {
     /// <summary>File handling for execution results sent to the server.</summary>
-    public class RemoteExecutionTaskFileIOUtil
+    public partial class RemoteExecutionTaskFileIOUtil
     {
         private readonly IAgentLog logger;
 

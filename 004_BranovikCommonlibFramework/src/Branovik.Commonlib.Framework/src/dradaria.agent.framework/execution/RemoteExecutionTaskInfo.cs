@@ -8,7 +8,7 @@ namespace dradaria.agent.framework
     /// The result of one execution on one target: times, the output the process returned, and how much of it
     /// goes back to the server inline (limited output) or as a compressed file.
     /// </summary>
-    public class RemoteExecutionTaskInfo
+    public partial class RemoteExecutionTaskInfo
     {
         private readonly IAgentLog logger;
         private int taskId;

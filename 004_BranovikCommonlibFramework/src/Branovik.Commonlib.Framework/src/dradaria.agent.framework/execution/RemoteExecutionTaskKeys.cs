@@ -1,7 +1,7 @@
 namespace dradaria.agent.framework.util
 {
     /// <summary>Statuses and return codes of an activity result (T_ActivityResult) sent to the server.</summary>
-    public static class RemoteExecutionTaskKeys
+    public static partial class RemoteExecutionTaskKeys
     {
         public const string T_ACTIVITY_SUCCESS = "Completed";
         public const string T_ACTIVITY_FAILED = "Failed";

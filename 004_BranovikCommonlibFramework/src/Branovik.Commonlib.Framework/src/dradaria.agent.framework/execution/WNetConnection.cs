@@ -8,7 +8,7 @@ namespace dradaria.agent.framework
     /// A connection to a remote share (typically \\host\ADMIN$) with given credentials,
     /// through WNetAddConnection2 / WNetCancelConnection2 (mpr.dll).
     /// </summary>
-    public class WNetConnection
+    public partial class WNetConnection
     {
         private static readonly IAgentLog Logger = new AgentLog(LogManager.GetLogger(typeof(WNetConnection)));
 

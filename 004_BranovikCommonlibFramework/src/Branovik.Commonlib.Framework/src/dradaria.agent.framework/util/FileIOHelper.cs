@@ -7,7 +7,7 @@ namespace dradaria.agent.framework.util
     /// File operations on local paths and on administrative shares of remote machines (\\host\ADMIN$\...);
     /// for a share, the caller's WNetConnection is (re)connected first so the path is reachable.
     /// </summary>
-    public class FileIOHelper
+    public partial class FileIOHelper
     {
         public static void Copy(WNetConnection connection, string sourceFile, string targetFile)
         {

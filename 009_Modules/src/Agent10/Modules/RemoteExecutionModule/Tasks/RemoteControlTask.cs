@@ -341,7 +341,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 					tunnelProperties.RemoteControlType = m_strRCType;
 					tunnelProperties.StunEndpoint = ApplianceConfig.Instance.TunnelStunEndpoint;
 					tunnelProperties.ServerURLSecure = ApplianceConfig.Instance.TunnelURL;
-                    tunnelProperties.IsProbe = (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.Agent ? false : true);
+                    tunnelProperties.IsProbe = (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT ? false : true);
 					if (m_strRCTask.Contains("Connect"))
 					{
                         //$Q07117: Pre-validate the connection to target and abandon if the provided ip/port combination is invalid.  Avoid opening up of additional UDP ports
@@ -625,12 +625,12 @@ namespace dradaria.agent.module.RemoteExecutionModule
 					}
 					while (
 						(timeoutWatcher.ElapsedMilliseconds < m_timeout * 1000) &&
-						(StatusMachine.Instance.Status != AgentStatus.Abort) &&
+						(StatusMachine.Instance.Status != AgentStatus.Stop) &&
 						(iCallresult == 0)
 					);
 
 					if (
-						(StatusMachine.Instance.Status != AgentStatus.Abort) &&
+						(StatusMachine.Instance.Status != AgentStatus.Stop) &&
 						iCallresult == 0)
 					{
 						string strFilename = m_targetUNCPath + REMOTE_RESULT_FILE_PREFIX + m_uniqueID;
@@ -1119,7 +1119,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
                 targetDevice = ip;
 
-				if (StatusMachine.Instance.Status == AgentStatus.Abort)
+				if (StatusMachine.Instance.Status == AgentStatus.Stop)
 				{
 					break;
 				}
@@ -1726,7 +1726,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 				 }
 				 while (
 					 (timeoutWatcher.ElapsedMilliseconds < m_timeout * 1000) &&
-					 (StatusMachine.Instance.Status != AgentStatus.Abort) &&
+					 (StatusMachine.Instance.Status != AgentStatus.Stop) &&
 					 (iCallresult == 0)
 				 );
 
@@ -1745,7 +1745,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 						 CreateActivityResultData(targetIP, 204, "Timeout (Unknown Results).");
 
 					 }
-					 else if (StatusMachine.Instance.Status != AgentStatus.Abort)
+					 else if (StatusMachine.Instance.Status != AgentStatus.Stop)
 					 {
 						 if (m_ApplianceType != ApplianceType.Agent)
 						 {
@@ -1782,7 +1782,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 			DateTime timeoutDateTime = DateTime.Now.Add(new TimeSpan(0, timeout, 0));
 			int waitTime = 200; //ms
 
-			while (DateTime.Now.CompareTo(timeoutDateTime) < 0 && StatusMachine.Instance.Status != AgentStatus.Abort)
+			while (DateTime.Now.CompareTo(timeoutDateTime) < 0 && StatusMachine.Instance.Status != AgentStatus.Stop)
 			{
 				if (process.HasExited)
 					return true;

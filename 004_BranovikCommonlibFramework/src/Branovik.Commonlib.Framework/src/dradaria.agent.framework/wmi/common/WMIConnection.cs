@@ -7,7 +7,7 @@ namespace dradaria.agent.framework.wmi.common
     /// A WMI connection to one namespace of a machine. Credentials are used only for a remote machine
     /// (WMI refuses them for the local one). Connects on first use.
     /// </summary>
-    public class WMIConnection
+    public partial class WMIConnection
     {
         private readonly string host;
         private readonly string wmiNamespace;

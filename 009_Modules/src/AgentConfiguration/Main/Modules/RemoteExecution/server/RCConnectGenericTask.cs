@@ -232,7 +232,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                         //check if the installer finish its job
                         if (Logger.IsDebugEnabled) Logger.Debug("Checking if SSH installation is finished");
                         int waitCount = 0;
-                        for (; waitCount < 20 && StatusMachine.Instance.Status != AgentStatus.Shutdown; waitCount++)
+                        for (; waitCount < 20 && StatusMachine.Instance.Status != AgentStatus.Stop; waitCount++)
                         {
                             if (reg.OpenSubKey(SSHRegKey) != null)
                                 break;
