@@ -9,10 +9,10 @@ namespace dradaria.agent.framework.wmi.common
     /// </summary>
     public partial class WMIConnection
     {
-        private readonly string host;
+        private string host;
         private readonly string wmiNamespace;
-        private readonly string userName;
-        private readonly string password;
+        private string userName;
+        private string password;
         private ManagementScope scope;
 
         public WMIConnection(string host, string wmiNamespace, string userName, string password)
