@@ -283,7 +283,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 			}
 		    
 			this.ParseParameter(taskParameter, KEY_COMMANDLINE, ref m_commandLine, String.Empty);
-			m_command = ((ExeFile)m_exeFileList[0]).Name;
+			m_command = ((ExeFile)m_fileToTransfer[0]).Name;
 
 			this.ParseParameter(taskParameter, KEY_SCHEDULETYPE, ref m_scheduleType);
 
@@ -370,9 +370,9 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 remoteExecutionTaskInfoDownloadError.ResultsOutputLimitSize = this.m_resultsOutputLimitSize;
                 remoteExecutionTaskInfoDownloadError.ResultsOutputFileUncompressedLimitSize = this.m_resultsOutputFileUncompressedLimitSize;
 
-                for (int i = 0; i < m_exeFileList.Count; i++)
+                for (int i = 0; i < m_fileToTransfer.Count; i++)
                 {
-                    ExeFile oFile = (ExeFile)m_exeFileList[i];
+                    ExeFile oFile = (ExeFile)m_fileToTransfer[i];
 
                     if ( m_useNetworkShare == false)
                     {
@@ -922,7 +922,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                      * WinScheduledTaskManager                  
                      * Pass Script Filename Path and Token for user
                      */
-                    ArrayList fileList = m_exeFileList;
+                    ArrayList fileList = m_fileToTransfer;
                     String scriptName = ((ExeFile)fileList[0]).Name;
                     String commandWithoutScriptName = this.LocalCommandLine;
                     commandWithoutScriptName = commandWithoutScriptName.Replace(scriptName, SPACE);
@@ -1536,15 +1536,15 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 ExeFile xfile = null;
                 String temp = null;
 
-                for (index = 0; index < m_exeFileList.Count; index++)
+                for (index = 0; index < m_fileToTransfer.Count; index++)
                 {
-                    xfile = (ExeFile)m_exeFileList[index];
+                    xfile = (ExeFile)m_fileToTransfer[index];
 
                     temp = sourceServiceControlDirectory + "\\" + Keys.AgentCacheDirectory + "\\" + xfile.Name;
 
                     payload = payload + temp;
 
-                    if (index < m_exeFileList.Count - 1)
+                    if (index < m_fileToTransfer.Count - 1)
                     {
                         payload = payload + ",";
                     }
@@ -1699,6 +1699,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 						Logger.Debug("Target O/S is 64-bit.");
 				}
 		
+				string remoteDirectoryNative;
 				// check target commandLine 
 				if (m_64bit)
 				{
@@ -1947,7 +1948,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             }
 
             // remove files
-            foreach (ExeFile xfile in m_exeFileList)
+            foreach (ExeFile xfile in m_fileToTransfer)
             {
                 String filePath = targetPath + "\\" + xfile.Name;
 
@@ -2331,7 +2332,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 (   m_scheduleType == Keys.SCHEDULER_RUN_ONCE
                  || m_scheduleType == Keys.SCHEDULER_RUN_ONCE_LATER) || m_useNetworkShare == true)
             {
-                CleanUpDownloadedFiles(m_exeFileList);
+                CleanUpDownloadedFiles(m_fileToTransfer);
             }
 
             timeoutWatcher.Stop();
@@ -2698,7 +2699,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 					Logger.Debug("Removing distribution files from target device...");
 
 				// remove distribution(s) from target drive
-				foreach (ExeFile xfile in m_exeFileList)
+				foreach (ExeFile xfile in m_fileToTransfer)
 				{
 					string filePath = targetPath + @"\" + xfile.Name;
 
@@ -3292,7 +3293,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
             int rc = -1; //Initializing return code to "No Return Code"
 
-            ArrayList fileList = m_exeFileList;
+            ArrayList fileList = m_fileToTransfer;
             String scriptName = ((ExeFile)fileList[0]).Name;
             if (Logger.IsWarnEnabled)
                 Logger.Warn("The script is:" + scriptName);
@@ -3543,7 +3544,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 String sendWorkDir = workingDirectory;
                 String scriptWorkDir = workingDirectory;
 
-                ArrayList fileList = m_exeFileList;
+                ArrayList fileList = m_fileToTransfer;
                 String scriptName = ((ExeFile)fileList[0]).Name;
 
                 //
@@ -3882,7 +3883,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             if (Logger.IsWarnEnabled)
                 Logger.Warn("Launch_New_LocalProcess_withPSI_64 - begin");
 
-            ArrayList fileList = m_exeFileList;
+            ArrayList fileList = m_fileToTransfer;
             String scriptName = ((ExeFile)fileList[0]).Name;
             if (Logger.IsWarnEnabled)
                 Logger.Warn("The script is:" + scriptName);
@@ -4186,7 +4187,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                         {
                         }
 
-                        ArrayList fileList = m_exeFileList;
+                        ArrayList fileList = m_fileToTransfer;
                         String scriptName = ((ExeFile)fileList[0]).Name;
                         if (scriptName.Equals("Windows_Agent_Service_Control.bat"))
                         {
@@ -4409,7 +4410,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
         {
             String cmd = string.Empty;
 
-            ArrayList fileList = m_exeFileList;
+            ArrayList fileList = m_fileToTransfer;
             Logger.InfoFormat("FileList size: {0}", fileList.Count);
 
             String scriptName = ((ExeFile)fileList[0]).Name;
@@ -4583,7 +4584,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     // unable to get proper temp
                 }
 
-                ArrayList fileList             = m_exeFileList;
+                ArrayList fileList             = m_fileToTransfer;
                 String    scriptName           = ((ExeFile)fileList[0]).Name;
                 Logger.Warn("Script to launch="+ scriptName);
 

@@ -69,9 +69,9 @@ namespace dradaria.agent.module.RemoteExecutionModule {
             // Need to download files once per key. 
             lock (downloadedFileCounter)
             {
-                for (int i = 0; i < files.Count; i++)
+                for (int i = 0; i < m_fileToTransfer.Count; i++)
                 {
-                    ExeFile file = (ExeFile)files[i];
+                    ExeFile file = (ExeFile)m_fileToTransfer[i];
                     
                     if (m_useNetworkShare)
                     {
@@ -219,9 +219,9 @@ namespace dradaria.agent.module.RemoteExecutionModule {
 
         private void SendDistributionFiles(bool isLocal, WNetConnection wnetConnection, string strCurPath, RemoteExecutionTarget target)
         {
-            for (int i = 0; i < files.Count; i++)
+            for (int i = 0; i < m_fileToTransfer.Count; i++)
             {
-                ExeFile file = (ExeFile)files[i];
+                ExeFile file = (ExeFile)m_fileToTransfer[i];
 
                 string localPath = strCurPath + "\\" + Keys.AgentCacheDirectory + "\\" + file.Name;
                 string remotePath = target.FullTargetDir + "\\" + file.Name;
@@ -344,7 +344,7 @@ namespace dradaria.agent.module.RemoteExecutionModule {
             base.DoAfterLaunch();
             if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT) {
                 if (m_scheduleType == Keys.SCHEDULER_RUN_ONCE || m_scheduleType == Keys.SCHEDULER_RUN_ONCE_LATER) {
-                    CleanUpDownloadedFiles(files);
+                    CleanUpDownloadedFiles(m_fileToTransfer);
                 }
             }
         }

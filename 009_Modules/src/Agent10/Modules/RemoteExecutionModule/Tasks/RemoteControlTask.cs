@@ -14,6 +14,7 @@ using dradaria.agent.framework.exception;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.wmi.common;
+using RemoteControl;
 using dradaria.agent.module.tunnel_common.io;
 using dradaria.agent.framework.rpc;
 using Keys = dradaria.agent.framework.util.Keys;
@@ -1663,7 +1664,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
 								 TunnelConnectionResult result = SSHTunnelManager.Instance.Connect(remoteControlTaskID, RemoteControlType.VNC, sshInfo);
 
-								 if (result == TunnelConnectionResult.Connected)
+								 if (result == TunnelConnectionResult.Success)
 								 {
 									 bool Success = false;
 									 int count = 0;
