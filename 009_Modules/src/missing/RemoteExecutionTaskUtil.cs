@@ -7,7 +7,7 @@ using dradaria.agent.framework.util;
 namespace dradaria.agent.module.RemoteExecutionModule
 {
     /// <summary>Where the remote execution tasks keep their scripts and output files, and the automation policy's output parameters.</summary>
-    public static class RemoteExecutionTaskUtil
+    public class RemoteExecutionTaskUtil
     {
         private const string OUTPUT_PARAMETERS_MARKER = "Output Parameters:";
 

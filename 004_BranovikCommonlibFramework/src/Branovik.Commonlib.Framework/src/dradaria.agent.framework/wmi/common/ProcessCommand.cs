@@ -5,7 +5,7 @@ using System.Threading;
 namespace dradaria.agent.framework.wmi.common
 {
     /// <summary>Starts processes through WMI Win32_Process.Create (on the local machine when no connection is given).</summary>
-    public class ProcessCommand
+    public partial class ProcessCommand
     {
         private const int WaitPollMilliseconds = 1000;
         private readonly WMIConnection connection;

@@ -1,3 +1,5 @@
+// PLACEHOLDERS (work in progress, written for this project): empty declarations of the classes still to be written,
+// so that the compiler reports the rest of the module. Replace each with the real class; the project is not yet in Agent.sln.
 namespace dradaria.agent.framework.ntr { }
 namespace dradaria.agent.module.IntegratedBackupMaintenance.Engine { }
 namespace AutomationManager { }
