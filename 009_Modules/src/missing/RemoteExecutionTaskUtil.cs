@@ -10,6 +10,34 @@ namespace dradaria.agent.module.RemoteExecutionModule
     public class RemoteExecutionTaskUtil
     {
         private const string OUTPUT_PARAMETERS_MARKER = "Output Parameters:";
+        /// <summary>The most of a captured output file that is read into a result.</summary>
+        public const int MAX_STDOUT_CHARS = 64 * 1024;
+
+        private readonly IAgentLog logger;
+
+        public RemoteExecutionTaskUtil(IAgentLog logger)
+        {
+            this.logger = logger;
+        }
+
+        /// <summary>The text of a captured output file, cut to MAX_STDOUT_CHARS; empty when it cannot be read.</summary>
+        public string ReadTruncatedStdOut(string path)
+        {
+            try
+            {
+                using (var reader = new StreamReader(path))
+                {
+                    var buffer = new char[MAX_STDOUT_CHARS];
+                    int read = reader.ReadBlock(buffer, 0, buffer.Length);
+                    return new string(buffer, 0, read);
+                }
+            }
+            catch (System.Exception ex)
+            {
+                if (logger != null && logger.IsWarnEnabled) logger.WarnFormat("ReadTruncatedStdOut({0}): {1}", path, ex.Message);
+                return string.Empty;
+            }
+        }
 
         /// <summary>The folder for the tasks' launch scripts and captured output (the install's temp folder).</summary>
         public static string GetScriptDir()

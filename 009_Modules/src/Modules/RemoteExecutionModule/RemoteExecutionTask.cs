@@ -2196,7 +2196,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                             { // remote
                                 WMIHelper.OSArchitecture ossys = WMIHelper.GetOSArchitecture(target.URI, target.TaskDomainAndUserName, target.TaskAccount.Password);
 
-                                m_64bit = ((ossys == WMIHelper.OSArchitecture.x64) ? (true) : (false));
+                                m_64bit = ((ossys == WMIHelper.OSArchitecture.X64) ? (true) : (false));
 
                                 if (Logger.IsDebugEnabled)
                                 {

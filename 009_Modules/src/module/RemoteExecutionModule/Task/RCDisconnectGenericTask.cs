@@ -167,7 +167,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
         private Boolean CloseIDER()
         {
             Boolean flag = false;
-            IDERWrapper.IMRResult result = IDERWrapper.IMRResult.ErrorSuccess;
+            IDERWrapper.IMRResult result = IDERWrapper.IMRResult.IMR_SUCCEEDED;
 
             try
             {
@@ -184,7 +184,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 IDERWrapper.SetDeviceStateToDisabled(clientId);
                 result = IDERWrapper.IDERDisconnect(clientId);
 
-                if (result == IDERWrapper.IMRResult.ErrorDisabled)
+                if (result == IDERWrapper.IMRResult.IMR_DEVICE_DISABLED)
                 {
                     // Enable then disable the redirection feature of AMT machine
                     string UserName = CredentialsConfig.Instance.AMTUserName;
@@ -196,7 +196,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     result = IDERWrapper.IDERDisconnect(clientId);
                 }
 
-                if (result != IDERWrapper.IMRResult.ErrorSuccess)
+                if (result != IDERWrapper.IMRResult.IMR_SUCCEEDED)
                 {
                     throw new GenericException(NLocalMsg.Get_Exception_String("AG_ERR_SOLE_010"));
                 }

@@ -19,3 +19,15 @@ namespace dradaria.agent.framework.util
         }
     }
 }
+
+namespace dradaria.agent.framework.util
+{
+    public static partial class NLocalMsg
+    {
+        /// <summary>The message with its arguments appended (the probe has no message catalog to place them in).</summary>
+        public static string Get_Exception_String(string messageId, string[] args)
+        {
+            return args == null || args.Length == 0 ? Get_Exception_String(messageId) : messageId + " " + string.Join(", ", args);
+        }
+    }
+}

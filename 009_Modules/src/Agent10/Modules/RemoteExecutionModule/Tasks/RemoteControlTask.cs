@@ -458,7 +458,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
 					//5135
 					WMIHelper.OSArchitecture os_architecture = WMIHelper.GetOSArchitecture(targetIP, m_domain_and_user, m_password);
-					m_64bit = (os_architecture == WMIHelper.OSArchitecture.x64);
+					m_64bit = (os_architecture == WMIHelper.OSArchitecture.X64);
 
 					m_remoteWorkingDirectory = (m_64bit ? SYS64DIR : SYS32DIR) + (m_workingDir == "" ? "" : "\\" + m_workingDir);
 					strRemoteWorkingDirectory = m_remoteWorkingDirectory;
