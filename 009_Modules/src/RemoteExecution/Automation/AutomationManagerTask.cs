@@ -11,6 +11,7 @@ using System.ServiceProcess;
 using AutomationManager;
 using dradaria.agent.module.IntegratedBackupMaintenance.Engine;
 using dradaria.agent;
+using dradaria.agent.Reboot;
 
 namespace dradaria.agent.module.RemoteExecutionModule.Automation
 {
@@ -328,7 +329,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
             if (!string.IsNullOrEmpty(m_userName))
             {
                 string tempUserName = null;
-                Utility.SplitUserNameIfRequired(this.m_userName, ref this.m_domain, ref tempUserName);
+                Utility.SplitUserNameIfRequired(this.m_userName, out this.m_domain, out tempUserName);
                 this.automationMngLogger.InfoFormat("DEC8 Using credentials for domain:{0} user: {1}", this.m_domain, tempUserName);
                 executionparams.Credential = new Credentials(this.m_domain, tempUserName, this.m_password);
             }

@@ -51,10 +51,10 @@ namespace dradaria.agent.framework
         }
 
         /// <summary>The automation policy's log file as the execution's output.</summary>
-        public void SetAutomationManagerTaskOutputFile(string file, bool deleteAfterRead)
+        public void SetAutomationManagerTaskOutputFile(FileInfo file, bool deleteAfterRead)
         {
             deleteOutputFile = deleteAfterRead;
-            setProcessExecutionOutputFile(new FileInfo(file), outputAccount);
+            setProcessExecutionOutputFile(file, outputAccount);
         }
 
         /// <summary>The output file zipped (up to the uncompressed limit) for the result; null when there is none.</summary>
