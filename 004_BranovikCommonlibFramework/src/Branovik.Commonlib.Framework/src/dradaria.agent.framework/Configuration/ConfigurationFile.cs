@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml.Serialization;
 using System.Xml;
 using dradaria.agent.framework.util;
 using log4net;
@@ -25,6 +28,21 @@ namespace dradaria.agent.framework.Configuration
     [AttributeUsage(AttributeTargets.Field)]
     public class ConfigurationItemAttribute : Attribute
     {
+        public ConfigurationItemAttribute()
+        {
+        }
+
+        /// <summary>An item kept encrypted in the file (DPAPI with the entropy text, for the scope).</summary>
+        public ConfigurationItemAttribute(bool encrypted, string entropy, DataProtectionScope scope)
+        {
+            Encrypted = encrypted;
+            Entropy = entropy;
+            Scope = scope;
+        }
+
+        public bool Encrypted { get; private set; }
+        public string Entropy { get; private set; }
+        public DataProtectionScope Scope { get; private set; }
     }
 
     /// <summary>
@@ -67,9 +85,7 @@ namespace dradaria.agent.framework.Configuration
                     if (node == null) continue;
                     try
                     {
-                        Type type = field.FieldType;
-                        object value = type.IsEnum ? Enum.Parse(type, node.InnerText) : Convert.ChangeType(node.InnerText, type, System.Globalization.CultureInfo.InvariantCulture);
-                        field.SetValue(this, value);
+                        field.SetValue(this, Read(field, node));
                     }
                     catch (Exception e)
                     {
@@ -91,12 +107,49 @@ namespace dradaria.agent.framework.Configuration
                 foreach (FieldInfo field in Items())
                 {
                     XmlElement element = doc.CreateElement(field.Name);
-                    object value = field.GetValue(this);
-                    element.InnerText = value == null ? string.Empty : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+                    Write(field, field.GetValue(this), element);
                     root.AppendChild(element);
                 }
                 doc.Save(path);
             }
+        }
+    
+        private static ConfigurationItemAttribute Item(FieldInfo field)
+        {
+            return (ConfigurationItemAttribute)Attribute.GetCustomAttribute(field, typeof(ConfigurationItemAttribute));
+        }
+
+        private static object Read(FieldInfo field, XmlNode node)
+        {
+            Type type = field.FieldType;
+            if (typeof(IXmlSerializable).IsAssignableFrom(type))
+            {
+                if (node.FirstChild == null) return Activator.CreateInstance(type);
+                using (var reader = new XmlNodeReader(node.FirstChild))
+                    return new XmlSerializer(type).Deserialize(reader);
+            }
+            string text = node.InnerText;
+            ConfigurationItemAttribute item = Item(field);
+            if (item.Encrypted && text.Length > 0)
+                text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(text), Encoding.UTF8.GetBytes(item.Entropy ?? ""), item.Scope));
+            return type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private static void Write(FieldInfo field, object value, XmlElement element)
+        {
+            if (value is IXmlSerializable)
+            {
+                var nested = new XmlDocument();
+                using (XmlWriter writer = nested.CreateNavigator().AppendChild())
+                    new XmlSerializer(value.GetType()).Serialize(writer, value);
+                element.AppendChild(element.OwnerDocument.ImportNode(nested.DocumentElement, true));
+                return;
+            }
+            string text = value == null ? string.Empty : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            ConfigurationItemAttribute item = Item(field);
+            if (item.Encrypted && text.Length > 0)
+                text = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), Encoding.UTF8.GetBytes(item.Entropy ?? ""), item.Scope));
+            element.InnerText = text;
         }
     }
 }

@@ -96,7 +96,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
                         //Not currently installed, just install the requested version
                         if (Logger.IsInfoEnabled) Logger.InfoFormat("Installing RSM version {0}.", targetVersion);
 
-                        if (RSMInterface.InstanceUsingCacheDirectory.Install(targetVersion, ref msg))
+                        if (RSMInterface.InstanceUsingCacheDirectory.Install(targetVersion, out msg))
                         {
                             if (Logger.IsInfoEnabled) Logger.Info("RSM Installed OK.");
                             actionTaken = InstallActionTaken.InstalledFreshNothingInstalledBefore;
@@ -124,7 +124,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
                         //IRQ196130: Upgrade from 1.5 to later older 1.5 (1230) fails to arm FW rule. (also happens to be latest version these days).
                         if (instVersion.Equals(new Version("1.5")))
                         {
-                            if (RSMInterface.InstanceUsingCacheDirectory.UnInstall(instVersion, ref msg))
+                            if (RSMInterface.InstanceUsingCacheDirectory.UnInstall(instVersion, out msg))
                             {
                                 if (Logger.IsWarnEnabled) Logger.WarnFormat("Previous version of RSM ({0}) uninstalled.", instVersion);
                             }
@@ -137,7 +137,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
 
                         if (Logger.IsInfoEnabled) Logger.InfoFormat("Installing RSM version {0}.", targetVersion);
 
-                        if (RSMInterface.InstanceUsingCacheDirectory.Install(targetVersion, ref msg))
+                        if (RSMInterface.InstanceUsingCacheDirectory.Install(targetVersion, out msg))
                         {
                             if (Logger.IsInfoEnabled) Logger.Info("RSM Upgraded OK.");
                             actionTaken = InstallActionTaken.Upgraded;
@@ -182,10 +182,10 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
                         try
                         {
                             //Here can be misstake - RSMInterface.W32.RSMProcedureCollection.W32_GetServiceStatus return 0xc000003a Path not found
-                            if (!RSMInterface.InstanceUsingCacheDirectory.IsServiceRunning(RSMInterface.RSMService.RemoteSupportMaintenance))
+                            if (!RSMInterface.InstanceUsingCacheDirectory.IsServiceRunning(RSMInterface.RSMService.Maintenance))
                             {
                                 if (Logger.IsWarnEnabled) Logger.Warn("Restarting RSM Maintenance service.");
-                                RSMInterface.InstanceUsingCacheDirectory.StartService(RSMInterface.RSMService.RemoteSupportMaintenance);
+                                RSMInterface.InstanceUsingCacheDirectory.StartService(RSMInterface.RSMService.Maintenance);
                             }
                         }
                         catch (Exception)
@@ -207,11 +207,11 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
                         //IRQ 00311246 patch - each RSM version has it's own UnInstall implementation
                         if (instVersion.Major >= 10)
                         {
-                            result = RSMInterface.InstanceUsingCacheDirectory.UnInstall(instVersion, ref msg);
+                            result = RSMInterface.InstanceUsingCacheDirectory.UnInstall(instVersion, out msg);
                         }
                         else
                         {
-                            result = (new RemoteControl.NRMInterface()).UnInstall(ref msg);
+                            result = (new RemoteControl.NRMInterface(RSMInterface.InstanceUsingCacheDirectory.RSMInstallerPath)).UnInstallNRM(out msg);
                         }
                         if (result)
                         {
@@ -268,7 +268,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
 
                     // Restart the service
                     if (Logger.IsWarnEnabled) Logger.Warn("Restarting the main RSM service to apply config changes.");
-                    RSMInterface.InstanceUsingCacheDirectory.ReStartService(RSMInterface.RSMService.RemoteSupport);
+                    RSMInterface.InstanceUsingCacheDirectory.ReStartService(RSMInterface.RSMService.Main);
 
                     success = true;
                 }
@@ -293,39 +293,39 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
             base.ParseParameter(taskParameter);
 
             //RSM_DisplayTrayIcon
-            ParseRSMParameter(taskParameter, "RSM_DisplayTrayIcon", RSMConfigOptions.RSMCONFIG_TrayIcon);
+            ParseRSMParameter(taskParameter, "RSM_DisplayTrayIcon", RSMConfigOptions.EnableSysTray);
 
             //RSM_DisableWallpaper
-            ParseRSMParameter(taskParameter, "RSM_DisableWallpaper", RSMConfigOptions.RSMCONFIG_WallpaperDisable);
+            ParseRSMParameter(taskParameter, "RSM_DisableWallpaper", RSMConfigOptions.DisableWallpaper);
 
             //RSM_AskPermissionFromUser
-            ParseRSMParameter(taskParameter, "RSM_AskPermissionFromUser", RSMConfigOptions.RSMCONFIG_WarningRequired);
+            ParseRSMParameter(taskParameter, "RSM_AskPermissionFromUser", RSMConfigOptions.AskForPermission);
 
             //RSM_AllowRCAfterWarningTimeout
-            ParseRSMParameter(taskParameter, "RSM_AllowRCAfterWarningTimeout", RSMConfigOptions.RSMCONFIG_WarningAllowConnectOnTimeout);
+            ParseRSMParameter(taskParameter, "RSM_AllowRCAfterWarningTimeout", RSMConfigOptions.AskForPermissionDefault);
 
             //RSM_DisplayNotification
-            ParseRSMParameter(taskParameter, "RSM_DisplayNotification", RSMConfigOptions.RSMCONFIG_WarningDisplayMsg);
+            ParseRSMParameter(taskParameter, "RSM_DisplayNotification", RSMConfigOptions.EnableUserNotification);
 
             //RSM_DoNotAskPermission
-            ParseRSMParameter(taskParameter, "RSM_DoNotAskPermission", RSMConfigOptions.RSMCONFIG_DoNotAskPermission);
+            ParseRSMParameter(taskParameter, "RSM_DoNotAskPermission", RSMConfigOptions.FullCtrlBypassUsrPerm);
 
             //RSM_WarningText
             if (taskParameter.ContainsKey("RSM_WarningText"))
             {
-                rsmConfig.Add(RSMConfigOptions.RSMCONFIG_WarningMessage, taskParameter["RSM_WarningText"].ToString());
+                rsmConfig.Add(RSMConfigOptions.PermissionText, taskParameter["RSM_WarningText"].ToString());
             }
 
             //RSM_WarningDuration
             if (taskParameter.ContainsKey("RSM_WarningDuration"))
             {
-                rsmConfig.Add(RSMConfigOptions.RSMCONFIG_WarningTimeout, taskParameter["RSM_WarningDuration"].ToString());
+                rsmConfig.Add(RSMConfigOptions.PermissionTimeout, taskParameter["RSM_WarningDuration"].ToString());
             }
 
             //RSM_TargetPort
             if (taskParameter.ContainsKey("RSM_TargetPort"))
             {
-                rsmConfig.Add(RSMConfigOptions.RSMCONFIG_Port, taskParameter["RSM_TargetPort"].ToString());
+                rsmConfig.Add(RSMConfigOptions.Port, taskParameter["RSM_TargetPort"].ToString());
             }
 
             ParseParameter(taskParameter, "RemoteControlTask", ref taskParameter_Action);
