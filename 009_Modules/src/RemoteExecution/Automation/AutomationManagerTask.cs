@@ -9,7 +9,6 @@ using dradaria.agent.framework.util;
 using dradaria.agent.framework;
 using System.ServiceProcess;
 using AutomationManager;
-using dradaria.agent.module.IntegratedBackupMaintenance.Engine;
 using dradaria.agent;
 using dradaria.agent.Reboot;
 

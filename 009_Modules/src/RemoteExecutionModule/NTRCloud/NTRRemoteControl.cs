@@ -1,6 +1,7 @@
 using dradaria.agent.framework;
 using dradaria.agent.framework.ntr;
 using dradaria.agent.framework.rpc;
+using dradaria.agent.framework.serverproxy;
 using dradaria.agent.module.RemoteExecutionModule.NTRCloud.Session;
 using dradaria.agent.framework.util;
 

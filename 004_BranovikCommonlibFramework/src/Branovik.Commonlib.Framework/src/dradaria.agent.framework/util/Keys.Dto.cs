@@ -49,7 +49,7 @@ namespace dradaria.agent.framework.util
         public const string TASK_DELAY_AFTER_BOOTUP = "TASK_DELAY_AFTER_BOOTUP";
         public const string TASK_DELAY_PRIOR_TORERUN = "TASK_DELAY_PRIOR_TORERUN";
         public const string TASK_EXPIRY = "TASK_EXPIRY";
-        public const string TASK_ID = "TASK_ID";
+        public const string TASK_ID = "TaskID"; // as RemoteExecutionBase reads it
         public const string TASK_LAST_RUN_TIME = "TASK_LAST_RUN_TIME";
         public const string TargetConfigs = "TargetConfigs";
         public const string TargetIPs = "TargetIPs";
