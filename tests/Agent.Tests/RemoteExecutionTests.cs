@@ -1,8 +1,18 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using dradaria.agent.factory;
+using dradaria.agent.framework;
+using dradaria.agent.framework.serverproxy;
+using dradaria.agent.framework.util;
+using dradaria.agent.module.RemoteExecutionModule;
 using RemoteControl;
 using Xunit;
 
@@ -16,6 +26,213 @@ namespace Agent.Tests
     {
         private const string SshUser = "agenttest";
         private const string SshPassword = "Test-Pass1";
+
+        private const int FileTransferTaskId = 9101;
+
+        /// <summary>Serves files from memory on 127.0.0.1 (the server's download path) until disposed.</summary>
+        private sealed class FileServer : IDisposable
+        {
+            private readonly HttpListener listener = new HttpListener();
+            private readonly Dictionary<string, byte[]> files;
+
+            public FileServer(Dictionary<string, byte[]> files)
+            {
+                this.files = files;
+                Port = FreePort();
+                listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
+                listener.Start();
+                new Thread(Serve) { IsBackground = true }.Start();
+            }
+
+            public int Port { get; private set; }
+            public string DownloadPath { get { return "http://127.0.0.1:" + Port + "/files/"; } }
+
+            private void Serve()
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    byte[] body;
+                    string name = Uri.UnescapeDataString(context.Request.Url.AbsolutePath.Substring("/files/".Length));
+                    if (files.TryGetValue(name, out body))
+                    {
+                        context.Response.ContentLength64 = body.Length;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                    }
+                    else
+                    {
+                        context.Response.StatusCode = 404;
+                    }
+                    context.Response.Close();
+                }
+            }
+
+            public void Dispose() { listener.Close(); }
+        }
+
+        private static string Sha1(byte[] data)
+        {
+            using (var sha1 = SHA1.Create()) return BitConverter.ToString(sha1.ComputeHash(data)).Replace("-", "");
+        }
+
+        private static T_ConfigValue Value(string key, string value)
+        {
+            return new T_ConfigValue { PKey = key, PValue = value };
+        }
+
+        /// <summary>A FileTransfer task as the server sends it: one file, one target (this machine), the target path.</summary>
+        private static T_RemoteExecutionTask FileTransferTask(int taskId, string downloadPath, string fileName, byte[] content, string digest, string targetPath)
+        {
+            return new T_RemoteExecutionTask
+            {
+                RemoteExecutionTaskID = taskId,
+                RemoteExecutionItemID = 1,
+                RemoteExecutionItemName = "FileTransfer",
+                DeviceURIs = "127.0.0.1",
+                ExecuteTargets = new[]
+                {
+                    new T_TargetConfig
+                    {
+                        Parameter = new[]
+                        {
+                            Value(Keys.DeviceUri, "127.0.0.1"), Value(Keys.NetworkShareURL, ""), Value(Keys.networkShareUserName, ""),
+                            Value(Keys.networkSharePassword, ""), Value(Keys.taskUserName, ""), Value(Keys.taskPassword, "")
+                        }
+                    }
+                },
+                Properties = new[]
+                {
+                    Value("RemoteExecutionType", "FileTransfer"), Value("RemoteExecutionDownloadServerPath", downloadPath),
+                    Value("RemoteExecutionTimeout", "60"), Value("FileOverwrite", "True"), Value("FileReadOnly", "False"),
+                    Value(Keys.TargetPath, targetPath)
+                },
+                Files = new[] { new T_RemoteExecutionTaskFile { FileName = fileName, FileType = "File", FileLength = content.Length, FileDigest = digest } },
+                Schedules = new[] { new T_Schedule { ScheduleType = Keys.SCHEDULER_RUN_ONCE } }
+            };
+        }
+
+        // The controller's way: the module loaded by name from the modules folder, the request built from the server's task.
+        [Fact]
+        public void FileTransferCopiesTheServersFileIntoTheTargetPath()
+        {
+            byte[] content = Encoding.UTF8.GetBytes("file from the server");
+            // the task gives a Windows path; under Mono "C:" is a folder in the current folder (MONO_IOMAP maps the backslashes)
+            string folder = "C:/temp/wsp-filetransfer-" + Guid.NewGuid().ToString("N");
+            string targetPath = folder.Replace('/', '\\');
+            Directory.CreateDirectory(folder);
+            using (var server = new FileServer(new Dictionary<string, byte[]> { { "transfer-me.txt", content } }))
+            {
+                NBaseModule module = InstanceFactory.GetInstanceOfClass(ModuleInfo.REMOTE_TASK_MODULE, ModuleInfo.REMOTE_TASK_CLASSNAME);
+                DTORequest request = DTORequestBuilder.BuildRemoteTaskRequest(
+                    FileTransferTask(FileTransferTaskId, server.DownloadPath, "transfer-me.txt", content, Sha1(content), targetPath));
+
+                DTOResponse response = module.Execute(request);
+
+                T_RemoteExecutionTaskResult result = response.GetRemoteExecutionTaskResults()[0];
+                Assert.Equal(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_COMPLETED, result.Status);
+                Assert.True(RemoteExecutionTaskKeys.T_ACTIVITY_SUCCESS == result.DeviceResults[0].Status, result.DeviceResults[0].Message);
+                Assert.Equal(content, File.ReadAllBytes(folder + "/transfer-me.txt"));
+            }
+            Directory.Delete(folder, true);
+        }
+
+        // A download whose SHA1 differs from the server's digest is deleted from the cache and fails the devices.
+        [Fact]
+        public void DownloadWithAWrongDigestFailsTheTask()
+        {
+            byte[] content = Encoding.UTF8.GetBytes("tampered");
+            string targetPath = Path.Combine(Path.GetTempPath(), "wsp-filetransfer-" + Guid.NewGuid().ToString("N"));
+            using (var server = new FileServer(new Dictionary<string, byte[]> { { "bad-digest.txt", content } }))
+            {
+                var module = new RemoteExecution();
+                DTOResponse response = module.Execute(DTORequestBuilder.BuildRemoteTaskRequest(
+                    FileTransferTask(FileTransferTaskId + 1, server.DownloadPath, "bad-digest.txt", content, Sha1(Encoding.UTF8.GetBytes("original")), targetPath)));
+
+                T_RemoteExecutionTaskResult result = response.GetRemoteExecutionTaskResults()[0];
+                Assert.Equal(RemoteExecutionTaskKeys.T_ACTIVITY_FAILED, result.DeviceResults[0].Status);
+                Assert.Contains("AG_ERR_REME_012", result.DeviceResults[0].Message);
+                Assert.False(File.Exists(Path.Combine(Path.Combine(Utility.ApplianceBaseDirectory, Keys.AgentCacheDirectory), "bad-digest.txt")));
+                Assert.False(File.Exists(Path.Combine(targetPath, "bad-digest.txt")));
+            }
+        }
+
+        private static string ActionName(Hashtable parameters)
+        {
+            MethodInfo getActionName = typeof(RemoteExecution).GetMethod("GetActionName", BindingFlags.NonPublic | BindingFlags.Instance);
+            object[] args = { new DTORequest(parameters), null };
+            string name;
+            try { name = (string)getActionName.Invoke(new RemoteExecution(), args); }
+            catch (TargetInvocationException e) { return e.InnerException.GetType().Name + ": " + e.InnerException.Message; }
+            return args[1] != null ? args[1].GetType().Name : name;
+        }
+
+        // GetActionName: the factory (or task) each kind of remote execution task goes to.
+        [Theory]
+        [InlineData("Script", null, null, "RemoteExcutionTaskFactory")]
+        [InlineData("SoftwareDistribution", null, null, "RemoteExcutionTaskFactory")]
+        [InlineData("FileTransfer", null, null, "FileTransferFactory")]
+        [InlineData("AutomationPolicy", null, null, "AutomationManagerTaskFactory")]
+        [InlineData("PowerControl", null, null, "PowerControlFactory")]
+        [InlineData("SystemDefence", null, null, "SystemDefenseFactory")]
+        [InlineData("CentrinoWirelessUpdate", null, null, "AMTWirelessManagementFactory")]
+        [InlineData("Backup", null, null, "BackupManagerFactory")]
+        [InlineData("RecoveryPointExport", null, null, "ExportLastRecoveryPointFactory")]
+        [InlineData("RemoteControl", "InstScriptLogic", null, "RCInstScriptLogicFactory")]
+        [InlineData("RemoteControl", "ConnectUnattended", "SSH", "RCConnectGenericFactory")]
+        [InlineData("RemoteControl", "DisconnectUnattended", "Telnet", "RCDisconnectGenericFactory")]
+        [InlineData("RemoteControl", "ConnectUnattended", "Remote Support Manager", "RCConnectUnattendedFactory")]
+        [InlineData("Reboot", null, null, "InvalidParameterException: AG_ERR_REMO_046Reboot")]
+        public void TaskKindsGoToTheirFactories(string executionType, string rcTask, string rcType, string expected)
+        {
+            var parameters = new Hashtable { { Keys.TASK_ID, "1" }, { "RemoteExecutionType", executionType }, { Keys.TargetIPs, "10.0.0.5;" } };
+            if (rcTask != null) parameters["RemoteControlTask"] = rcTask;
+            if (rcType != null) parameters["RemoteControlType"] = rcType;
+            Assert.Equal(expected, ActionName(parameters));
+        }
+
+        // On the agent's own machine (WINAGENT) remote control goes to the local tasks.
+        [Fact]
+        public void LocalAgentRoutesRemoteControlToTheLocalTasks()
+        {
+            ApplianceConfig.AgentDeployType deployType = ApplianceConfig.Instance.DeployType;
+            ApplianceConfig.Instance.DeployType = ApplianceConfig.AgentDeployType.WINAGENT;
+            try
+            {
+                var parameters = new Hashtable { { Keys.TASK_ID, "1" }, { "RemoteExecutionType", "RemoteControl" }, { Keys.TargetIPs, "127.0.0.1;" },
+                    { "RemoteControlTask", "ConnectUnattended" }, { "RemoteControlType", "RemoteDesktop" } };
+                Assert.Equal("LocalRemoteDesktopTask", ActionName(parameters));
+                parameters["RemoteControlTask"] = "DisconnectUnattended";
+                Assert.Equal("LocalRCDisconnectionTask", ActionName(parameters));
+            }
+            finally
+            {
+                ApplianceConfig.Instance.DeployType = deployType;
+            }
+        }
+
+        // A target path with a drive goes to that drive's admin share; without one, to ADMIN$\system32; task accounts
+        // come base64-encoded as DOMAIN\user.
+        [Fact]
+        public void RemoteTargetTakesItsShareAndAccountFromTheTaskParameters()
+        {
+            string account = Convert.ToBase64String(Encoding.UTF8.GetBytes(@"CORP\deployer"));
+            string password = Convert.ToBase64String(Encoding.UTF8.GetBytes("s3cret"));
+            var target = new RemoteExecutionTarget("10.0.0.5", "", "", "", account, password);
+            target.TargetPath = @"D:\Apps\Tools";
+            target.setDriveAndDir();
+            Assert.Equal("D$", target.Drive);
+            Assert.Equal(@"\\10.0.0.5\D$\Apps\Tools", target.SetFullTargetDirectory());
+            Assert.Equal(@"\\10.0.0.5\D$\Apps\Tools\", target.SetTargetUNCPath());
+            Assert.Equal("CORP", target.TaskAccounts[0].Domain);
+            Assert.Equal("deployer", target.TaskAccounts[0].UserName);
+            Assert.Equal("s3cret", target.TaskAccounts[0].Password);
+
+            var noPath = new RemoteExecutionTarget("10.0.0.5", "", "", "", "", "");
+            noPath.setDriveAndDir();
+            Assert.Equal("ADMIN$", noPath.Drive);
+            Assert.Equal(@"\\10.0.0.5\ADMIN$\system32", noPath.SetFullTargetDirectory());
+        }
 
         private static int FreePort()
         {

@@ -361,7 +361,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
         private static string PathInFolder(string folder, string fileName)
         {
             string path = folder + "\\" + fileName;
-            string folderFull = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+            string folderFull = Path.GetFullPath(folder.TrimEnd('\\') + "\\"); // ends with the separator GetFullPath writes (Mono maps \ to /)
             if (!Path.GetFullPath(path).StartsWith(folderFull, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidParameterException(NLocalMsg.Get_Exception_String("AG_ERR_DEF_001", 2) + ": " + fileName);

@@ -40,7 +40,7 @@ namespace dradaria.agent.framework.util
         // the tests schedule run-once requests as "OnceNow"
         public const string SCHEDULER_RUN_ONCE = "OnceNow";
         public const string SCHEDULER_RUN_ONCE_LATER = "SCHEDULER_RUN_ONCE_LATER";
-        public const string SCHEDULER_TYPE = "SCHEDULER_TYPE";
+        public const string SCHEDULER_TYPE = "ScheduleType"; // as RemoteExecutionBase reads it
         public const string SERVICE_ID = "SERVICE_ID";
         // the asset scanners test the property table for "SNMPDiscoveryConfig"
         public const string SNMP_DISCOVERYCONFIG = "SNMPDiscoveryConfig";
