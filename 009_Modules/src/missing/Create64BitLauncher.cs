@@ -8,7 +8,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 {
     /// <summary>
     /// Builds the 64-bit launcher the 32-bit agent uses to start scripts natively on a 64-bit Windows: it takes the
-    /// base64 of the launch file (and optional credentials), runs it and returns its exit code.
+    /// base64 of the launch file (then optionally user, domain and password to run it as), runs it and returns its exit code.
     /// </summary>
     public class Create64BitLauncher
     {
@@ -25,6 +25,15 @@ class Launcher64
         if (args.Length < 1) return -1;
         string file = Encoding.UTF8.GetString(Convert.FromBase64String(args[0].Trim('""'))).Replace(@""\\"", @""\"");
         var psi = new ProcessStartInfo(""cmd.exe"", ""/c \"""" + file + ""\"""") { UseShellExecute = false };
+        if (args.Length >= 3)
+        {
+            // user [domain] password: run it as that user
+            psi.UserName = args[1];
+            if (args.Length >= 4) psi.Domain = args[2];
+            psi.Password = new System.Security.SecureString();
+            foreach (char c in args[args.Length - 1]) psi.Password.AppendChar(c);
+            psi.LoadUserProfile = true;
+        }
         using (Process p = Process.Start(psi)) { p.WaitForExit(); return p.ExitCode; }
     }
 }";
