@@ -18,10 +18,17 @@ using Xunit;
 
 namespace Agent.Tests
 {
+    /// <summary>The remote execution tests change ApplianceConfig.Instance.DeployType for a while: they run alone.</summary>
+    [CollectionDefinition("RemoteExecution", DisableParallelization = true)]
+    public class RemoteExecutionCollection
+    {
+    }
+
     /// <summary>
     /// The remote execution module and the RemoteControl library. The SSH tunnel tests need Debian's openssh-server
     /// listening on 127.0.0.1:22 (the tunnel's fixed SSH port) with the user agenttest / Test-Pass1 (see .ci/run).
     /// </summary>
+    [Collection("RemoteExecution")]
     public class RemoteExecutionTests
     {
         private const string SshUser = "agenttest";
@@ -243,40 +250,65 @@ namespace Agent.Tests
             return port;
         }
 
-        // The key is tried first (there is none in the key folder), then the password; the server's end of the
-        // reverse tunnel then reaches the target behind the agent until the tunnel is disconnected.
-        [Fact]
-        public void SshTunnelFallsBackToPasswordAndCarriesTrafficToTheTarget()
+        private static Hashtable LocalRemoteControlTask(string rcTask, int remoteControlTaskId, int applicationPort, int serverPort)
         {
-            var target = new TcpListener(IPAddress.Loopback, 0);
-            target.Start();
+            var target = new Dictionary<string, string> { { Keys.NetworkShareURL, "" }, { Keys.networkShareUserName, "" },
+                { Keys.networkSharePassword, "" }, { Keys.taskUserName, "" }, { Keys.taskPassword, "" } };
+            return new Hashtable
+            {
+                { Keys.TASK_ID, "4700" }, { "RemoteExecutionType", "RemoteControl" }, { Keys.TargetIPs, "127.0.0.1;" },
+                { Keys.TargetConfigs, new Dictionary<string, Dictionary<string, string>> { { "127.0.0.1", target } } },
+                { "RemoteControlTask", rcTask }, { "RemoteControlType", "RemoteDesktop" }, { "UniqueID", "4700" }, { "Username", SshUser },
+                { "RemoteControlTaskId", remoteControlTaskId.ToString() }, { "TargetIp4Address", "127.0.0.1" },
+                { "HostPort", applicationPort.ToString() }, { "RemotePort", serverPort.ToString() },
+                { "SshServerIp4Address", "127.0.0.1" }, { "SshServerUsername", SshUser }, { "SSHPassword", SshPassword }
+            };
+        }
+
+        // A local Remote Desktop connection on the agent's machine: the SSH tunnel is tried with the key first (the task
+        // has none), then with the password; the server's end of the reverse tunnel reaches the application until the
+        // disconnection task closes it.
+        [Fact]
+        public void LocalRemoteControlTunnelFallsBackToPasswordAndCarriesTrafficUntilDisconnected()
+        {
+            var application = new TcpListener(IPAddress.Loopback, 0);
+            application.Start();
+            int applicationPort = ((IPEndPoint)application.LocalEndpoint).Port;
             int serverPort = FreePort();
-            const int taskId = 4711;
-            var info = new SSHTunnelInfo("127.0.0.1", ((IPEndPoint)target.LocalEndpoint).Port, "127.0.0.1", serverPort, SshUser, Path.GetTempPath());
-            info.SSHPassword = SshPassword;
+            ApplianceConfig.AgentDeployType deployType = ApplianceConfig.Instance.DeployType;
+            ApplianceConfig.Instance.DeployType = ApplianceConfig.AgentDeployType.WINAGENT;
             try
             {
-                Assert.Equal(TunnelConnectionResult.Success, SSHTunnelManager.Instance.Connect(taskId, RemoteControlType.RemoteDesktop, info));
+                // the connectivity check of the application takes the first connection
+                new Thread(() => { using (application.AcceptTcpClient()) { } }) { IsBackground = true }.Start();
+                T_RemoteExecutionTaskResult connected = new RemoteExecution().Execute(
+                    new DTORequest(LocalRemoteControlTask("ConnectUnattended", 4711, applicationPort, serverPort))).GetRemoteExecutionTaskResults()[0];
+                Assert.True("0" == connected.DeviceResults[0].Status, connected.DeviceResults[0].Message);
                 Assert.True(SSHTunnelManager.Instance.ConnectionsInProgress);
 
                 using (var client = new TcpClient("127.0.0.1", serverPort))
-                using (TcpClient accepted = target.AcceptTcpClient())
+                using (TcpClient accepted = application.AcceptTcpClient())
                 {
-                    byte[] hello = Encoding.ASCII.GetBytes("RFB 003.008\n");
+                    byte[] hello = Encoding.ASCII.GetBytes("RDP hello\n");
                     accepted.GetStream().Write(hello, 0, hello.Length);
                     var buffer = new byte[hello.Length];
                     int read = 0;
                     client.ReceiveTimeout = 10000;
                     while (read < buffer.Length) read += client.GetStream().Read(buffer, read, buffer.Length - read);
-                    Assert.Equal("RFB 003.008\n", Encoding.ASCII.GetString(buffer));
+                    Assert.Equal("RDP hello\n", Encoding.ASCII.GetString(buffer));
                 }
+
+                T_RemoteExecutionTaskResult disconnected = new RemoteExecution().Execute(
+                    new DTORequest(LocalRemoteControlTask("DisconnectUnattended", 4711, applicationPort, serverPort))).GetRemoteExecutionTaskResults()[0];
+                Assert.Equal("0", disconnected.DeviceResults[0].Status);
+                Assert.False(SSHTunnelManager.Instance.ConnectionsInProgress);
             }
             finally
             {
-                SSHTunnelManager.Instance.Disconnect(taskId);
-                target.Stop();
+                ApplianceConfig.Instance.DeployType = deployType;
+                SSHTunnelManager.Instance.Disconnect(4711);
+                application.Stop();
             }
-            Assert.False(SSHTunnelManager.Instance.ConnectionsInProgress);
         }
 
         [Fact]
