@@ -9,7 +9,6 @@ using dradaria.agent.framework.util;
 using System.IO;
 using dradaria.agent.framework.wmi.common;
 using WMIHelper = dradaria.agent.framework.wmi.common.WMIHelper;
-using dradaria.agent.framework.wmi.scriptable;
 using dradaria.agent.module.RemoteExecutionModule.LocalRC;
 
 namespace dradaria.agent.module.RemoteExecutionModule
@@ -226,7 +225,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 }
                 string ipaddress;
                 bool isSingleTargetIP = LocalRCTask.ExtractSingleTargetIP(dTo.getTaskParameter(), out ipaddress);
-                bool isLocalAgent = ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.AGENT;
+                bool isLocalAgent = ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT;
 
                 if (Logger.IsDebugEnabled) Logger.DebugFormat("GetActionName: strRCType = {0}", strRCType);
                 if (Logger.IsDebugEnabled) Logger.DebugFormat("GetActionName: strControlType = {0}", strRCTask);
@@ -324,7 +323,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             else if (string.Compare(strRemoteExecutionType, "PowerControl") == 0 || string.Compare(strRemoteExecutionType, "BulkPowerControl") == 0)
             {
                 ArrayList files = (ArrayList)ht[Keys.Files];
-                if (null != files && files.Count == 1 && ((ExeFile)files[0]).FileType == "IntelScript")
+                if (null != files && files.Count == 1 && ((ExeFile)files[0]).Type == "IntelScript")
                 {
                     actionName = "ScriptableAMTPowerControlFactory";
                 }
@@ -388,7 +387,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                         try
                         {
                             if(Logger.IsWarnEnabled) Logger.WarnFormat("VNC Installer not found in Repository or Cache folder; downloading from SIS.");
-                            dradaria.agent.framework.util.FileDownloader.Download("http://sis.example/GenericFiles/All/VNCSetup.EXE", cachedVNC);
+                            dradaria.agent.framework.FileDownloader.DownloadFromServer("http://sis.example/GenericFiles/All/VNCSetup.EXE", cachedVNC);
                         }
                         catch (Exception dex)
                         {
@@ -469,7 +468,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 if (!isLocalMachine)
                 {
                     WMIHelper.OSArchitecture osa = WMIHelper.GetOSArchitecture(hostname, username, password);
-                    is64BitOS = osa == WMIHelper.OSArchitecture.WindowsNT64bits ? true : false;
+                    is64BitOS = osa == WMIHelper.OSArchitecture.X64 ? true : false;
                 }
                 else
                 {

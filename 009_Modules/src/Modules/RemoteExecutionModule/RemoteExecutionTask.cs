@@ -14,7 +14,6 @@ using System.Reflection;
 using System.Net;
 using System.Security;
 using dradaria.agent.framework;
-using dradaria.agent.framework.module;
 using dradaria.agent.framework.exception;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
@@ -284,7 +283,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 			}
 		    
 			this.ParseParameter(taskParameter, KEY_COMMANDLINE, ref m_commandLine, String.Empty);
-			m_command = ((ExeFile)m_exeFileList[0]).Name;
+			m_command = ((ExeFile)m_fileToTransfer[0]).Name;
 
 			this.ParseParameter(taskParameter, KEY_SCHEDULETYPE, ref m_scheduleType);
 
@@ -346,7 +345,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             //
             // Check if the incoming request is of LocalSystem type
             //
-            if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent &&  m_useLocalSystemCredentials == true)
+            if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT &&  m_useLocalSystemCredentials == true)
             {
                 foreach (RemoteExecutionTarget target in m_Target2List)
                 {
@@ -371,9 +370,9 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 remoteExecutionTaskInfoDownloadError.ResultsOutputLimitSize = this.m_resultsOutputLimitSize;
                 remoteExecutionTaskInfoDownloadError.ResultsOutputFileUncompressedLimitSize = this.m_resultsOutputFileUncompressedLimitSize;
 
-                for (int i = 0; i < m_exeFileList.Count; i++)
+                for (int i = 0; i < m_fileToTransfer.Count; i++)
                 {
-                    ExeFile oFile = (ExeFile)m_exeFileList[i];
+                    ExeFile oFile = (ExeFile)m_fileToTransfer[i];
 
                     if ( m_useNetworkShare == false)
                     {
@@ -556,10 +555,10 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     FileType fileType = SetFileType();
 
                     Logger.Debug("string.IsNullOrEmpty(target.TaskAccount.UserName=" + string.IsNullOrEmpty(target.TaskAccount.UserName));
-                    Logger.Debug("string.IsNullOrEmpty(ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent=" + (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent));
+                    Logger.Debug("string.IsNullOrEmpty(ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT=" + (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT));
                     Logger.Debug("string.IsNullOrEmpty(target.ProbeConfiguredCredentials=" + target.ProbeConfiguredCredentials);
 
-                    if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
+                    if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT)
                     {
                         bool isSystemAccount = string.IsNullOrEmpty(target.TaskAccount.UserName);
 
@@ -655,7 +654,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                         {
                         }//endof catch
 
-                        if ((timeoutWatcher.ElapsedMilliseconds >= m_timeout * 1000) || StatusMachine.Instance.Status == AgentStatus.ActivityStopped)
+                        if ((timeoutWatcher.ElapsedMilliseconds >= m_timeout * 1000) || StatusMachine.Instance.Status == AgentStatus.Stop)
                         {
                             break;
                         }
@@ -697,7 +696,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
 
 
-                if (StatusMachine.Instance.Status != AgentStatus.ActivityStopped &&
+                if (StatusMachine.Instance.Status != AgentStatus.Stop &&
                     doneReadingRegistry == 0)
                 {
                     //
@@ -839,7 +838,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             
             try
             {
-                if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
+                if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT)
                     if (m_agentOnExecuteDownTime)
                     {
                         DownTimeHandler.Instance.AddTaskToList(IN_taskID.ToString());
@@ -868,7 +867,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             
             try
             {
-                if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
+                if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT)
                 {
                     if (m_agentOnExecuteDownTime)
                     {
@@ -923,7 +922,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                      * WinScheduledTaskManager                  
                      * Pass Script Filename Path and Token for user
                      */
-                    ArrayList fileList = m_exeFileList;
+                    ArrayList fileList = m_fileToTransfer;
                     String scriptName = ((ExeFile)fileList[0]).Name;
                     String commandWithoutScriptName = this.LocalCommandLine;
                     commandWithoutScriptName = commandWithoutScriptName.Replace(scriptName, SPACE);
@@ -931,7 +930,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
                     bool hasExecutionScheduled = WinScheduleTaskUtil.Instance.ShouldBeExecutedByWindowsScheduler(fileAndPath, Logger);
 
-                    bool excuteWithTaskScheduler = hasExecutionScheduled && ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent;
+                    bool excuteWithTaskScheduler = hasExecutionScheduled && ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT;
                     bool errorCreatingTask = false;
 
                     if (excuteWithTaskScheduler)
@@ -1432,7 +1431,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 //
                 // Do not call Launch methods on the PROBE for "AdvancedSoftwareDistribution" tasks which are of EXE type
                 //
-                bool isPartOfAgent = ApplianceConfig.AgentDeployType.agent != ApplianceConfig.Instance.DeployType;
+                bool isPartOfAgent = ApplianceConfig.AgentDeployType.WINAGENT != ApplianceConfig.Instance.DeployType;
                 if (isPartOfAgent && !String.IsNullOrEmpty(m_command) &&
                    m_command.IndexOf(EXT_EXE, StringComparison.CurrentCultureIgnoreCase) != -1)
                 {
@@ -1537,15 +1536,15 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 ExeFile xfile = null;
                 String temp = null;
 
-                for (index = 0; index < m_exeFileList.Count; index++)
+                for (index = 0; index < m_fileToTransfer.Count; index++)
                 {
-                    xfile = (ExeFile)m_exeFileList[index];
+                    xfile = (ExeFile)m_fileToTransfer[index];
 
                     temp = sourceServiceControlDirectory + "\\" + Keys.AgentCacheDirectory + "\\" + xfile.Name;
 
                     payload = payload + temp;
 
-                    if (index < m_exeFileList.Count - 1)
+                    if (index < m_fileToTransfer.Count - 1)
                     {
                         payload = payload + ",";
                     }
@@ -1663,7 +1662,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 //
                 // Do not call Launch methods on the PROBE for "AdvancedSoftwareDistribution" tasks which are of EXE type
                 //
-                bool isPartOfAgent = ApplianceConfig.AgentDeployType.agent != ApplianceConfig.Instance.DeployType;
+                bool isPartOfAgent = ApplianceConfig.AgentDeployType.WINAGENT != ApplianceConfig.Instance.DeployType;
                 if (isPartOfAgent && !String.IsNullOrEmpty(m_command) &&
                    m_command.IndexOf(EXT_EXE, StringComparison.CurrentCultureIgnoreCase) != -1)
                 {
@@ -1700,6 +1699,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 						Logger.Debug("Target O/S is 64-bit.");
 				}
 		
+				string remoteDirectoryNative;
 				// check target commandLine 
 				if (m_64bit)
 				{
@@ -1948,7 +1948,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             }
 
             // remove files
-            foreach (ExeFile xfile in m_exeFileList)
+            foreach (ExeFile xfile in m_fileToTransfer)
             {
                 String filePath = targetPath + "\\" + xfile.Name;
 
@@ -2100,7 +2100,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 remoteExecutionTaskInfoLanchError.ResultsOutputLimitSize = this.m_resultsOutputLimitSize;
                 remoteExecutionTaskInfoLanchError.ResultsOutputFileUncompressedLimitSize = this.m_resultsOutputFileUncompressedLimitSize;
 
-				if(StatusMachine.Instance.Status == AgentStatus.ActivityStopped)
+				if(StatusMachine.Instance.Status == AgentStatus.Stop)
                 {
 					break;
                 }
@@ -2196,7 +2196,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                             { // remote
                                 WMIHelper.OSArchitecture ossys = WMIHelper.GetOSArchitecture(target.URI, target.TaskDomainAndUserName, target.TaskAccount.Password);
 
-                                m_64bit = ((ossys == WMIHelper.OSArchitecture.x64) ? (true) : (false));
+                                m_64bit = ((ossys == WMIHelper.OSArchitecture.X64) ? (true) : (false));
 
                                 if (Logger.IsDebugEnabled)
                                 {
@@ -2328,11 +2328,11 @@ namespace dradaria.agent.module.RemoteExecutionModule
 		{
 			base.DoAfterLaunch();
 
-            if ( (ApplianceConfig.AgentDeployType.agent == ApplianceConfig.Instance.DeployType) && 
+            if ( (ApplianceConfig.AgentDeployType.WINAGENT == ApplianceConfig.Instance.DeployType) && 
                 (   m_scheduleType == Keys.SCHEDULER_RUN_ONCE
                  || m_scheduleType == Keys.SCHEDULER_RUN_ONCE_LATER) || m_useNetworkShare == true)
             {
-                CleanUpDownloadedFiles(m_exeFileList);
+                CleanUpDownloadedFiles(m_fileToTransfer);
             }
 
             timeoutWatcher.Stop();
@@ -2699,7 +2699,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 					Logger.Debug("Removing distribution files from target device...");
 
 				// remove distribution(s) from target drive
-				foreach (ExeFile xfile in m_exeFileList)
+				foreach (ExeFile xfile in m_fileToTransfer)
 				{
 					string filePath = targetPath + @"\" + xfile.Name;
 
@@ -2965,7 +2965,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
                 // Impersonation options for Agent Deployed Devices
                 if (dradaria.agent.framework.ApplianceConfig.Instance.DeployType == 
-                        dradaria.agent.framework.ApplianceConfig.AgentDeployType.agent)
+                        dradaria.agent.framework.ApplianceConfig.AgentDeployType.WINAGENT)
                 {
                     psi.Domain = m_domain;
                     psi.UserName = m_userName;
@@ -3293,7 +3293,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
             int rc = -1; //Initializing return code to "No Return Code"
 
-            ArrayList fileList = m_exeFileList;
+            ArrayList fileList = m_fileToTransfer;
             String scriptName = ((ExeFile)fileList[0]).Name;
             if (Logger.IsWarnEnabled)
                 Logger.Warn("The script is:" + scriptName);
@@ -3544,7 +3544,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 String sendWorkDir = workingDirectory;
                 String scriptWorkDir = workingDirectory;
 
-                ArrayList fileList = m_exeFileList;
+                ArrayList fileList = m_fileToTransfer;
                 String scriptName = ((ExeFile)fileList[0]).Name;
 
                 //
@@ -3649,7 +3649,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     if (useScheduleTask
                         && rc != 0
                         && rc != TIMEOUT_ERROR_CODE
-                        && ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.agent)
+                        && ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT)
                     {
                         if (Logger.IsInfoEnabled)
                         {
@@ -3883,7 +3883,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
             if (Logger.IsWarnEnabled)
                 Logger.Warn("Launch_New_LocalProcess_withPSI_64 - begin");
 
-            ArrayList fileList = m_exeFileList;
+            ArrayList fileList = m_fileToTransfer;
             String scriptName = ((ExeFile)fileList[0]).Name;
             if (Logger.IsWarnEnabled)
                 Logger.Warn("The script is:" + scriptName);
@@ -4187,7 +4187,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                         {
                         }
 
-                        ArrayList fileList = m_exeFileList;
+                        ArrayList fileList = m_fileToTransfer;
                         String scriptName = ((ExeFile)fileList[0]).Name;
                         if (scriptName.Equals("Windows_Agent_Service_Control.bat"))
                         {
@@ -4197,8 +4197,8 @@ namespace dradaria.agent.module.RemoteExecutionModule
                             return;
                         }
 
-                        if (StatusMachine.Instance.Status != AgentStatus.ActivityStopped &&
-                            StatusMachine.Instance.Status == AgentStatus.Running)
+                        if (StatusMachine.Instance.Status != AgentStatus.Stop &&
+                            StatusMachine.Instance.Status == AgentStatus.Normal)
                         {
                             ManagementTaskMaintenanceConfig.Instance.DeleteRecord(m_taskID, Logger);
 
@@ -4331,7 +4331,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 bool timeout = false;
 
 
-                while (!processExitEventHandlerCalled && StatusMachine.Instance.Status != AgentStatus.ActivityStopped) //Poll Process wait for it to be complete
+                while (!processExitEventHandlerCalled && StatusMachine.Instance.Status != AgentStatus.Stop) //Poll Process wait for it to be complete
                 {
                     Logger.DebugFormat("Evaluating process status.");
 
@@ -4410,7 +4410,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
         {
             String cmd = string.Empty;
 
-            ArrayList fileList = m_exeFileList;
+            ArrayList fileList = m_fileToTransfer;
             Logger.InfoFormat("FileList size: {0}", fileList.Count);
 
             String scriptName = ((ExeFile)fileList[0]).Name;
@@ -4584,7 +4584,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     // unable to get proper temp
                 }
 
-                ArrayList fileList             = m_exeFileList;
+                ArrayList fileList             = m_fileToTransfer;
                 String    scriptName           = ((ExeFile)fileList[0]).Name;
                 Logger.Warn("Script to launch="+ scriptName);
 

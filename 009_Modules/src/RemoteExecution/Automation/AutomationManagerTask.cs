@@ -9,8 +9,6 @@ using dradaria.agent.framework.util;
 using dradaria.agent.framework;
 using System.ServiceProcess;
 using AutomationManager;
-using dradaria.agent.module.IntegratedBackupMaintenance.Engine;
-using dradaria.agent.cpp.Service;
 using dradaria.agent;
 using dradaria.agent.Reboot;
 
@@ -171,7 +169,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
                 {
                     if (m_Target2List.Count == 1)
                     {
-                        if (StatusMachine.Instance.Status == AgentStatus.Stopping)
+                        if (StatusMachine.Instance.Status == AgentStatus.Stop)
                         {
                             if (this.automationMngLogger.IsErrorEnabled)
                             {
@@ -330,7 +328,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
             if (!string.IsNullOrEmpty(m_userName))
             {
                 string tempUserName = null;
-                Utility.SplitUserNameIfRequired(this.m_userName, ref this.m_domain, ref tempUserName);
+                Utility.SplitUserNameIfRequired(this.m_userName, out this.m_domain, out tempUserName);
                 this.automationMngLogger.InfoFormat("DEC8 Using credentials for domain:{0} user: {1}", this.m_domain, tempUserName);
                 executionparams.Credential = new Credentials(this.m_domain, tempUserName, this.m_password);
             }
@@ -453,7 +451,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
                 remoteExecutionTaskInfo.setUserName(m_taskDomainAndUserName);
                 remoteExecutionTaskInfo.setTaskId(m_taskID);
 
-                while (StatusMachine.Instance.Status != AgentStatus.Stopping)
+                while (StatusMachine.Instance.Status != AgentStatus.Stop)
                 {
                     currentTimeOutInMillisecond = currentTimeOutInMillisecond + 5000;
 
@@ -641,7 +639,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
             {
                 // Bug76224 - MonitorAutomationTaskExecution -> exits -> Agent Registers due MsgRemoteManagementRequest -> Agent is Stopping -> Task Never removed
                 // This prevents the Task from being removed incase it was set to "Stopping" by the Agent.
-                if (StatusMachine.Instance.Status != AgentStatus.Stopping)
+                if (StatusMachine.Instance.Status != AgentStatus.Stop)
                 {
                     ManagementTaskMaintenanceConfig.Instance.DeleteAutomationManagerTaskRecord(m_taskID, this.automationMngLogger);
                 }

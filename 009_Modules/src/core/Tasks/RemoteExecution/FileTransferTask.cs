@@ -8,7 +8,6 @@ using System.Threading;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.rpc;
 using dradaria.agent.framework.exception;
-using dradaria.agent.windows;
 using dradaria.agent.module.RemoteExecutionModule;
 
 namespace dradaria.agent.module.RemoteExecutionModule {
@@ -70,9 +69,9 @@ namespace dradaria.agent.module.RemoteExecutionModule {
             // Need to download files once per key. 
             lock (downloadedFileCounter)
             {
-                for (int i = 0; i < files.Count; i++)
+                for (int i = 0; i < m_fileToTransfer.Count; i++)
                 {
-                    ExeFile file = (ExeFile)files[i];
+                    ExeFile file = (ExeFile)m_fileToTransfer[i];
                     
                     if (m_useNetworkShare)
                     {
@@ -220,9 +219,9 @@ namespace dradaria.agent.module.RemoteExecutionModule {
 
         private void SendDistributionFiles(bool isLocal, WNetConnection wnetConnection, string strCurPath, RemoteExecutionTarget target)
         {
-            for (int i = 0; i < files.Count; i++)
+            for (int i = 0; i < m_fileToTransfer.Count; i++)
             {
-                ExeFile file = (ExeFile)files[i];
+                ExeFile file = (ExeFile)m_fileToTransfer[i];
 
                 string localPath = strCurPath + "\\" + Keys.AgentCacheDirectory + "\\" + file.Name;
                 string remotePath = target.FullTargetDir + "\\" + file.Name;
@@ -301,7 +300,7 @@ namespace dradaria.agent.module.RemoteExecutionModule {
                 if (Logger.IsInfoEnabled)
                     Logger.InfoFormat("******Running FileTransferTask({0} for IP:{1}", m_taskID, m_currentTargetIP);
 
-                if (StatusMachine.Instance.Status == AgentStatus.Terminating)
+                if (StatusMachine.Instance.Status == AgentStatus.Stop)
                     break;
 
                 m_currentTargetIP = target.URI;
@@ -318,7 +317,7 @@ namespace dradaria.agent.module.RemoteExecutionModule {
                     Thread.Sleep(sleepInterval);
                     now = DateTime.Now;
 
-                    if ((now.CompareTo(BreakTime) >= 0) || StatusMachine.Instance.Status == AgentStatus.Terminating)
+                    if ((now.CompareTo(BreakTime) >= 0) || StatusMachine.Instance.Status == AgentStatus.Stop)
                         break;
                 }
 
@@ -343,9 +342,9 @@ namespace dradaria.agent.module.RemoteExecutionModule {
 
         protected override void DoAfterLaunch() {
             base.DoAfterLaunch();
-            if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.NormalAgent) {
+            if (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT) {
                 if (m_scheduleType == Keys.SCHEDULER_RUN_ONCE || m_scheduleType == Keys.SCHEDULER_RUN_ONCE_LATER) {
-                    CleanUpDownloadedFiles(files);
+                    CleanUpDownloadedFiles(m_fileToTransfer);
                 }
             }
         }
@@ -555,7 +554,7 @@ namespace dradaria.agent.module.RemoteExecutionModule {
         }
         public void CheckAgentStatusTimerCallback(object sender, System.Timers.ElapsedEventArgs e) {
             checkAgentStatusTimer.Enabled = false;
-            if (StatusMachine.Instance.Status == AgentStatus.Terminating && fileTransferThread!=null) {
+            if (StatusMachine.Instance.Status == AgentStatus.Stop && fileTransferThread!=null) {
                 {
                     fileTransferThread.Abort();
                     fileTransferThread = null;

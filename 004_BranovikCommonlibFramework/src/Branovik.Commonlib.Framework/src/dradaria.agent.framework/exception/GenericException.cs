@@ -1,10 +1,14 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace dradaria.agent.framework.exception
 {
-    /// <summary>A failure of an agent component that has no more specific exception type.</summary>
+    [Serializable]
     public class GenericException : Exception
     {
+        public GenericException() { }
         public GenericException(string message) : base(message) { }
+        public GenericException(string message, Exception innerException) : base(message, innerException) { }
+        protected GenericException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }

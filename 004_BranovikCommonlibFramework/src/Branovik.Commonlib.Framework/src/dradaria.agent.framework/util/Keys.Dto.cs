@@ -40,7 +40,7 @@ namespace dradaria.agent.framework.util
         // the tests schedule run-once requests as "OnceNow"
         public const string SCHEDULER_RUN_ONCE = "OnceNow";
         public const string SCHEDULER_RUN_ONCE_LATER = "SCHEDULER_RUN_ONCE_LATER";
-        public const string SCHEDULER_TYPE = "SCHEDULER_TYPE";
+        public const string SCHEDULER_TYPE = "ScheduleType"; // as RemoteExecutionBase reads it
         public const string SERVICE_ID = "SERVICE_ID";
         // the asset scanners test the property table for "SNMPDiscoveryConfig"
         public const string SNMP_DISCOVERYCONFIG = "SNMPDiscoveryConfig";
@@ -49,7 +49,7 @@ namespace dradaria.agent.framework.util
         public const string TASK_DELAY_AFTER_BOOTUP = "TASK_DELAY_AFTER_BOOTUP";
         public const string TASK_DELAY_PRIOR_TORERUN = "TASK_DELAY_PRIOR_TORERUN";
         public const string TASK_EXPIRY = "TASK_EXPIRY";
-        public const string TASK_ID = "TASK_ID";
+        public const string TASK_ID = "TaskID"; // as RemoteExecutionBase reads it
         public const string TASK_LAST_RUN_TIME = "TASK_LAST_RUN_TIME";
         public const string TargetConfigs = "TargetConfigs";
         public const string TargetIPs = "TargetIPs";

@@ -11,13 +11,10 @@ using System.Threading;
 using Microsoft.Win32;
 using dradaria.agent.framework;
 using dradaria.agent.framework.exception;
-using dradaria.agent.framework.ipc;
-using dradaria.agent.framework.message;
-using dradaria.agent.framework.rpc.client.proxy;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.wmi.common;
-using dradaria.agent.module.RemoteExecutionModule.RemoteControl;
+using RemoteControl;
 using dradaria.agent.module.tunnel_common.io;
 using dradaria.agent.framework.rpc;
 using Keys = dradaria.agent.framework.util.Keys;
@@ -345,7 +342,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 					tunnelProperties.RemoteControlType = m_strRCType;
 					tunnelProperties.StunEndpoint = ApplianceConfig.Instance.TunnelStunEndpoint;
 					tunnelProperties.ServerURLSecure = ApplianceConfig.Instance.TunnelURL;
-                    tunnelProperties.IsProbe = (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.Agent ? false : true);
+                    tunnelProperties.IsProbe = (ApplianceConfig.Instance.DeployType == ApplianceConfig.AgentDeployType.WINAGENT ? false : true);
 					if (m_strRCTask.Contains("Connect"))
 					{
                         //$Q07117: Pre-validate the connection to target and abandon if the provided ip/port combination is invalid.  Avoid opening up of additional UDP ports
@@ -461,7 +458,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
 					//5135
 					WMIHelper.OSArchitecture os_architecture = WMIHelper.GetOSArchitecture(targetIP, m_domain_and_user, m_password);
-					m_64bit = (os_architecture == WMIHelper.OSArchitecture.x64);
+					m_64bit = (os_architecture == WMIHelper.OSArchitecture.X64);
 
 					m_remoteWorkingDirectory = (m_64bit ? SYS64DIR : SYS32DIR) + (m_workingDir == "" ? "" : "\\" + m_workingDir);
 					strRemoteWorkingDirectory = m_remoteWorkingDirectory;
@@ -629,12 +626,12 @@ namespace dradaria.agent.module.RemoteExecutionModule
 					}
 					while (
 						(timeoutWatcher.ElapsedMilliseconds < m_timeout * 1000) &&
-						(StatusMachine.Instance.Status != AgentStatus.Abort) &&
+						(StatusMachine.Instance.Status != AgentStatus.Stop) &&
 						(iCallresult == 0)
 					);
 
 					if (
-						(StatusMachine.Instance.Status != AgentStatus.Abort) &&
+						(StatusMachine.Instance.Status != AgentStatus.Stop) &&
 						iCallresult == 0)
 					{
 						string strFilename = m_targetUNCPath + REMOTE_RESULT_FILE_PREFIX + m_uniqueID;
@@ -1123,7 +1120,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
                 targetDevice = ip;
 
-				if (StatusMachine.Instance.Status == AgentStatus.Abort)
+				if (StatusMachine.Instance.Status == AgentStatus.Stop)
 				{
 					break;
 				}
@@ -1667,7 +1664,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 
 								 TunnelConnectionResult result = SSHTunnelManager.Instance.Connect(remoteControlTaskID, RemoteControlType.VNC, sshInfo);
 
-								 if (result == TunnelConnectionResult.Connected)
+								 if (result == TunnelConnectionResult.Success)
 								 {
 									 bool Success = false;
 									 int count = 0;
@@ -1730,7 +1727,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 				 }
 				 while (
 					 (timeoutWatcher.ElapsedMilliseconds < m_timeout * 1000) &&
-					 (StatusMachine.Instance.Status != AgentStatus.Abort) &&
+					 (StatusMachine.Instance.Status != AgentStatus.Stop) &&
 					 (iCallresult == 0)
 				 );
 
@@ -1749,7 +1746,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 						 CreateActivityResultData(targetIP, 204, "Timeout (Unknown Results).");
 
 					 }
-					 else if (StatusMachine.Instance.Status != AgentStatus.Abort)
+					 else if (StatusMachine.Instance.Status != AgentStatus.Stop)
 					 {
 						 if (m_ApplianceType != ApplianceType.Agent)
 						 {
@@ -1786,7 +1783,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 			DateTime timeoutDateTime = DateTime.Now.Add(new TimeSpan(0, timeout, 0));
 			int waitTime = 200; //ms
 
-			while (DateTime.Now.CompareTo(timeoutDateTime) < 0 && StatusMachine.Instance.Status != AgentStatus.Abort)
+			while (DateTime.Now.CompareTo(timeoutDateTime) < 0 && StatusMachine.Instance.Status != AgentStatus.Stop)
 			{
 				if (process.HasExited)
 					return true;
