@@ -195,6 +195,7 @@ namespace dradaria.agent.stubs
                 case "SendApplianceRestartedMessage":
                 case "AddExclusion":
                 case "ComponentStatusUpdate":
+                case "SubmitAssetData":
                     return null;
                 default:
                     throw new InvalidOperationException("Unknown method " + method);
