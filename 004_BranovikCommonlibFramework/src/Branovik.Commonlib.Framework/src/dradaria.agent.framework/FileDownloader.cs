@@ -13,6 +13,10 @@ namespace dradaria.agent.framework
         /// Throws when the download fails; a partial download never replaces localPath.</summary>
         public static void DownloadFromServer(string downloadPath, string localPath)
         {
+            if (downloadPath == null)
+            {
+                throw new FileNotFoundException("The server gives no download path for " + Path.GetFileName(localPath) + " (not in its module map)", localPath);
+            }
             string url = ServerProxy.Instance.GetServerUrl(downloadPath);
             string fullPath = Path.GetFullPath(localPath);
             Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
