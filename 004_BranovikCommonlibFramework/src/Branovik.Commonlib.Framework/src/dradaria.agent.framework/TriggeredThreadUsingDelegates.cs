@@ -115,7 +115,7 @@ namespace dradaria.agent.framework
     }
 
     /// <summary>A periodic tick on its own thread: the callback runs, then waits the interval again.</summary>
-    public class TimerReplacement
+    public partial class TimerReplacement
     {
         private static readonly AgentLog logger = new AgentLog(log4net.LogManager.GetLogger(typeof(TimerReplacement)));
         private readonly Action callback;

@@ -2409,69 +2409,69 @@ namespace RemoteControl
                     logger.Info("DealWithRSMConfigType - begin");
                 }
 
-                foreach (dradaria.agent.framework.serverproxy.T_Config config in rsmConfigData[0].complexValues)
+                foreach (dradaria.agent.framework.serverproxy.T_Config config in rsmConfigData[0].ComplexValues)
                 {
                     try
                     {
-                        if (null != config.values && config.values.Length > 0)
+                        if (null != config.Values && config.Values.Length > 0)
                         {
-                            string value = config.values[0];
-                            string loggedValue = config.key1 != null && config.key1.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "********" : value;
+                            string value = config.Values[0];
+                            string loggedValue = config.Key1 != null && config.Key1.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "********" : value;
 
                             if (logger.IsInfoEnabled)
                             {
-                                logger.InfoFormat("DealWithRSMConfigType - received new config item: Key=\"{0}\" Value=\"{1}\"", config.key1, loggedValue);
+                                logger.InfoFormat("DealWithRSMConfigType - received new config item: Key=\"{0}\" Value=\"{1}\"", config.Key1, loggedValue);
                             }
 
-                            if (config.key1.Equals("RSM_DisplayTrayIcon", StringComparison.OrdinalIgnoreCase))
+                            if (config.Key1.Equals("RSM_DisplayTrayIcon", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSM_DisplayTrayIcon = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("RSM_DisableWallpaper", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_DisableWallpaper", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSM_DisableWallpaper = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("RSM_AskPermissionFromUser", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_AskPermissionFromUser", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSM_AskPermissionFromUser = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("RSM_AllowRCAfterWarningTimeout", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_AllowRCAfterWarningTimeout", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSM_AllowRCAfterWarningTimeout = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("RSM_DisplayNotification", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_DisplayNotification", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSM_DisplayNotification = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("RSM_DoNotAskPermission", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_DoNotAskPermission", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSM_DoNotAskPermission = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("RSM_WarningText", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_WarningText", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSM_WarningText = value;
                             }
-                            else if (config.key1.Equals("RSM_WarningDuration", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_WarningDuration", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSM_WarningDuration = Int32.Parse(value);
                             }
-                            else if (config.key1.Equals(KEY_RSM_PORT, StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals(KEY_RSM_PORT, StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSM_TargetPort = Int32.Parse(value);
                             }
-                            else if (config.key1.Equals(CONFIG_RCVERSION, StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals(CONFIG_RCVERSION, StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSMVersion = value;
                             }
-                            else if (config.key1.Equals("RSM_AutoLogin", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_AutoLogin", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSMAutoLogin = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("RSM_LoginUsername", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_LoginUsername", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSMLoginUsername = Utility.Base64DecodeUTF8(value);
                             }
-                            else if (config.key1.Equals("RSM_LoginPassword", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("RSM_LoginPassword", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.RSMLoginPassword = Utility.Base64DecodeUTF8(value);
                             }
@@ -2514,29 +2514,29 @@ namespace RemoteControl
                     logger.Info("DealWithMSPAConfigType - begin");
                 }
 
-                foreach (dradaria.agent.framework.serverproxy.T_Config config in mspaConfigData[0].complexValues)
+                foreach (dradaria.agent.framework.serverproxy.T_Config config in mspaConfigData[0].ComplexValues)
                 {
                     try
                     {
-                        if (null != config.values && config.values.Length > 0)
+                        if (null != config.Values && config.Values.Length > 0)
                         {
-                            string value = config.values[0];
-                            string loggedValue = config.key1 != null && config.key1.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "********" : value;
+                            string value = config.Values[0];
+                            string loggedValue = config.Key1 != null && config.Key1.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "********" : value;
 
                             if (logger.IsInfoEnabled)
                             {
-                                logger.InfoFormat("DealWithMSPAConfigType - received new config item: Key=\"{0}\" Value=\"{1}\"", config.key1, loggedValue);
+                                logger.InfoFormat("DealWithMSPAConfigType - received new config item: Key=\"{0}\" Value=\"{1}\"", config.Key1, loggedValue);
                             }
 
-                            if (config.key1.Equals("MSPAnywhere_AskPermissionFromUser", StringComparison.OrdinalIgnoreCase))
+                            if (config.Key1.Equals("MSPAnywhere_AskPermissionFromUser", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.MSPARequireLocalUserApproval = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("MSPAnywhere_WarningText", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("MSPAnywhere_WarningText", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.MSPALocalUserApprovalMessage = value;
                             }
-                            else if (config.key1.Equals("MSPAnywhere_WarningDuration", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("MSPAnywhere_WarningDuration", StringComparison.OrdinalIgnoreCase))
                             {
                                 int timeout;
                                 if (Int32.TryParse(value, out timeout))
@@ -2544,31 +2544,31 @@ namespace RemoteControl
                                     RCConfig.Instance.MSPALocalUserApprovalTimeout = timeout;
                                 }
                             }
-                            else if (config.key1.Equals("MSPAnywhere_AllowRCAfterWarningTimeout", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("MSPAnywhere_AllowRCAfterWarningTimeout", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.MSPAActionAfterUserApprovalTimeout = Boolean.Parse(value) ? "allow" : "deny";
                             }
-                            else if (config.key1.Equals("MSPAnywhere_LockMachineWhenSessionEnds", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("MSPAnywhere_LockMachineWhenSessionEnds", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.MSPALockComputerOnSessionEnd = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("MSPAnywhere_AuthenticationMethod", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("MSPAnywhere_AuthenticationMethod", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.MSPAuthenticationMethod = value;
                             }
-                            else if (config.key1.Equals("MSPAnywhere_AuthenticationPassword", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("MSPAnywhere_AuthenticationPassword", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.MSPAPassword = value; 
                             }
-                            else if (config.key1.Equals("MSPAnywhere_OptimizeDesktopSettings", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("MSPAnywhere_OptimizeDesktopSettings", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.MSPAOptimizeDisplay = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("MSPAnywhere_DisableHardwareAcceleration", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("MSPAnywhere_DisableHardwareAcceleration", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.MSPADisableAdvancedDisplayOptions = !Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("MSPAnywhere_LimitImageCapture", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("MSPAnywhere_LimitImageCapture", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.MSPALimitCPUUsage = Boolean.Parse(value);
                             }
@@ -2621,33 +2621,33 @@ namespace RemoteControl
                     logger.Info("DealWithVNCConfigType - begin");
                 }
 
-                foreach (dradaria.agent.framework.serverproxy.T_Config config in vncConfigData[0].complexValues)
+                foreach (dradaria.agent.framework.serverproxy.T_Config config in vncConfigData[0].ComplexValues)
                 {
                     try
                     {
-                        if (null != config.values && config.values.Length > 0)
+                        if (null != config.Values && config.Values.Length > 0)
                         {
-                            string value = config.values[0];
-                            string loggedValue = config.key1 != null && config.key1.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "********" : value;
+                            string value = config.Values[0];
+                            string loggedValue = config.Key1 != null && config.Key1.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0 ? "********" : value;
 
                             if (logger.IsInfoEnabled)
                             {
-                                logger.InfoFormat("DealWithVNCConfigType - received new config item: Key=\"{0}\" Value=\"{1}\"", config.key1, loggedValue);
+                                logger.InfoFormat("DealWithVNCConfigType - received new config item: Key=\"{0}\" Value=\"{1}\"", config.Key1, loggedValue);
                             }
 
-                            if (config.key1.Equals("VNC_DisplayTrayIcon", StringComparison.OrdinalIgnoreCase))
+                            if (config.Key1.Equals("VNC_DisplayTrayIcon", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.VNC_DisplayTrayIcon = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("VNC_MultiView", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("VNC_MultiView", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.VNC_ConnectPriority = value.Trim();
                             }
-                            else if (config.key1.Equals("VNC_RemoveWallpaper", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("VNC_RemoveWallpaper", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.VNC_RemoveWallpaper = Boolean.Parse(value);
                             }
-                            else if (config.key1.Equals("VNC_EnableBlankMonitor", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("VNC_EnableBlankMonitor", StringComparison.OrdinalIgnoreCase))
                             {
                                 bool disableControlBlanking = false;
                                 try
@@ -2660,15 +2660,15 @@ namespace RemoteControl
 
                                 RCConfig.Instance.VNC_EnableBlankMonitor = disableControlBlanking;
                             }
-                            else if (config.key1.Equals("VNC_LastDisconnect", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("VNC_LastDisconnect", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.VNC_LockSetting = value;
                             }
-                            else if (config.key1.Equals("VNC_HostPort", StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals("VNC_HostPort", StringComparison.OrdinalIgnoreCase))
                             {
                                 RCConfig.Instance.VNC_HostPort = Int32.Parse(value);
                             }
-                            else if (config.key1.Equals(KEY_VNC_PASSWORD, StringComparison.OrdinalIgnoreCase))
+                            else if (config.Key1.Equals(KEY_VNC_PASSWORD, StringComparison.OrdinalIgnoreCase))
                             {
                                string decoded = Utility.Base64DecodeUTF8(value);
                                RCConfig.Instance.VNCPassword = decoded;

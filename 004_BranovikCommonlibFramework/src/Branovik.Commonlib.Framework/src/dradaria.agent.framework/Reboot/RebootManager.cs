@@ -6,11 +6,12 @@ namespace dradaria.agent.Reboot
     public enum MaintenanceDataType
     {
         DotNetPatch,
-        WindowsPatch
+        WindowsPatch,
+        Net4
     }
 
     /// <summary>Tells whether Windows waits for a restart to finish installing updates.</summary>
-    public class RebootManager
+    public partial class RebootManager
     {
         private static readonly RebootManager instance = new RebootManager();
 

@@ -95,7 +95,7 @@ namespace dradaria.agent.framework
         public int WorkScheduler { get; set; } = 10;
         public int RemoteTaskHandlerStartDelayMinutes { get; set; }
         public string TraceComponent { get; set; } = "";
-        public long GenericFilesTimestamp { get; set; }
+        public long GenericFilesTimestamp { get { return genericFilesTimestamp; } set { if (genericFilesTimestamp == value) return; genericFilesTimestamp = value; GenericFilesTimestampChanged?.Invoke(); } }
         public string CollectorType { get; set; } = "off";
         public int CollectorInterval { get; set; } = 30;
         public int CollectorMaxItems { get; set; } = 10;

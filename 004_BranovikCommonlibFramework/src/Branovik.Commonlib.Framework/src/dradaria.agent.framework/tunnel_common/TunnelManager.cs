@@ -7,7 +7,7 @@ using log4net;
 namespace dradaria.agent.module.tunnel_common
 {
     /// <summary>The agent-wide list of open tunnels: the SSH tunnel manager and the alternative tunnels register theirs here.</summary>
-    public class TunnelManager
+    public partial class TunnelManager
     {
         /// <summary>The tunnel whose registration made the list non-empty or whose removal emptied it.</summary>
         public class LastTunnelDisconnectArgs : EventArgs

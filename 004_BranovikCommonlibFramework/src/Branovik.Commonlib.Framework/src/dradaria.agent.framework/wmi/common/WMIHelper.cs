@@ -2,7 +2,7 @@ using System.Management;
 
 namespace dradaria.agent.framework.wmi.common
 {
-    public static class WMIHelper
+    public static partial class WMIHelper
     {
         public enum OSArchitecture
         {
