@@ -11,7 +11,11 @@ namespace RemoteControl
     {
         private const string SERVICE_NAME_NRM = "RSMWebServer";
         private static readonly AgentLog logger = new AgentLog(LogManager.GetLogger(typeof(NRMInterface)));
+        private const string SERVICE_NAME_MAIN = "RemoteSupportManager";
+        private const string NRM_SETTINGS_KEY = @"SOFTWARE\N-able Technologies\Remote Manager";
+        private static readonly string[] NRM_SERVICES = { SERVICE_NAME_MAIN, SERVICE_NAME_NRM };
         private static bool winRDPBased;
+        private static bool telnetBased;
         private readonly string installerPath;
 
         public NRMInterface(string installerPath)
@@ -25,6 +29,59 @@ namespace RemoteControl
             winRDPBased = isWinRDPBased;
         }
 
+        /// <summary>NRM before revision 143 takes its sessions over telnet (installed with TELNETBASED=1).</summary>
+        public static void SetTelnetBased(bool isTelnetBased)
+        {
+            telnetBased = isTelnetBased;
+        }
+
+        public static bool CheckAllNRMServicesRunning()
+        {
+            foreach (string service in NRM_SERVICES)
+            {
+                if (!ServiceUtil.IsRunning(service)) return false;
+            }
+            return true;
+        }
+
+        public static void StartAllNRMServices()
+        {
+            foreach (string service in NRM_SERVICES)
+            {
+                if (!ServiceUtil.IsRunning(service)) ServiceUtil.StartService(service, true, TimeSpan.FromMinutes(1));
+            }
+        }
+
+        /// <summary>Writes the RSM settings of RCConfig into NRM's settings key, restarts NRM's main service to take them
+        /// and starts the services that are not running; false when that fails.</summary>
+        public static bool ApplyConfigAndServiceCheck()
+        {
+            try
+            {
+                RCConfig config = RCConfig.Instance;
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(NRM_SETTINGS_KEY))
+                {
+                    key.SetValue(RSMConfigOptions.EnableSysTray.ToString(), config.RSM_DisplayTrayIcon ? 1 : 0);
+                    key.SetValue(RSMConfigOptions.DisableWallpaper.ToString(), config.RSM_DisableWallpaper ? 1 : 0);
+                    key.SetValue(RSMConfigOptions.AskForPermission.ToString(), config.RSM_AskPermissionFromUser ? 1 : 0);
+                    key.SetValue(RSMConfigOptions.AskForPermissionDefault.ToString(), config.RSM_AllowRCAfterWarningTimeout ? 1 : 0);
+                    key.SetValue(RSMConfigOptions.EnableUserNotification.ToString(), config.RSM_DisplayNotification ? 1 : 0);
+                    key.SetValue(RSMConfigOptions.FullCtrlBypassUsrPerm.ToString(), config.RSM_DoNotAskPermission ? 1 : 0);
+                    key.SetValue(RSMConfigOptions.PermissionText.ToString(), config.RSM_WarningText ?? string.Empty);
+                    key.SetValue(RSMConfigOptions.PermissionTimeout.ToString(), config.RSM_WarningDuration);
+                    key.SetValue(RSMConfigOptions.Port.ToString(), config.RSM_TargetPort);
+                }
+                if (ServiceUtil.IsRunning(SERVICE_NAME_MAIN)) ServiceUtil.StopService(SERVICE_NAME_MAIN, true, TimeSpan.FromMinutes(1));
+                StartAllNRMServices();
+                return CheckAllNRMServicesRunning();
+            }
+            catch (Exception ex)
+            {
+                if (logger.IsErrorEnabled) logger.Error("ApplyConfigAndServiceCheck failed", ex);
+                return false;
+            }
+        }
+
         public bool InstallNRM(out string message)
         {
             if (!File.Exists(installerPath))
@@ -32,7 +89,7 @@ namespace RemoteControl
                 message = "NRM installer not found: " + installerPath;
                 return false;
             }
-            string args = string.Format("/i \"{0}\" /qn WINRDPBASED={1}", installerPath, winRDPBased ? 1 : 0);
+            string args = string.Format("/i \"{0}\" /qn WINRDPBASED={1} TELNETBASED={2}", installerPath, winRDPBased ? 1 : 0, telnetBased ? 1 : 0);
             return RunMsiexec(args, out message);
         }
 

@@ -40,6 +40,13 @@ namespace RemoteControl
             return null;
         }
 
+        /// <summary>The installed NRM version as text; null when NRM is not installed.</summary>
+        public static string GetNRMVersionAsString()
+        {
+            Version version = GetNRMVersion();
+            return version == null ? null : version.ToString();
+        }
+
         /// <summary>True when an application answers on 127.0.0.1:port with the protocol's greeting (e.g. "RFB" for VNC).</summary>
         public static bool TestAvailablility(int port, string protocol)
         {

@@ -83,5 +83,21 @@ namespace RemoteControl
                 catch (Exception ex) { if (logger.IsWarnEnabled) logger.Warn("Could not end " + SETUP_PROCESS_NAME, ex); }
             }
         }
+        /// <summary>Writes RCConfig's VNC settings into ultravnc.ini (password, port, tray icon, wallpaper, blanking,
+        /// connect priority, lock setting) and restarts the VNC service to take them.</summary>
+        public void ConfigureVNC()
+        {
+            RCConfig config = RCConfig.Instance;
+            INIFileHelper ini = new INIFileHelper(IniFilePath);
+            SetPassword(config.VNCPassword);
+            ini.WriteValue(ADMIN_SECTION, "PortNumber", config.VNC_HostPort.ToString());
+            ini.WriteValue(ADMIN_SECTION, "DisableTrayIcon", config.VNC_DisplayTrayIcon ? "0" : "1");
+            ini.WriteValue(ADMIN_SECTION, "RemoveWallpaper", config.VNC_RemoveWallpaper ? "1" : "0");
+            ini.WriteValue(ADMIN_SECTION, "BlankMonitorEnabled", config.VNC_EnableBlankMonitor ? "1" : "0");
+            ini.WriteValue(ADMIN_SECTION, "ConnectPriority", config.VNC_ConnectPriority ?? "0");
+            ini.WriteValue(ADMIN_SECTION, "LockSetting", config.VNC_LockSetting ?? "0");
+            StopService();
+            StartService();
+        }
     }
 }

@@ -13,6 +13,7 @@ using dradaria.agent.framework.Communication;
 using dradaria.agent.Reboot;
 using Ionic.Zip;
 using dradaria.agent.framework.rpc;
+using dradaria.agent.framework.serverproxy;
 
 namespace RemoteControl
 {

@@ -5,7 +5,7 @@ using System.ServiceProcess;
 namespace dradaria.agent.framework.util
 {
     /// <summary>Windows service control by service name (fails with the service controller's exception where there is none).</summary>
-    public static class ServiceUtil
+    public static partial class ServiceUtil
     {
         public static bool IsRunning(string serviceName)
         {
