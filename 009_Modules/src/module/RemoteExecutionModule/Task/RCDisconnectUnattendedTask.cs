@@ -84,7 +84,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                 // delete private files
                 String userhome = System.Environment.GetEnvironmentVariable("USERPROFILE");
                 String tmpdir = System.IO.Path.Combine(userhome, CONFIG_SECTION);
-                String identityFile = tmpdir + "\\PrivateKey." + this.m_strRCTask;
+                String identityFile = tmpdir + "\\PrivateKey." + this.m_strRCTask.Replace("Disconnect", "Connect");
 
 
                 // delete private key
