@@ -116,7 +116,7 @@ namespace Agent.Tests
             }) { IsBackground = true };
             server.Start();
 
-            string bitsadmin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bitsadmin.exe");
+            string bitsadmin = AppDomain.CurrentDomain.BaseDirectory + "bitsadmin.exe"; // where the class looks for it
             string oldProxy = ServerConfig.Instance.Proxy;
             try
             {
