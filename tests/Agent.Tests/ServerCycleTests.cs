@@ -168,7 +168,8 @@ namespace Agent.Tests
 
         public static void WaitFor(Func<bool> condition, string what)
         {
-            DateTime until = DateTime.UtcNow.AddSeconds(30);
+            // DataSender waits 30 s after a failed delivery (results other tests left for servers that are gone)
+            DateTime until = DateTime.UtcNow.AddSeconds(90);
             while (!condition())
             {
                 Assert.True(DateTime.UtcNow < until, "Timed out waiting for " + what);
