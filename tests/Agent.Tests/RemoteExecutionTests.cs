@@ -211,11 +211,27 @@ namespace Agent.Tests
                 Assert.Equal("LocalRemoteDesktopTask", ActionName(parameters));
                 parameters["RemoteControlTask"] = "DisconnectUnattended";
                 Assert.Equal("LocalRCDisconnectionTask", ActionName(parameters));
+                parameters["RemoteControlType"] = "Generic"; // the local generic connection's tunnel is closed the same way
+                Assert.Equal("LocalRCDisconnectionTask", ActionName(parameters));
             }
             finally
             {
                 ApplianceConfig.Instance.DeployType = deployType;
             }
+        }
+
+        // A power control task as the server sends it (its command in RemoteExecutionItemID) reaches the device's AMT service.
+        [Fact]
+        public void PowerControlTakesItsCommandFromTheServersItemID()
+        {
+            T_RemoteExecutionTask task = FileTransferTask(FileTransferTaskId + 2, "/", "unused", new byte[0], "", "");
+            task.RemoteExecutionItemID = 51; // power up
+            task.Files = null;
+            task.Properties = new[] { Value("RemoteExecutionType", "PowerControl"), Value(Keys.INTELAMT_USER, "admin"), Value(Keys.INTERAMT_PASSWORD, "secret") };
+
+            T_RemoteExecutionTaskResult result = new RemoteExecution().Execute(DTORequestBuilder.BuildRemoteTaskRequest(task)).GetRemoteExecutionTaskResults()[0];
+
+            Assert.True(RemoteExecutionTaskKeys.REMOTE_EXECUTION_TASK_COMPLETED == result.Status, result.StatusMessage);
         }
 
         // A target path with a drive goes to that drive's admin share; without one, to ADMIN$\system32; task accounts

@@ -277,7 +277,8 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     isLocalAgent && 
                     (strRCType == "Remote Support Manager" || 
                      strRCType == "RemoteDesktop" ||
-                     strRCType == "VNC"))
+                     strRCType == "VNC" ||
+                     strRCType.Equals("Generic", StringComparison.OrdinalIgnoreCase) || strRCType == "Web"))
                     || (strRCTask == "DisconnectUnattended" && strRCType == "Web" && isSingleTargetIP && !Utility.IsLocalHost(ipaddress))
                     )
                 {

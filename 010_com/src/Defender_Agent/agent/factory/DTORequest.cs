@@ -607,7 +607,7 @@ namespace dradaria.agent.factory
             table.Add(dradaria.agent.framework.util.Keys.RemoteExecutionTaskID, tAction.RemoteExecutionTaskID.ToString());
             table.Add(Keys.RemoteExecutionItemName, tAction.RemoteExecutionItemName);
             table.Add(Keys.DeviceUriList, tAction.DeviceURIs);
-            table.Add(Keys.RemoteExecutionItemID, tAction.RemoteExecutionItemID);
+            table.Add(Keys.RemoteExecutionItemID, tAction.RemoteExecutionItemID.ToString());
             StringBuilder sb = new StringBuilder();
             Dictionary<string, Dictionary<string, string>> remoteExecutionTargetConfigs = new Dictionary<string, Dictionary<string, string>>();
             Dictionary<string, string> remoteExecutionTargetConfigProperties = null;
