@@ -182,7 +182,7 @@ namespace Agent.Tests
             controller.Stop();
             StatusMachine.Instance.Status = AgentStatus.Normal;
             Server.Stop();
-            Directory.Delete(DataFolder, true);
+            try { Directory.Delete(DataFolder, true); } catch (IOException) { }
         }
     }
 
