@@ -191,7 +191,8 @@ namespace dradaria.agent.stubs
                 case "SubmitRemoteExecutionTaskResults":
                     return Unknown(Arg<T_RemoteExecutionTaskResult[]>(call, "results").Select(r => r.RemoteExecutionTaskID),
                         Read<T_RemoteExecutionTask>("RemoteExecutionTasks.xml").Select(t => t.RemoteExecutionTaskID)
-                            .Concat(Read<T_ManagementTask>("ManagementTasks.xml").Select(t => t.TaskID)));
+                            .Concat(Read<T_ManagementTask>("ManagementTasks.xml").Select(t => t.TaskID))
+                            .Concat(Read<T_Action>("ActionTasks.xml").SelectMany(a => a.Parameters ?? new T_Parameter[0]).Select(p => p.TaskID)));
                 case "SendApplianceRestartedMessage":
                 case "AddExclusion":
                 case "ComponentStatusUpdate":

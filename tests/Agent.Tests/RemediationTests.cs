@@ -171,6 +171,23 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void SelfHealing_AutomationPolicy_SendsWhyThePolicyDidNotRun()
+        {
+            DTORequest request = SelfHealingRequest(9208, "automationpolicy");
+            request.AddAutomationPolicySHParams("automationPolicyUUID", "6f1c2a9e-0b7d-4c1e-9a51-3d2f8e7b4c10");
+
+            RunScan(request, 5);
+            RunScan(request, 3);
+
+            T_DataWithState[] sent = QueuedScanData(9208);
+            Assert.Equal(2, sent.Length);
+            Assert.Equal(RemediationKeys.SH_FAILED, sent[1].SelfHealing.SelfHealStatus);
+            // neither PowerShell nor .NET 4 is registered in Mono's registry: the checks refuse before the engine runs
+            Assert.Contains(sent[1].SelfHealing.Message, new[] { NLocalMsg.AG_ERR_REMO_050, NLocalMsg.AG_ERR_REMO_058 });
+            Assert.Equal(RemoteExecutionTaskKeys.T_ACTIVITY_FAILED, sent[1].SelfHealing.DeviceResult.Status);
+        }
+
+        [Fact]
         public void SelfHealing_PreRetries_RescanBeforeActing()
         {
             DTORequest request = SelfHealingRequest(9203, "restartservice");

@@ -38,10 +38,12 @@ namespace Agent.Tests
         {
             RCConfig config = RCConfig.Instance;
             string oldPassword = config.VNCPassword;
+            Version oldVersion = config.MSPAVersion;
             try
             {
                 config.VNCPassword = "vnc-pw-1";
                 config.RSM_WarningText = "Allow remote control?";
+                config.MSPAVersion = new Version(1, 2, 3, 4);
 
                 XmlDocument file = new XmlDocument();
                 file.Load(RCConfigPath);
@@ -52,10 +54,12 @@ namespace Agent.Tests
                 RCConfig reloaded = LoadFreshRCConfig();
                 Assert.Equal("vnc-pw-1", reloaded.VNCPassword);
                 Assert.Equal("Allow remote control?", reloaded.RSM_WarningText);
+                Assert.Equal(new Version(1, 2, 3, 4), reloaded.MSPAVersion);
             }
             finally
             {
                 config.VNCPassword = oldPassword;
+                config.MSPAVersion = oldVersion;
             }
         }
 

@@ -34,7 +34,7 @@ namespace Agent.Tests
         private const string SshUser = "agenttest";
         private const string SshPassword = "Test-Pass1";
 
-        private const int FileTransferTaskId = 9101;
+        private const int FileTransferTaskId = 3101;
 
         /// <summary>Serves files from memory on 127.0.0.1 (the server's download path) until disposed.</summary>
         private sealed class FileServer : IDisposable
@@ -272,9 +272,9 @@ namespace Agent.Tests
                 { Keys.networkSharePassword, "" }, { Keys.taskUserName, "" }, { Keys.taskPassword, "" } };
             return new Hashtable
             {
-                { Keys.TASK_ID, "4700" }, { "RemoteExecutionType", "RemoteControl" }, { Keys.TargetIPs, "127.0.0.1;" },
+                { Keys.TASK_ID, "3200" }, { "RemoteExecutionType", "RemoteControl" }, { Keys.TargetIPs, "127.0.0.1;" },
                 { Keys.TargetConfigs, new Dictionary<string, Dictionary<string, string>> { { "127.0.0.1", target } } },
-                { "RemoteControlTask", rcTask }, { "RemoteControlType", "RemoteDesktop" }, { "UniqueID", "4700" }, { "Username", SshUser },
+                { "RemoteControlTask", rcTask }, { "RemoteControlType", "RemoteDesktop" }, { "UniqueID", "3200" }, { "Username", SshUser },
                 { "RemoteControlTaskId", remoteControlTaskId.ToString() }, { "TargetIp4Address", "127.0.0.1" },
                 { "HostPort", applicationPort.ToString() }, { "RemotePort", serverPort.ToString() },
                 { "SshServerIp4Address", "127.0.0.1" }, { "SshServerUsername", SshUser }, { "SSHPassword", SshPassword }
@@ -298,7 +298,7 @@ namespace Agent.Tests
                 // the connectivity check of the application takes the first connection
                 new Thread(() => { using (application.AcceptTcpClient()) { } }) { IsBackground = true }.Start();
                 T_RemoteExecutionTaskResult connected = new RemoteExecution().Execute(
-                    new DTORequest(LocalRemoteControlTask("ConnectUnattended", 4711, applicationPort, serverPort))).GetRemoteExecutionTaskResults()[0];
+                    new DTORequest(LocalRemoteControlTask("ConnectUnattended", 3201, applicationPort, serverPort))).GetRemoteExecutionTaskResults()[0];
                 Assert.True("0" == connected.DeviceResults[0].Status, connected.DeviceResults[0].Message);
                 Assert.True(SSHTunnelManager.Instance.ConnectionsInProgress);
 
@@ -315,14 +315,14 @@ namespace Agent.Tests
                 }
 
                 T_RemoteExecutionTaskResult disconnected = new RemoteExecution().Execute(
-                    new DTORequest(LocalRemoteControlTask("DisconnectUnattended", 4711, applicationPort, serverPort))).GetRemoteExecutionTaskResults()[0];
+                    new DTORequest(LocalRemoteControlTask("DisconnectUnattended", 3201, applicationPort, serverPort))).GetRemoteExecutionTaskResults()[0];
                 Assert.Equal("0", disconnected.DeviceResults[0].Status);
                 Assert.False(SSHTunnelManager.Instance.ConnectionsInProgress);
             }
             finally
             {
                 ApplianceConfig.Instance.DeployType = deployType;
-                SSHTunnelManager.Instance.Disconnect(4711);
+                SSHTunnelManager.Instance.Disconnect(3201);
                 application.Stop();
             }
         }

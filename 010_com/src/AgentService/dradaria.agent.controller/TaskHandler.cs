@@ -762,6 +762,7 @@ namespace dradaria.agent.controller
 
             getConfigThread.Stop();
             updateTasksThread.Stop();
+            if (mVMwarePoolManager != null) mVMwarePoolManager.Stop();
 
             if (logger.IsWarnEnabled)
             {

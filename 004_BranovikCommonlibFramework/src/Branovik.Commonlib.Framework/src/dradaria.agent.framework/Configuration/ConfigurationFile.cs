@@ -132,7 +132,10 @@ namespace dradaria.agent.framework.Configuration
             ConfigurationItemAttribute item = Item(field);
             if (item.Encrypted && text.Length > 0)
                 text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(text), Encoding.UTF8.GetBytes(item.Entropy ?? ""), item.Scope));
-            return type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
+            if (type.IsEnum) return Enum.Parse(type, text);
+            if (typeof(IConvertible).IsAssignableFrom(type)) return Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
+            // other types (Version, Guid, TimeSpan) are written as their ToString(): read back with their Parse(string)
+            return type.GetMethod("Parse", new[] { typeof(string) }).Invoke(null, new object[] { text });
         }
 
         private static void Write(FieldInfo field, object value, XmlElement element)

@@ -52,6 +52,17 @@ namespace dradaria.agent.controller
         {
             stopQueuedTasksTimer();
         }
+        /// <summary>Stops the queued tasks timer and wakes every worker with TimeToDie, so that their threads end.</summary>
+        public void Close()
+        {
+            lock (m_lock)
+            {
+                stopQueuedTasksTimer();
+                foreach (NWorkerThread worker in m_busyThreads.Values) worker.Stop();
+                foreach (NWorkerThread worker in m_idleThreads) worker.Stop();
+            }
+        }
+
         public NWorkerThread getWorkerThread()
         {
             // called from request threads

@@ -65,6 +65,16 @@ namespace dradaria.agent.controller
             }
         }
 
+        /// <summary>At the service's stop: no more statistics, and every pool's workers told to leave.</summary>
+        public void Stop()
+        {
+            lock (lockManager)
+            {
+                if (m_statisticsTimer != null) m_statisticsTimer.Dispose();
+                foreach (QueuedThreadPool vmware in m_VMWarePool) vmware.Close();
+            }
+        }
+
         public bool AddList(String poolID, List<Collector.Item> items )
         {
             try

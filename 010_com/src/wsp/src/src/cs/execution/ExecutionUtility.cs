@@ -1,5 +1,7 @@
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;
+using dradaria.agent.framework.rpc;
+using AutomationManager;
 using System;
 
 namespace dradaria.agent.execution
@@ -229,6 +231,63 @@ namespace dradaria.agent.execution
             {
                 Logger.InfoFormat("TaskId : {0}, ExecuteAutomationPolicy for script {1} started.", m_dtoRequest.TaskID, m_dtoRequest.SHSelectedScript);
             }
+            // the same checks as the remote execution module's automation policy task
+            if (!new AutomationManager.AutomationPolicyUtil().IsPowerShelllInstalled(Logger))
+            {
+                ErrorMsg = NLocalMsg.Get_Exception_String(NLocalMsg.AG_ERR_REMO_050);
+            }
+            bool isDotNet4Installed = false;
+            if (!AutomationManager.AutomationPolicyUtil.IsDotNet4Installed(ref isDotNet4Installed) || !isDotNet4Installed)
+            {
+                ErrorMsg = NLocalMsg.Get_Exception_String(NLocalMsg.AG_ERR_REMO_058);
+            }
+            AMExecutionParameters executionparams = new AMExecutionParameters();
+            string policyID = null, parameters = null;
+            m_dtoRequest.AutomationPolicySHParams.TryGetValue("automationPolicyUUID", out policyID);
+            m_dtoRequest.AutomationPolicySHParams.TryGetValue("automationmanagertaskparameters", out parameters);
+            if (ErrorMsg == null && string.IsNullOrEmpty(policyID))
+            {
+                ErrorMsg = AUTOMATION_POLICY_PARAMETES_INVALID;
+            }
+            if (ErrorMsg != null)
+            {
+                Logger.ErrorFormat("TaskId : {0}, automation policy not executed: {1}", m_dtoRequest.TaskID, ErrorMsg);
+                return opresult;
+            }
+            executionparams.PolicyID = policyID;
+            executionparams.Parameters = parameters;
+            string userName, password, domain, strippedUsername;
+            SelectCredentialsForExecution(remediationParameters, Logger, out userName, out password);
+            if (!string.IsNullOrEmpty(userName))
+            {
+                Utility.SplitUserNameIfRequired(userName, out domain, out strippedUsername);
+                executionparams.Credential = new Credentials(domain, strippedUsername, password);
+            }
+            AutomationManagerResult amResult = AutomationManager.AutomationManager.Instance.Execute(executionparams);
+            string policyInstanceID = amResult.GetPolicyInstanceID();
+            DateTime timeOut = DateTime.Now.AddMinutes(remediationParameters.ExecutionTimeOutInMinutes);
+            while (amResult.IsSuccess() && !string.IsNullOrEmpty(policyInstanceID) && StatusMachine.Instance.Status != AgentStatus.Stop)
+            {
+                AutomationManagerStatusResult status = AutomationManager.AutomationManager.Instance.GetStatus(policyInstanceID);
+                if (!status.IsSuccess() || status.GetStatus() == AutomationManagerStatusResult.AutomationManagerJobStatus.Failed)
+                {
+                    amResult = status;
+                    break;
+                }
+                if (status.GetStatus() == AutomationManagerStatusResult.AutomationManagerJobStatus.NotRunning)
+                {
+                    ErrorMsg = string.Empty;
+                    return true;
+                }
+                if (DateTime.Now > timeOut)
+                {
+                    AutomationManager.AutomationManager.Instance.Stop(policyInstanceID);
+                    ErrorMsg = RemediationKeys.AUTOMATION_POLICY_TIMED_OUT;
+                    return opresult;
+                }
+                System.Threading.Thread.Sleep(Keys._5SEC);
+            }
+            ErrorMsg = AutomationManagerErrorMapping.Instance.GetErrorDescription(amResult.ReturnCode(), Logger);
             return opresult;
         }
 
