@@ -502,11 +502,13 @@ namespace dradaria.agent.framework.localAssetScanner
 
 			Dictionary<String, String> newresultInfoVector = new Dictionary<String, String>();
 			string currentUser = "";
+			string currentDomain = Environment.MachineName;
 
 			int intUName_DifPos = UNameWithDomain.LastIndexOf('\\');
 			if (intUName_DifPos != -1)
 			{
 				currentUser = UNameWithDomain.Substring(intUName_DifPos + 1);
+				currentDomain = UNameWithDomain.Substring(0, intUName_DifPos);
 			}
 			else
 			{
@@ -516,7 +518,7 @@ namespace dradaria.agent.framework.localAssetScanner
 			if (!String.IsNullOrEmpty(currentUser))
 			{
 				CimHelper.AddDataValue(newresultInfoVector, "username", currentUser);
-				CimHelper.AddDataValue(newresultInfoVector, "userdomain", currentUser);
+				CimHelper.AddDataValue(newresultInfoVector, "userdomain", currentDomain);
 				CimHelper.AddCimDataTable(assetResult, "lastloggedinuser", LastLoginUserKeys.FIELDS, LastLoginUserKeys.KEYS, newresultInfoVector);
 			}
 
