@@ -108,7 +108,7 @@ namespace dradaria.agent.framework.localAssetScanner
 
                             // Total physical memory and populated slots.
                             ArrayList alWtD_lev1;
-                            alWtD_lev1 = (ArrayList)wmiResults[NALADWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemory];
+                            alWtD_lev1 = wmiResults.ContainsKey(NALADWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemory) ? (ArrayList)wmiResults[NALADWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemory] : null;
 
                             ulong ulTotalPhysicalMemory = 0;
                             string strCaptacity = "";
@@ -224,11 +224,11 @@ namespace dradaria.agent.framework.localAssetScanner
                             }
 
                             //Get total memory slots
-                            alWtD_lev1 = (ArrayList)wmiResults[NALADWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemoryArray];
+                            alWtD_lev1 = wmiResults.ContainsKey(NALADWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemoryArray) ? (ArrayList)wmiResults[NALADWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemoryArray] : null;
                             uint iTotalSlot = 0;
                             uint iSlot = 0;
 
-                            foreach (Dictionary<string, string> ht in alWtD_lev1)
+                            foreach (Dictionary<string, string> ht in alWtD_lev1 ?? new ArrayList())
                             {
                                 var strMemDevices = ht["MemoryDevices"];
                                 if (!string.IsNullOrEmpty(strMemDevices))
@@ -248,7 +248,7 @@ namespace dradaria.agent.framework.localAssetScanner
                             // Chassis Type ---
                             ArrayList alWtD_Tier1;
                             //Determine whether computer is a laptop or desktop.
-                            alWtD_Tier1 = (ArrayList)wmiResults[NALADWmiProbe.WMI_QUERIES.WQL_Win32_SystemEnclosure];
+                            alWtD_Tier1 = wmiResults.ContainsKey(NALADWmiProbe.WMI_QUERIES.WQL_Win32_SystemEnclosure) ? (ArrayList)wmiResults[NALADWmiProbe.WMI_QUERIES.WQL_Win32_SystemEnclosure] : null;
                             if (alWtD_Tier1 != null && alWtD_Tier1.Count > 0 )
                             {
                                 foreach (Dictionary<string, string> ht in alWtD_Tier1)
@@ -1167,7 +1167,7 @@ namespace dradaria.agent.framework.localAssetScanner
                                 logger.DebugFormat("PrepareData: WMI_QUERIES.WQL_Win32_PhysicalMedia({0})", alWin32DiskDrive.Count);
                             }
                         }
-                        foreach (Dictionary<string, string> ht in alWin32DiskDrive)
+                        foreach (Dictionary<string, string> ht in alWin32DiskDrive ?? new ArrayList())
                         {
                             try
                             {
@@ -2093,7 +2093,7 @@ namespace dradaria.agent.framework.localAssetScanner
                                     // There are children and self entities in the MSVM_COMPUTERSYSTEM WMI class.
                                     // The self entity has a Caption attribute property of “Hosting Computer System”. The children has Caption IS NOT EQUAL TO “Hosting Computer System”.
 
-                                    if (string.Compare(ht["Caption"], "HostingComputerSystem", StringComparison.OrdinalIgnoreCase) != 0)
+                                    if (string.Compare(ht["Caption"], "Hosting Computer System", StringComparison.OrdinalIgnoreCase) != 0)
                                     {
                                         CimHelper.AddDataValue(htHyperVGuest, "guestname", ht["ElementName"]);
                                         if (!string.IsNullOrEmpty(ht["ProcessID"]))
@@ -3077,7 +3077,7 @@ namespace dradaria.agent.framework.localAssetScanner
                                     {
                                         if (logger.IsDebugEnabled)
                                         {
-                                            logger.DebugFormat("AvDefinitionsUpdateTime --> [{0}]",mo["AvDefinitionsUpdateTime"].ToString());
+                                            logger.DebugFormat("AvDefinitionsUpdateTime --> [{0}]",mo["AvDefinitionsUpdateTime"]);
                                         }
 
                                     ManagementBaseObject[] wmiavdef = null;
@@ -3096,7 +3096,7 @@ namespace dradaria.agent.framework.localAssetScanner
 
                                         foreach (ManagementBaseObject mbo in wmiavdef)
                                         {
-                                            if (mbo["engineid"].ToString() != null)
+                                            if (mbo["engineid"] != null)
                                             {
                                                 string engineid = mbo["engineid"].ToString();
                                                 string enginename = "";
