@@ -1001,7 +1001,7 @@ namespace dradaria.agent.framework.localAssetScanner
                 Pipeline pipeline1 = myrunspace.CreatePipeline();
 
                 Command command1 = new Command("Get-PSSnapin");
-                command1.Parameters.Add("Name");
+                command1.Parameters.Add("Name", "*");
                 pipeline1.Commands.Add(command1);
                 Collection<PSObject> psresults1 = pipeline1.Invoke();
                 logger.Info("Count of PS Snapin:" + psresults1.Count);
@@ -1037,7 +1037,7 @@ namespace dradaria.agent.framework.localAssetScanner
                 Command command1 = new Command("Get-Module");
                 CommandParameter commandParameter1 = new CommandParameter("ListAvailable");
                 command1.Parameters.Add(commandParameter1);
-                command1.Parameters.Add("Name");
+                command1.Parameters.Add("Name", "*");
                 pipeline1.Commands.Add(command1);
                 Collection<PSObject> psresults1 = pipeline1.Invoke();
                 logger.Info("Count of PS Modules:" + psresults1.Count);
