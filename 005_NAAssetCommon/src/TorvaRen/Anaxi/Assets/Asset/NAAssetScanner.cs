@@ -257,7 +257,7 @@ namespace dradaria.agent.module.asset
                                 }
                             }
 
-                            ArrayList memoryDevices = wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemory];
+                            ArrayList memoryDevices = wmiResults.ContainsKey(NAWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemory) ? wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemory] : null;
                             ulong totalMemory = 0; //Total Memory Size
                             string tmpCapacity = "";
                             ulong nCapacity = 0; //Capacity for individual stick of memory
@@ -301,9 +301,10 @@ namespace dradaria.agent.module.asset
                             if (logger.IsDebugEnabled) logger.DebugFormat("{0} PopulatedMemory_Slots:{1}", m_ScanIP, PopulatedMemory_Slots.ToString("g"));
                             CimHelper.AddDataValue(theComputerData, "PopulatedMemory_Slots", PopulatedMemory_Slots.ToString("g"));
 
-                            ArrayList devicesMemoryArray = wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemoryArray];
+                            ArrayList devicesMemoryArray = wmiResults.ContainsKey(NAWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemoryArray) ? wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemoryArray] : null;
                             uint TotalMemory_Slots = 0;
                             uint tmpMemoryDevices = 0;
+                            if (devicesMemoryArray != null)
                             foreach (NAProbeResults<string, string> c in devicesMemoryArray)
                             {
                                 string memoryDevices1 = c["MemoryDevices"];
@@ -315,7 +316,7 @@ namespace dradaria.agent.module.asset
                             if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: TotalMemory_Slots = {1})", m_ScanIP, TotalMemory_Slots.ToString("g"));
 
 
-                            ArrayList systemEnclosures = wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_SystemEnclosure];
+                            ArrayList systemEnclosures = wmiResults.ContainsKey(NAWmiProbe.WMI_QUERIES.WQL_Win32_SystemEnclosure) ? wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_SystemEnclosure] : null;
                             if (systemEnclosures != null && systemEnclosures.Count > 0)
                             {
                                 foreach (NAProbeResults<string, string> c in systemEnclosures)
