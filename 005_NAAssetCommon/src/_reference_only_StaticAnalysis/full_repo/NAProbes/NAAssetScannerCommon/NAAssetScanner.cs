@@ -663,7 +663,8 @@ namespace dradaria.agent.module.asset
             {
                 //Formate 3 and 4
 
-                int iPosPathEnd = strFullPath.LastIndexOf('\\');
+                int iPosExe = strFullPath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+                int iPosPathEnd = -1 == iPosExe ? strFullPath.LastIndexOf('\\') : strFullPath.LastIndexOf('\\', iPosExe);
 
                 iPosPathEnd = -1 == iPosPathEnd ? 0 : iPosPathEnd;
                 int iPosSpaceEnd = strFullPath.IndexOf(' ', iPosPathEnd);
@@ -897,7 +898,7 @@ namespace dradaria.agent.module.asset
     public class PlinkSSH
     {
         private AgentLog logger;
-        private object objLock;
+        private object objLock = new object();
 
         private List<string> output = new List<string>();
         private bool keepReading;
@@ -960,10 +961,10 @@ namespace dradaria.agent.module.asset
 
             DateTime start = DateTime.UtcNow;
 
-            while (output.Count == 0 && (DateTime.UtcNow - start) < TimeSpan.FromMinutes(5))
+            while (OutputCount() == 0 && (DateTime.UtcNow - start) < TimeSpan.FromMinutes(5))
                 Thread.Sleep(10);
 
-            if (output.Count == 0)
+            if (OutputCount() == 0)
                 if (logger.IsWarnEnabled) logger.Warn("No output received after 5 minutes.");
 
             if (IsExists("The server's host key is not cached in the registry"))
@@ -1015,12 +1016,23 @@ namespace dradaria.agent.module.asset
             return sb.ToString();
         }
 
+        private int OutputCount()
+        {
+            lock (objLock)
+            {
+                return output.Count;
+            }
+        }
+
         public bool IsExists(string m)
         {
-            foreach (var s in output)
+            lock (objLock)
             {
-                if (s.Contains(m))
-                    return true;
+                foreach (var s in output)
+                {
+                    if (s.Contains(m))
+                        return true;
+                }
             }
 
             return false;
@@ -1028,10 +1040,13 @@ namespace dradaria.agent.module.asset
 
         public string GetMatch(string m)
         {
-            foreach (var s in output)
+            lock (objLock)
             {
-                if (s.Contains(m))
-                    return s;
+                foreach (var s in output)
+                {
+                    if (s.Contains(m))
+                        return s;
+                }
             }
 
             return String.Empty;
