@@ -423,7 +423,7 @@ namespace dradaria.agent.module.asset
                                         CimHelper.AddDataValue(data, "UniqueID", FilterAscii(results["DeviceID"]));
                                         CimHelper.AddDataValue(data, "Capabilities", results["Capabilities"]);
                                         CimHelper.AddDataValue(data, "Capacity", string.IsNullOrEmpty(results["Size"]) ? "0" : results["Size"]);
-                                        CimHelper.AddDataValue(data, "MediaType", results["Model"]);
+                                        CimHelper.AddDataValue(data, "ModelNumber", results["Model"]);
                                         CimHelper.AddDataValue(data, "MediaType", results["MediaType"]);
                                         alMADs.Add(data);
                                     }
