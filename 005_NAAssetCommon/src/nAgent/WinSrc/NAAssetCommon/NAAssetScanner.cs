@@ -505,6 +505,7 @@ namespace dradaria.agent.module.asset
 
                                         if (logger.IsDebugEnabled) { logger.DebugFormat("PopulateWMITeamViewer remote file {0}, local file {1}, scanned IP {2}", remoteFile, localFile, m_ScanIP); }
                                         bool DebugMode = true;
+                                        bool copied = false;
                                         int retry = 0;
                                         while (DebugMode && retry < 2)
                                         {
@@ -512,6 +513,7 @@ namespace dradaria.agent.module.asset
                                             try
                                             {
                                                 System.IO.File.Copy(remoteFile, localFile, true);
+                                                copied = true;
                                             }
                                             catch (System.IO.FileNotFoundException fnf)
                                             {
@@ -531,7 +533,7 @@ namespace dradaria.agent.module.asset
 
 
                                         String TeamViewerID = "";
-                                        if (TeamViewerHelper.GetTeamviewerVersionID(localFile, ref TeamViewerID))
+                                        if (copied && TeamViewerHelper.GetTeamviewerVersionID(localFile, ref TeamViewerID))
                                         {
                                             Dictionary<String, String> htTeamViewerinfo = new Dictionary<String, String>();
                                             htTeamViewerinfo.AddDataValue("version", displayVersion);
