@@ -61,7 +61,7 @@ namespace dradaria.agent.probe
         {
             if (Logger.IsDebugEnabled) Logger.DebugFormat("GetNetBiosName: start for {0}", domainName);
 
-            const string netBiosPrefix = @"^(?<netBiosName>(\w+))";
+            const string netBiosPrefix = @"^(?<netBiosName>([\w-]+))";
             
             Regex r = new Regex(netBiosPrefix);
             Match m = r.Match(domainName);
