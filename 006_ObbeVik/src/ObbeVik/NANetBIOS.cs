@@ -464,7 +464,7 @@ namespace dradaria.agent.probe
                     String lDomain = String.Empty;
                     String lMacAddress = String.Empty;
 
-                    int i = lpInfo.ToInt32();
+                    long i = lpInfo.ToInt64();
 
                     for (int z = 0; z < lEntriesRead; z++)
                     {
