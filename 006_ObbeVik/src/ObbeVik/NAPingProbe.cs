@@ -123,7 +123,7 @@ namespace dradaria.agent.probe
 
                     if (reply.Status == IPStatus.Success)
                     {
-                        if (Logger.IsDebugEnabled) Logger.DebugFormat("DoPing: Address: {0} RoundTrip time: {1} Time to live: {2} Buffer size: {3}", reply.Address.ToString(), reply.RoundtripTime, reply.Options.Ttl, reply.Buffer.Length);
+                        if (Logger.IsDebugEnabled) Logger.DebugFormat("DoPing: Address: {0} RoundTrip time: {1} Time to live: {2} Buffer size: {3}", reply.Address.ToString(), reply.RoundtripTime, (reply.Options != null) ? (object)reply.Options.Ttl : "n/a", reply.Buffer.Length);
 
                         // decode the reply buffer
                         Decoder decoder = Encoding.Unicode.GetDecoder();
