@@ -9,7 +9,8 @@ namespace dradaria.agent.probe
         {
             get
             {
-                object value = base[index];
+                TValue found;
+                object value = base.TryGetValue(index, out found) ? (object)found : null;
                 if (null == value)
                 {
                     return string.Empty;
