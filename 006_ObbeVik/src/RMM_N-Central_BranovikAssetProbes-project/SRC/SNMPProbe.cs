@@ -1271,7 +1271,7 @@ namespace dradaria.agent.probe
                       string value1 = m_SC.snmpGet(strOID);
 
                       Dictionary<string, string> dict = new Dictionary<string, string>();
-                      dict.Add("Index", value);
+                      dict.Add("Index", index);
                       dict.Add("ccmName", value);
                       dict.Add("ccmVersion", value1);
                       alCUCMInfo.Add(dict);
