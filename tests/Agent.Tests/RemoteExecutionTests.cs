@@ -335,5 +335,25 @@ namespace Agent.Tests
             Assert.Equal(TunnelConnectionResult.AuthenticationFailure, SSHTunnelManager.Instance.Connect(4712, RemoteControlType.VNC, info));
             Assert.False(SSHTunnelManager.Instance.ConnectionsInProgress);
         }
+
+        // The SSH server cannot open the tunnel's port (it is taken): the session that did connect is closed, not left open.
+        [Fact]
+        public void SshTunnelClosesItsSessionWhenTheServerRefusesTheForwarding()
+        {
+            var taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            try
+            {
+                var info = new SSHTunnelInfo("127.0.0.1", 1, "127.0.0.1", ((IPEndPoint)taken.LocalEndpoint).Port, SshUser, Path.GetTempPath());
+                info.SSHPassword = SshPassword;
+                var tunnel = new SharpSSHTunnel(4713, RemoteControlType.VNC, info);
+                Assert.Equal(TunnelConnectionResult.PortForwardingError, tunnel.Connect(AuthenticationMode.Password));
+                Assert.False(tunnel.isStarted());
+            }
+            finally
+            {
+                taken.Stop();
+            }
+        }
     }
 }
