@@ -640,8 +640,8 @@ namespace RemoteControl
                 if (!ret)
                 {
                     // if uninstall failed, disable the start type of the rsm services.
-                    ServiceUtil.SetStartDisabled(RSMService.Maintenance.ToString());
-                    ServiceUtil.SetStartDisabled(RSMService.Main.ToString());
+                    ServiceUtil.SetStartDisabled(SERVICE_NAME_MAINTENANCE);
+                    ServiceUtil.SetStartDisabled(SERVICE_NAME_MAIN);
                     if (logger.IsWarnEnabled)
                     {
                         logger.Warn("Unable to Uninstal RSM. RSM Services are stoped and Disabled");
