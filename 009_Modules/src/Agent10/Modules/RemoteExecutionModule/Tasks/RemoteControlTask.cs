@@ -460,7 +460,8 @@ namespace dradaria.agent.module.RemoteExecutionModule
 					WMIHelper.OSArchitecture os_architecture = WMIHelper.GetOSArchitecture(targetIP, m_domain_and_user, m_password);
 					m_64bit = (os_architecture == WMIHelper.OSArchitecture.X64);
 
-					m_remoteWorkingDirectory = (m_64bit ? SYS64DIR : SYS32DIR) + (m_workingDir == "" ? "" : "\\" + m_workingDir);
+					if (m_workingDir.IndexOf(':') == -1)
+						m_remoteWorkingDirectory = (m_64bit ? SYS64DIR : SYS32DIR) + (m_workingDir == "" ? "" : "\\" + m_workingDir);
 					strRemoteWorkingDirectory = m_remoteWorkingDirectory;
 
 					// Copy files over
@@ -718,6 +719,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 			{
 				try
 				{
+	                m_64bit = false;
 	                if (bLocalHost)
 	                {
 	                    string strLocalSysDir = System.Environment.SystemDirectory;
@@ -739,7 +741,8 @@ namespace dradaria.agent.module.RemoteExecutionModule
 	                }
 					#region 32/64-bit Code Changes
 
-					m_remoteWorkingDirectory = (m_64bit ? SYS64DIR : SYS32DIR) + (m_workingDir == "" ? "" : "\\" + m_workingDir);
+					if (m_workingDir.IndexOf(':') == -1)
+						m_remoteWorkingDirectory = (m_64bit ? SYS64DIR : SYS32DIR) + (m_workingDir == "" ? "" : "\\" + m_workingDir);
 					strRemoteWorkingDirectory = m_remoteWorkingDirectory;
 
 					if (!bLocalHost)
@@ -905,17 +908,17 @@ namespace dradaria.agent.module.RemoteExecutionModule
             string strPrivateFile = targetPath + @"\" + privateKeyFile;
             string strStubConf = targetPath + @"\" + REMOTECONTROL_STUBFILE;
 
-            if (File.Exists(keyPath + "\\" + privateKeyFile))
+            if (m_targetIPList.Count <= 1 && File.Exists(keyPath + "\\" + privateKeyFile))
             {
                 File.Delete(keyPath + "\\" + privateKeyFile);
             }
 
-            if (File.Exists(keyPath + "\\" + "RemoteControlStub.conf"))
+            if (m_targetIPList.Count <= 1 && File.Exists(keyPath + "\\" + "RemoteControlStub.conf"))
             {
                 File.Delete(keyPath + "\\" + "RemoteControlStub.conf");
             }
 
-            if (Directory.Exists(keyPath))
+            if (m_targetIPList.Count <= 1 && Directory.Exists(keyPath))
             {
                 Directory.Delete(keyPath);
             }
