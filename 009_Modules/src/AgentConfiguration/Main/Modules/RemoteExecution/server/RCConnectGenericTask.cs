@@ -462,7 +462,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     DirectoryInfo dParent = d.Parent;
                     string sDummyFile = dParent.FullName + '\\' + Keys.AgentCacheDirectory + "\\unspecified";
                     if (!File.Exists(sDummyFile))
-                        File.Create(sDummyFile);
+                        File.Create(sDummyFile).Close();
                     remoteFileFullName0 = sDummyFile;
                     remoteFileFullName1 = sDummyFile;
                 }
