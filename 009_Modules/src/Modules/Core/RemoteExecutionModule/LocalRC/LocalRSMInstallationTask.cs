@@ -145,6 +145,8 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
                         else
                         {
                             if (Logger.IsInfoEnabled) Logger.Info("RSM Upgrade Failed.");
+
+                            CreateActivityResultData("localhost", 1, "RSM Upgrade failed.");
                         }
                     }
 
