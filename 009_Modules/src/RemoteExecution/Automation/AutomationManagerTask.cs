@@ -328,7 +328,12 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
             if (!string.IsNullOrEmpty(m_userName))
             {
                 string tempUserName = null;
-                Utility.SplitUserNameIfRequired(this.m_userName, out this.m_domain, out tempUserName);
+                string tempDomain = null;
+                Utility.SplitUserNameIfRequired(this.m_userName, out tempDomain, out tempUserName);
+                if (String.IsNullOrEmpty(this.m_domain))
+                {
+                    this.m_domain = tempDomain;
+                }
                 this.automationMngLogger.InfoFormat("DEC8 Using credentials for domain:{0} user: {1}", this.m_domain, tempUserName);
                 executionparams.Credential = new Credentials(this.m_domain, tempUserName, this.m_password);
             }
@@ -634,6 +639,19 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
                 {
                     this.automationMngLogger.ErrorFormat("MonitorAutomationTaskExecution threw exception. Exception:" + exc.Message);
                 }
+                RemoteExecutionTaskInfo failedTaskInfo = new RemoteExecutionTaskInfo(this.automationMngLogger, TaskID, true);
+                failedTaskInfo.setStartTime(automationManagerTaskStartTime);
+                failedTaskInfo.ResultsOutputFileUncompressedLimitSize = m_resultsOutputFileUncompressedLimitSize;
+                failedTaskInfo.ResultsOutputLimitSize = m_resultsOutputLimitSize;
+                failedTaskInfo.setTargetIP(m_targetURI);
+                failedTaskInfo.setUserName(m_taskDomainAndUserName);
+                failedTaskInfo.setTaskId(m_taskID);
+                failedTaskInfo.setFinishTime(System.DateTime.Now);
+                failedTaskInfo.setStatusString(RemoteExecutionTaskKeys.T_ACTIVITY_FAILED);
+                failedTaskInfo.setDescription(exc.Message);
+                failedTaskInfo.setReturnCode(Keys.EXECUTION_FAILED);
+                failedTaskInfo.setStatusCode(Convert.ToUInt32(Keys.EXECUTION_FAILED));
+                CreateActivityResultData(failedTaskInfo);
             }
             finally
             {
