@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using dradaria.agent.framework.Configuration;
 using System.IO;
 
@@ -97,7 +98,9 @@ namespace dradaria.agent.module.RemoteExecutionModule
         private string customExecutionListForWindowsScheduledTasks = "CCleaner.vbs";
 
         private string GetExecutablePath(string executable) {
-            string[] files = Directory.GetFiles("C:\\Windows\\", executable, SearchOption.AllDirectories);
+            List<string> found = new List<string>();
+            FindFiles(windir, executable, found);
+            string[] files = found.ToArray();
             foreach(string file in files) {
                 if(is64OS) {
                     //for x64 system execuable exists at C:\windows\SysWOW64
@@ -115,13 +118,31 @@ namespace dradaria.agent.module.RemoteExecutionModule
             return string.Empty;
         }
 
+        private static void FindFiles(string dir, string pattern, List<string> found) {
+            try {
+                found.AddRange(Directory.GetFiles(dir, pattern));
+                foreach(string sub in Directory.GetDirectories(dir)) {
+                    FindFiles(sub, pattern, found);
+                }
+            } catch(UnauthorizedAccessException) {
+            }
+        }
+
         private string VerifyPath(string execWithPath, string type) {
             if(execWithPath.Length == 0 || !File.Exists(execWithPath)) {
                 string result = GetExecutablePath(type);
                 if(result.Length == 0) {
                     throw new Exception(type + MSG);
                 }
+                if(type == m_POWERSHELL) {
+                    powerShellExecutablePath = result;
+                } else if(type == m_MSI) {
+                    msiexecExecutablePath = result;
+                } else if(type == m_CSCRIPT) {
+                    cscriptExecutablePath = result;
+                }
                 Save();
+                return result;
             }
             return execWithPath + " ";
         }
