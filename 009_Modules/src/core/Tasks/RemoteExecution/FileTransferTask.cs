@@ -337,6 +337,8 @@ namespace dradaria.agent.module.RemoteExecutionModule {
             lock (lockProgressTimer) {
                 m_jobCompleted = true;
                 progressTimer.Enabled = false;
+                checkAgentStatusTimer.Enabled = false;
+                checkAgentStatusTimer.Dispose();
             }
         }
 
@@ -560,7 +562,10 @@ namespace dradaria.agent.module.RemoteExecutionModule {
                     fileTransferThread = null;
                 }
             }
-            checkAgentStatusTimer.Enabled = true;
+            lock (lockProgressTimer) {
+                if (!m_jobCompleted)
+                    checkAgentStatusTimer.Enabled = true;
+            }
         }
     }
 }
