@@ -185,6 +185,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.LocalRC
             catch (Exception e)
             {
                 Logger.ErrorFormat("ParseParameter() Exception: {0}", e.Message);
+                throw;
             }
         }
         
