@@ -247,6 +247,13 @@ namespace Agent.Tests
             string result = "<TaskID>" + ServerCycleFixture.VMwareTask + "</TaskID><ScanTime>[^<]*</ScanTime><TaskState>5</TaskState>";
             ServerCycleFixture.WaitFor(() => System.Text.RegularExpressions.Regex.IsMatch(fixture.Log, result), "the VMware task's result");
             Assert.Contains("AddExclusion: <applianceID xmlns=\"http://dradaria.agent/wsp/\">1001</applianceID><ipAddress xmlns=\"http://dradaria.agent/wsp/\">127.0.0.1</ipAddress>", fixture.Log);
+
+            // a later task list keeps the one collector
+            TaskHandler handler = SharedObjects.instance.taskHandler;
+            System.Reflection.FieldInfo collector = typeof(TaskHandler).GetField("m_collector", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            object first = collector.GetValue(handler);
+            handler.InitCollector(1);
+            Assert.Same(first, collector.GetValue(handler));
         }
 
         /// <summary>A task whose state is one of its self-healing states starts its self-healing action; the result sent carries its self-healing status.</summary>

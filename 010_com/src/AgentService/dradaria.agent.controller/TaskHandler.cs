@@ -176,7 +176,7 @@ namespace dradaria.agent.controller
             {
                 m_applianceConfig_collectorType = ApplianceConfig.Instance.CollectorType;
 
-                if (string.Compare(m_applianceConfig_collectorType,"off", true) != 0)
+                if (string.Compare(m_applianceConfig_collectorType,"off", true) != 0 && m_collector == null)
                 {
                     m_collector = new Collector();
                     m_collector.SetLogger(logger);
@@ -455,6 +455,7 @@ namespace dradaria.agent.controller
                 {
                     logger.ErrorFormat(" **** ERROR: Failed to process config type: "+nextConfigType.ToString() + "  ERROR: {0}", e.Message);
                 }
+                return false;
             }
 
             return true;
@@ -1994,6 +1995,7 @@ namespace dradaria.agent.controller
                     {
                         foreach (int assetJobID in deletedJobList)
                         {
+                            lock (mAssetTaskTable)
                             if (mAssetTaskTable[assetJobID.ToString()] != null)
                             {
                                 DTORequest request = (DTORequest)mAssetTaskTable[assetJobID.ToString()];
