@@ -138,7 +138,12 @@ namespace dradaria.agent.controller
 						if(Logger.IsDebugEnabled) {Logger.Debug("NThreadPool.Close() : Begin");}
 						// stop busy threads
                     
-						foreach(NWorkerThread terminateThread in busyThreadMap.Values) 
+						ArrayList busyThreads;
+						lock(busyThreadMap.SyncRoot) 
+						{
+							busyThreads = new ArrayList(busyThreadMap.Values);
+						}
+						foreach(NWorkerThread terminateThread in busyThreads) 
 						{
 							try 
 							{
