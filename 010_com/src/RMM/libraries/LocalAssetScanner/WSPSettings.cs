@@ -369,7 +369,7 @@ namespace SetupLibrary.Branovik
 		}
 		public bool RemoveCredential(string username, string password)
 		{
-			return this.RemoveCredential(new UserPass(username, password));
+			return this.RemoveCredential(this.credentials.Find(c => c.Username == username && c.Password == password));
 		}
 		public bool RemoveCredential(UserPass credential)
 		{
