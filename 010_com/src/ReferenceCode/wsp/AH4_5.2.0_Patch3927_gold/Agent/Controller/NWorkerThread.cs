@@ -235,6 +235,8 @@ namespace dradaria.agent.controller
                         foreach (Item item in m_requestList)
                         {
                             mRequest = (DTORequest)item.TheItem;
+                            if (mRequest == null)
+                                continue;
                             mRequest.setScanStatus(false);
                             mRequest.setWorkerId("");
                         }
@@ -243,6 +245,7 @@ namespace dradaria.agent.controller
                     }
                     mRequest = null;
                     m_requestList = null;
+                    idle = true;
                     mThreadPool.workCompleteNotification(this);
                     if (Logger.IsDebugEnabled) Logger.Debug("-#6- Work completed for thread id= " + mId + " duration (s)= " + span.TotalSeconds);
                 }
