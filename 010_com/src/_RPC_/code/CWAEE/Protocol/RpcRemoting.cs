@@ -252,21 +252,22 @@ namespace dradaria.agent.controller
         }
         public String GetBusyThreads(String WorkThreadId)
         {
+            string strBusyThreads = "";
             try
             {
                 if (SharedObjects.instance.taskThreadPool != null)
                 {
                     Hashtable threadTable = SharedObjects.instance.taskThreadPool.GetBusyThreadTable();
-                    return GetThreads(ref threadTable, WorkThreadId);
+                    strBusyThreads += GetThreads(ref threadTable, WorkThreadId);
                 }
                 if (SharedObjects.instance.remoteTaskThreadPool != null)
                 {
                     Hashtable threadTable = SharedObjects.instance.remoteTaskThreadPool.GetBusyThreadTable();
-                    return GetThreads(ref threadTable, WorkThreadId);
+                    strBusyThreads += GetThreads(ref threadTable, WorkThreadId);
                 }
             }
             catch { }
-            return "";
+            return strBusyThreads;
         }
 
         private string GetResponses(object[] responses, int TaskId)
