@@ -122,7 +122,7 @@ namespace dradaria.agent.test
                             }
                             try
                             {
-                                flag = this.ProcessOneTestFile(path);
+                                flag = this.ProcessOneTestFile(path) && flag;
                             }
                             catch (Exception exception)
                             {
@@ -202,11 +202,12 @@ namespace dradaria.agent.test
                                         }
                                         component.FillTestData(theData, line);
                                     }
-                                    flag = component.RunTest(theData);
+                                    flag = component.RunTest(theData) && flag;
                                 }
                                 catch (Exception exception)
                                 {
                                     this.m_Logger.Error("TestFramework:start: testcase exception: " + exception.Message);
+                                    flag = false;
                                 }
                             }
                             else
