@@ -86,8 +86,9 @@ namespace dradaria.agent.controller
                             break;
                         }
                     };
-                    if (Logger.IsDebugEnabled) Logger.DebugFormat("QueuedThreadPool:getWorkerThread: poolID:{0} got worker:{1}", Name, worker.getId());
-                    m_busyThreads.Add(worker.getId(), worker);
+                    if (worker.TimeToDie) worker = null;
+                    if (worker != null && Logger.IsDebugEnabled) Logger.DebugFormat("QueuedThreadPool:getWorkerThread: poolID:{0} got worker:{1}", Name, worker.getId());
+                    if (worker != null) m_busyThreads.Add(worker.getId(), worker);
                 }
 
                 if (worker == null)
@@ -132,6 +133,7 @@ namespace dradaria.agent.controller
 
             lock (m_lock)
             {
+                if (m_queuedTasks.Count == 0) return;
                 worker = getWorkerThread();
                 if (worker != null)
                 {
