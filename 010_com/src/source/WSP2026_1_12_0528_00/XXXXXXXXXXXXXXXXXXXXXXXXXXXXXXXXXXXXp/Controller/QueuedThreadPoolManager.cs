@@ -77,6 +77,7 @@ namespace dradaria.agent.controller
 
         public bool AddList(String poolID, List<Collector.Item> items )
         {
+            lock (lockManager)
             try
             {
                 foreach (QueuedThreadPool vmware in m_VMWarePool)
