@@ -1689,6 +1689,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 				// determine if this target is 32- or 64-bit so we can copy
 				// the files appropriately to ensure desired functionality on both targets
 				//
+				m_64bit = false;
 				System.Text.StringBuilder targetPath64 = new System.Text.StringBuilder();
 				targetPath64.AppendFormat(@"\\{0}\{1}\{2}", target.IP, ADMIN, SYS64DIR);
 				if (FileIOHelper.DirectoryExists(wnetConnection, targetPath64.ToString()))
