@@ -304,8 +304,7 @@ namespace dradaria.agent.module.asset
                             ArrayList devicesMemoryArray = wmiResults.ContainsKey(NAWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemoryArray) ? wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_PhysicalMemoryArray] : null;
                             uint TotalMemory_Slots = 0;
                             uint tmpMemoryDevices = 0;
-                            if (devicesMemoryArray != null)
-                            foreach (NAProbeResults<string, string> c in devicesMemoryArray)
+                            foreach (NAProbeResults<string, string> c in devicesMemoryArray ?? new ArrayList())
                             {
                                 string memoryDevices1 = c["MemoryDevices"];
                                 if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: WMI_QUERIES.WQL_Win32_PhysicalMemoryArray({1})", m_ScanIP, devicesMemoryArray.Count);

@@ -86,9 +86,15 @@ namespace dradaria.agent.controller
                             break;
                         }
                     };
-                    if (worker.TimeToDie) worker = null;
-                    if (worker != null && Logger.IsDebugEnabled) Logger.DebugFormat("QueuedThreadPool:getWorkerThread: poolID:{0} got worker:{1}", Name, worker.getId());
-                    if (worker != null) m_busyThreads.Add(worker.getId(), worker);
+                    if (worker.TimeToDie)
+                    {
+                        worker = null;
+                    }
+                    else
+                    {
+                        if (Logger.IsDebugEnabled) Logger.DebugFormat("QueuedThreadPool:getWorkerThread: poolID:{0} got worker:{1}", Name, worker.getId());
+                        m_busyThreads.Add(worker.getId(), worker);
+                    }
                 }
 
                 if (worker == null)

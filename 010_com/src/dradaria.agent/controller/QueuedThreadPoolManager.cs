@@ -78,28 +78,30 @@ namespace dradaria.agent.controller
         public bool AddList(String poolID, List<Collector.Item> items )
         {
             lock (lockManager)
-            try
             {
-                foreach (QueuedThreadPool vmware in m_VMWarePool)
+                try
                 {
-                    if (vmware.Name == poolID)
+                    foreach (QueuedThreadPool vmware in m_VMWarePool)
                     {
-                        return vmware.AddList(items);
+                        if (vmware.Name == poolID)
+                        {
+                            return vmware.AddList(items);
+                        }
                     }
+                    // New vmware
+                    if (Logger.IsDebugEnabled) Logger.DebugFormat("VMWarePoolManager.AddList: New vmware pool alloced. poolID:{0}" , poolID);
+                    QueuedThreadPool vmw = new QueuedThreadPool(DefaultNumThreads , poolID);
+                    vmw.EnableQueue = this.EnableQueue;
+                    vmw.UseFlexibleThreadpoolSize = UseFlexibleThreadpoolSize;
+                    vmw.Logger = Logger;
+                    m_VMWarePool.Add(vmw);
+                    vmw.AddList(items);
                 }
-                // New vmware
-                if (Logger.IsDebugEnabled) Logger.DebugFormat("VMWarePoolManager.AddList: New vmware pool alloced. poolID:{0}" , poolID);
-                QueuedThreadPool vmw = new QueuedThreadPool(DefaultNumThreads , poolID);
-                vmw.EnableQueue = this.EnableQueue;
-                vmw.UseFlexibleThreadpoolSize = UseFlexibleThreadpoolSize;
-                vmw.Logger = Logger;
-                m_VMWarePool.Add(vmw);
-                vmw.AddList(items);
-            }
-            catch (Exception e)
-            {
-                if(Logger.IsErrorEnabled) Logger.ErrorFormat("VMWarePoolManager.AddList: poolID:{0} exception:{1} ",poolID, e.Message);
-                return false;
+                catch (Exception e)
+                {
+                    if(Logger.IsErrorEnabled) Logger.ErrorFormat("VMWarePoolManager.AddList: poolID:{0} exception:{1} ",poolID, e.Message);
+                    return false;
+                }
             }
             return true;
         }

@@ -1996,12 +1996,14 @@ namespace dradaria.agent.controller
                         foreach (int assetJobID in deletedJobList)
                         {
                             lock (mAssetTaskTable)
-                            if (mAssetTaskTable[assetJobID.ToString()] != null)
                             {
-                                DTORequest request = (DTORequest)mAssetTaskTable[assetJobID.ToString()];
-                                mAssetTaskTable.Remove(assetJobID.ToString());
+                                if (mAssetTaskTable[assetJobID.ToString()] != null)
+                                {
+                                    DTORequest request = (DTORequest)mAssetTaskTable[assetJobID.ToString()];
+                                    mAssetTaskTable.Remove(assetJobID.ToString());
 
-                                TaskCleanUp(request);
+                                    TaskCleanUp(request);
+                                }
                             }
                         }
                     }
