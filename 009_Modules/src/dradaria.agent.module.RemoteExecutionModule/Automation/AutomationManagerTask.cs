@@ -384,21 +384,26 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
 
             if (submitFailedResult)
             {
-                RemoteExecutionTaskInfo remoteExecutionTaskInfo = new RemoteExecutionTaskInfo(this.automationMngLogger, TaskID, true);
-                remoteExecutionTaskInfo.setStartTime(automationManagerTaskStartTime);
-                remoteExecutionTaskInfo.ResultsOutputFileUncompressedLimitSize = m_resultsOutputFileUncompressedLimitSize;
-                remoteExecutionTaskInfo.ResultsOutputLimitSize = m_resultsOutputLimitSize;
-                remoteExecutionTaskInfo.setTargetIP(m_targetURI);
-                remoteExecutionTaskInfo.setUserName(m_taskDomainAndUserName);
-                remoteExecutionTaskInfo.setTaskId(m_taskID);
-                remoteExecutionTaskInfo.setFinishTime(System.DateTime.Now);
-                remoteExecutionTaskInfo.setStatusString(RemoteExecutionTaskKeys.T_ACTIVITY_FAILED);
-                remoteExecutionTaskInfo.setDescription(AutomationManagerErrorMapping.Instance.GetErrorDescription(amResult.ReturnCode(), this.automationMngLogger));
-                remoteExecutionTaskInfo.setReturnCode(Keys.EXECUTION_FAILED);
-                remoteExecutionTaskInfo.setStatusCode(Convert.ToUInt32(Keys.EXECUTION_FAILED));
-                CreateActivityResultData(remoteExecutionTaskInfo);
+                CreateFailedActivityResultData(AutomationManagerErrorMapping.Instance.GetErrorDescription(amResult.ReturnCode(), this.automationMngLogger));
                 ManagementTaskMaintenanceConfig.Instance.DeleteAutomationManagerTaskRecord(m_taskID, this.automationMngLogger);
             }
+        }
+
+        private void CreateFailedActivityResultData(string description)
+        {
+            RemoteExecutionTaskInfo remoteExecutionTaskInfo = new RemoteExecutionTaskInfo(this.automationMngLogger, TaskID, true);
+            remoteExecutionTaskInfo.setStartTime(automationManagerTaskStartTime);
+            remoteExecutionTaskInfo.ResultsOutputFileUncompressedLimitSize = m_resultsOutputFileUncompressedLimitSize;
+            remoteExecutionTaskInfo.ResultsOutputLimitSize = m_resultsOutputLimitSize;
+            remoteExecutionTaskInfo.setTargetIP(m_targetURI);
+            remoteExecutionTaskInfo.setUserName(m_taskDomainAndUserName);
+            remoteExecutionTaskInfo.setTaskId(m_taskID);
+            remoteExecutionTaskInfo.setFinishTime(System.DateTime.Now);
+            remoteExecutionTaskInfo.setStatusString(RemoteExecutionTaskKeys.T_ACTIVITY_FAILED);
+            remoteExecutionTaskInfo.setDescription(description);
+            remoteExecutionTaskInfo.setReturnCode(Keys.EXECUTION_FAILED);
+            remoteExecutionTaskInfo.setStatusCode(Convert.ToUInt32(Keys.EXECUTION_FAILED));
+            CreateActivityResultData(remoteExecutionTaskInfo);
         }
 
         private bool IsNet4StalledDueToReboot()
@@ -639,19 +644,7 @@ namespace dradaria.agent.module.RemoteExecutionModule.Automation
                 {
                     this.automationMngLogger.ErrorFormat("MonitorAutomationTaskExecution threw exception. Exception:" + exc.Message);
                 }
-                RemoteExecutionTaskInfo failedTaskInfo = new RemoteExecutionTaskInfo(this.automationMngLogger, TaskID, true);
-                failedTaskInfo.setStartTime(automationManagerTaskStartTime);
-                failedTaskInfo.ResultsOutputFileUncompressedLimitSize = m_resultsOutputFileUncompressedLimitSize;
-                failedTaskInfo.ResultsOutputLimitSize = m_resultsOutputLimitSize;
-                failedTaskInfo.setTargetIP(m_targetURI);
-                failedTaskInfo.setUserName(m_taskDomainAndUserName);
-                failedTaskInfo.setTaskId(m_taskID);
-                failedTaskInfo.setFinishTime(System.DateTime.Now);
-                failedTaskInfo.setStatusString(RemoteExecutionTaskKeys.T_ACTIVITY_FAILED);
-                failedTaskInfo.setDescription(exc.Message);
-                failedTaskInfo.setReturnCode(Keys.EXECUTION_FAILED);
-                failedTaskInfo.setStatusCode(Convert.ToUInt32(Keys.EXECUTION_FAILED));
-                CreateActivityResultData(failedTaskInfo);
+                CreateFailedActivityResultData(exc.Message);
             }
             finally
             {
