@@ -355,5 +355,53 @@ namespace Agent.Tests
                 taken.Stop();
             }
         }
+
+        // The probe's Remote Desktop connection opens its tunnel with plink (Debian's putty-tools stands in for plink.exe):
+        // the SSH password reaches plink in a file that is gone once plink has read it, never on its command line.
+        [Fact]
+        public void GenericConnectionKeepsTheSshPasswordOffPlinksCommandLine()
+        {
+            string userProfile = Environment.GetEnvironmentVariable("USERPROFILE");
+            string cache = Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')), Keys.AgentCacheDirectory);
+            Directory.CreateDirectory(cache);
+            File.Copy("/usr/bin/plink", Path.Combine(cache, "plink.exe"), true);
+            string profile = Path.Combine(Path.GetTempPath(), "wsp-rc-3202");
+            Environment.SetEnvironmentVariable("USERPROFILE", profile);
+            var application = new TcpListener(IPAddress.Loopback, 0);
+            application.Start();
+            int serverPort = FreePort();
+            Hashtable task = LocalRemoteControlTask("ConnectUnattended", 3202, ((IPEndPoint)application.LocalEndpoint).Port, serverPort);
+            task[Keys.TASK_ID] = task["UniqueID"] = "3202";
+            task["RemoteExecutionDownloadServerPath"] = "/";
+            task["RemoteExecutionTimeout"] = "60";
+            int plink = 0;
+            try
+            {
+                new Thread(() => { using (application.AcceptTcpClient()) { } }) { IsBackground = true }.Start();
+                T_RemoteExecutionTaskResult connected = new RemoteExecution().Execute(new DTORequest(task)).GetRemoteExecutionTaskResults()[0];
+                Assert.True("0" == connected.DeviceResults[0].Status, connected.DeviceResults[0].Message);
+
+                foreach (string process in Directory.GetDirectories("/proc"))
+                {
+                    string commandLine = File.Exists(process + "/cmdline") ? File.ReadAllText(process + "/cmdline").Replace('\0', ' ') : "";
+                    if (!commandLine.Contains("-R " + serverPort + ":")) continue;
+                    plink = int.Parse(Path.GetFileName(process));
+                    Assert.DoesNotContain(SshPassword, commandLine);
+                }
+                Assert.NotEqual(0, plink);
+                Assert.False(File.Exists(Path.Combine(profile, "RemoteControl", "Password.3202")));
+                for (int i = 0; i < 100 && !application.Pending(); i++)
+                {
+                    try { new TcpClient("127.0.0.1", serverPort).Close(); } catch (SocketException) { Thread.Sleep(100); }
+                }
+                Assert.True(application.Pending());
+            }
+            finally
+            {
+                if (plink != 0) System.Diagnostics.Process.GetProcessById(plink).Kill();
+                Environment.SetEnvironmentVariable("USERPROFILE", userProfile);
+                application.Stop();
+            }
+        }
     }
 }

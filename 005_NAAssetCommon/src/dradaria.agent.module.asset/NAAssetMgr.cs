@@ -278,7 +278,6 @@ namespace dradaria.agent.module.asset {
                     scanJob.OnNAAssetScannerComplete += new NAAssetScanner.NAAssetScannerCompleteHandler(ScanCompleted);
                     NASWorkItemInfo nAWorkItemInfo = new NASWorkItemInfo();
                     scanJob.m_workItemInfo = nAWorkItemInfo;
-                    smartThreadPool.QueueWorkItem(nAWorkItemInfo, new WorkItemCallback(scanJob.Scan));
 
                     bool lockdata = false;
                     try {
@@ -290,6 +289,7 @@ namespace dradaria.agent.module.asset {
                             Monitor.Exit(m_scanJobs.SyncRoot);
                         }
                     }
+                    smartThreadPool.QueueWorkItem(nAWorkItemInfo, new WorkItemCallback(scanJob.Scan));
                 }
 
                 // loop until all jobs are gone

@@ -924,7 +924,10 @@ namespace dradaria.agent.module.asset
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardInput = true;
 
-            startInfo.Arguments = string.Format("-ssh {0} -pw {1}", QuoteArgument(userName + "@" + remoteHost), QuoteArgument(password));
+            // the password goes to plink in a file of the cache folder, not on its command line
+            string passwordFile = Path.Combine(cacheFolder, Guid.NewGuid().ToString("N"));
+            File.WriteAllText(passwordFile, password);
+            startInfo.Arguments = string.Format("-ssh {0} -pwfile {1}", QuoteArgument(userName + "@" + remoteHost), QuoteArgument(passwordFile));
 
             /*
              * connecting
@@ -944,10 +947,20 @@ namespace dradaria.agent.module.asset
              * 
              * */
 
-            Process process = System.Diagnostics.Process.Start(startInfo);
+            Process process;
+            try
+            {
+                process = System.Diagnostics.Process.Start(startInfo);
+            }
+            catch
+            {
+                File.Delete(passwordFile);
+                throw;
+            }
 
             if (process == null)
             {
+                File.Delete(passwordFile);
                 logger.ErrorFormat("Plink failed to start");
                 return new List<string>();
             }
@@ -979,6 +992,7 @@ namespace dradaria.agent.module.asset
 
             // Wait for process to end
             process.WaitForExit();
+            File.Delete(passwordFile);
 
             return output;
         }

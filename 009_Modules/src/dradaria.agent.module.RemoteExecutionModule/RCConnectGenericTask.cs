@@ -307,6 +307,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 		{
 			bool isSshTunnelSetup = false;
 			string privKeyFile="";
+			string passwordFile="";
             try
             {
 				if (Logger.IsDebugEnabled) Logger.Debug("SetupSshTunnel: Waiting for mutex");
@@ -383,8 +384,11 @@ namespace dradaria.agent.module.RemoteExecutionModule
                     }
                     else
                     {
-                        psi.Arguments = string.Format("-C -N -pw {0} -R {1}:{2}:{3} {4}@{5}",
-                                                        QuoteArgument(m_sshPassword),
+                        // the password goes to plink in a file beside the key file, not on its command line
+                        passwordFile = sUserFolder + "\\Password." + m_RemoteControlTaskId;
+                        File.WriteAllText(passwordFile, m_sshPassword);
+                        psi.Arguments = string.Format("-C -N -pwfile {0} -R {1}:{2}:{3} {4}@{5}",
+                                                        "Password." + m_RemoteControlTaskId,
                                                         m_strRemotePort, m_targetHostname, m_strHostPort,
                                                         m_strSSHServerUserName, m_strSSHServerIP);
                     }
@@ -395,7 +399,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 					Logger.Debug("Starting ssh tunnel...");
 					Logger.Debug("psi.FileName: " + psi.FileName);
 					string sTemp = psi.Arguments;
-					sTemp = sTemp.Replace(m_password, "somepassword");
+					if (!string.IsNullOrEmpty(m_password)) sTemp = sTemp.Replace(m_password, "somepassword");
 					sTemp = sTemp.Replace(QuoteArgument(m_sshPassword), "somepassword");
 					Logger.Debug("psi.Arguments: " + sTemp);
 				}
@@ -432,6 +436,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
 			finally 
 			{
 				fileMutex.ReleaseMutex();
+				if (passwordFile.Length > 0) File.Delete(passwordFile);
 
 				if (Logger.IsDebugEnabled) Logger.Debug("SetupSshTunnel: Release the mutex");
 			}

@@ -388,7 +388,7 @@ namespace dradaria.agent.module.RemoteExecutionModule
                         try
                         {
                             if(Logger.IsWarnEnabled) Logger.WarnFormat("VNC Installer not found in Repository or Cache folder; downloading from SIS.");
-                            dradaria.agent.framework.FileDownloader.DownloadFromServer("http://sis.example/GenericFiles/All/VNCSetup.EXE", cachedVNC);
+                            dradaria.agent.framework.FileDownloader.DownloadFromServer("https://sis.example/GenericFiles/All/VNCSetup.EXE", cachedVNC);
                         }
                         catch (Exception dex)
                         {

@@ -225,6 +225,9 @@ namespace dradaria.agent.framework.localAssetScanner
                     }
                 }
                 CimHelper.AddCimDataTable(tList, "snmpdiscoveryresult", SnmpDiscoveryResultKeys.FIELDS, SnmpDiscoveryResultKeys.KEYS, snmpResults.ToArray());
+                int jobId = (int)nhTaskParam[Keys.ASSET_DISCO_JOBID];
+                T_AssetData[] profile = new T_AssetData[] { CimHelper.CreateLocalAssetData(tList.ToArray(), null) };
+                DataSender.getInstance().EnqueueForSubmit(new DTOResponse(profile, jobId, false, string.Empty, true, taskParameters.GetSchdulerType()), jobId);
             }
             else
             {
