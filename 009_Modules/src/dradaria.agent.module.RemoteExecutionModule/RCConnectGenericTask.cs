@@ -400,7 +400,6 @@ namespace dradaria.agent.module.RemoteExecutionModule
 					Logger.Debug("psi.FileName: " + psi.FileName);
 					string sTemp = psi.Arguments;
 					if (!string.IsNullOrEmpty(m_password)) sTemp = sTemp.Replace(m_password, "somepassword");
-					sTemp = sTemp.Replace(QuoteArgument(m_sshPassword), "somepassword");
 					Logger.Debug("psi.Arguments: " + sTemp);
 				}
 
